@@ -1,0 +1,49 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using ALVOTOR.Properties;
+
+namespace ALVOTOR.AutoUpdate
+{
+    public partial class UpdateSettingsPrompt : Window
+    {
+        private CollectionView SettingsView { get; set; }
+        
+        public UpdateSettingsPrompt(ObservableCollection<ProductTypes> colSettings)
+        {
+            InitializeComponent();
+            Owner = Application.Current.MainWindow;
+
+            settingsView.ItemsSource = colSettings;
+            SettingsView = (CollectionView)CollectionViewSource.GetDefaultView(settingsView.ItemsSource);
+            SettingsView.SortDescriptions.Add(new SortDescription("Formatted_FilterName", ListSortDirection.Ascending));
+            updateSettingsWindow.MinHeight = updateSettingsWindow.Height;
+            updateSettingsWindow.MinWidth = updateSettingsWindow.Width;
+        }
+
+        #region ButtonHandler
+        private void settingsView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (ProductTypes item in e.RemovedItems)
+            {
+                item.SelectedProperty = false;
+            }
+            foreach (ProductTypes item in e.AddedItems)
+            {
+                item.SelectedProperty = true;
+            }
+        }
+        private void CancelButton(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+        }
+        private void ContinueButton(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+
+        #endregion
+    }
+}
