@@ -70,7 +70,7 @@ namespace ALVOTOR
             if (ParamsColection.CreateParam(def) == null) return;//nemôže sa prečítať definícia, končím
             Device page = new Device();
             page.AddDevice(def);
-            if (name != null) page.Title = name; else page.Title = def.GetFullName();
+            if (name != null) page.Title = name; else page.Title = def.GetFullName(true);
             AddItem(page);
         }
 

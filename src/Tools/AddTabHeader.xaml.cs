@@ -107,13 +107,13 @@ namespace ALVOTOR.Tools
         private void cm_Update_Click(Object sender, RoutedEventArgs e)
         {
             AutoUpdateClass update = new AutoUpdateClass();
-            update.AutoUpdateHandle(disableShowMessage: false, isBoot: false);
+            update.AutoUpdateHandle(false, false);
         }
 
         private void cm_Update_Settings(Object sender, RoutedEventArgs e)
         {
             AutoUpdateClass update = new AutoUpdateClass();
-            update.AutoUpdateHandle(disableShowMessage: false, isBoot: true);
+            update.AutoUpdateHandle(false, true);
         }
 
         private void cm_About_Click(Object sender, RoutedEventArgs e)

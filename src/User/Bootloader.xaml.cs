@@ -362,7 +362,7 @@ namespace ALVOTOR.User
                                 // sector's index in cfg.sectors, so sector 3 sends 0x8. Sectors
                                 // whose useSector is false are skipped. An index of 32 or more
                                 // would wrap the shift.
-                                if (TestResult(await def.Source.EraseMemory(i, (uint)(1 << j), result), false)) return;
+                                if (TestResult(await def.Source.EraseMemory(i, (uint)(1 << j), result, progress), false)) return;
                                 if (result.Uint != 0)
                                 {
                                     TextBlock_State.Inlines.Add(string.Format("...0x{0:X8}", result.Uint));

@@ -260,7 +260,7 @@ namespace ALVOTOR.User
                 if (i != 1) nameErr += i;
                 short errId = def.Params.DefineToId(nameErr);
                 if (errId >= 0)
-                    errList.Add(new ParamValue(errId));
+                    errList.Add(new ParamValue(errId, 0));
                 else
                 {
                     errCount = i - 1;
@@ -273,7 +273,7 @@ namespace ALVOTOR.User
                 if (i != 1) nameErr += i;
                 short errId = def.Params.DefineToId(nameErr);
                 if (errId >= 0)
-                    errList.Add(new ParamValue(errId));
+                    errList.Add(new ParamValue(errId, 0));
                 else
                     break;
             }
@@ -337,11 +337,11 @@ namespace ALVOTOR.User
                     // not shown with the old parameter list.
                     changed = false;
                     par.Clear();
-                    par.AddParam(new ParamValue(def.stateId[(int)DeviceDef.STATE.STATUS]));
-                    par.AddParam(new ParamValue(def.stateId[(int)DeviceDef.STATE.CURRENT_SADA]));
+                    par.AddParam(new ParamValue(def.stateId[(int)STATE_ID.SW], 0));
+                    par.AddParam(new ParamValue(def.stateId[(int)STATE_ID.SADA], 0));
                     // The set number comes from the value cached by the previous poll, so shown
                     // values follow the unit's current set one cycle late.
-                    sada = (short)item.Def.Params.GetIntValue(def.stateId[(int)DeviceDef.STATE.CURRENT_SADA], 0);
+                    sada = (short)item.Def.Params.GetIntValue(def.stateId[(int)STATE_ID.SADA], 0);
                     foreach (short id in ShowId)
                     {
                         par.AddParam(new ParamValue(id, sada));
@@ -370,7 +370,7 @@ namespace ALVOTOR.User
                     }
                     for (short i = 0; i < MaxValue; i++)
                         item[i] = item.Def.Params.GetStrValueFull(ShowId[i], sada);
-                    item.Set = item.Def.Params.GetStrValueFull(def.stateId[(int)DeviceDef.STATE.CURRENT_SADA]);
+                    item.Set = item.Def.Params.GetStrValueFull(def.stateId[(int)STATE_ID.SADA], 0);
                     // A parameter with one set fills only the first set column. Otherwise every
                     // set from 0 to maxSada-1 is filled.
                     if (def.Params.IsShow(selectedId))

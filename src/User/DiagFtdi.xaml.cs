@@ -6,13 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ALVOTOR.Communication;
-using ALVOTOR.Compiler;
-using ALVOTOR.Device;
-using ALVOTOR.Event;
-using ALVOTOR.Language;
-using ALVOTOR.Materials;
 using ALVOTOR.Properties;
-using ALVOTOR.Settings;
 using ALVOTOR.Tools;
 
 namespace ALVOTOR.User

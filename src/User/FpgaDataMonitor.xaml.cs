@@ -1,4 +1,4 @@
-using Fpga;
+using static ALVOTOR.User.Fpga;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -24,10 +24,10 @@ namespace ALVOTOR.User
 
         public void SetVisibility()
         {
-            // Max and min are only shown for integer fields, the set control only for hex fields;
+            // Max and min are only shown for float fields, the set control only for hex fields;
             // other types hide all three.
-            MaxControl.Visibility = selected.Type == FPGA_DATA_TYPE.INTEGER ? Visibility.Visible : Visibility.Collapsed;
-            MinControl.Visibility = selected.Type == FPGA_DATA_TYPE.INTEGER ? Visibility.Visible : Visibility.Collapsed;
+            MaxControl.Visibility = selected.Type == FPGA_DATA_TYPE.FLOAT ? Visibility.Visible : Visibility.Collapsed;
+            MinControl.Visibility = selected.Type == FPGA_DATA_TYPE.FLOAT ? Visibility.Visible : Visibility.Collapsed;
             SetControl.Visibility = selected.Type == FPGA_DATA_TYPE.HEX ? Visibility.Visible : Visibility.Collapsed;
         }
         private void Button_Click(object sender, RoutedEventArgs e)

@@ -199,8 +199,8 @@ namespace ALVOTOR.User
                 if (!devices.Contains(dev)) continue;
 
                 ParamList par = new ParamList(true);
-                par.AddParam(new ParamValue(dev.stateId[0]));
-                par.AddParam(new ParamValue(dev.stateId[1]));
+                par.AddParam(new ParamValue(dev.stateId[0], 0));
+                par.AddParam(new ParamValue(dev.stateId[1], 0));
                 short Ir = (short)dev.Params.GetValue(dev.stateId[1], 0);
                 foreach (var item in items) if (item.dev == dev) par.AddParam(new ParamValue(item.Id, Ir));
 

@@ -11,7 +11,7 @@ namespace ALVOTOR.User
     public partial class ProgressIndikator : Window
     {
         ProgressData data;
-        public Progress<double> progress;
+        public IProgress<double> progress;
         public ProgressIndikator()
         {
             InitializeComponent();

@@ -20,7 +20,7 @@ namespace ALVOTOR.User
         /// </summary>
         public short selectedId = -1;
         public bool changed = false;
-        private readonly Func<DeviceDef, short, bool> AddFunc;
+        private Func<DeviceDef, short, bool> AddFunc;
         TreeParamNode root;
 
         /// <summary>

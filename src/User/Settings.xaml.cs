@@ -34,8 +34,10 @@ namespace ALVOTOR.User
 
         private void ComboBox_Language_Selected(object sender, RoutedEventArgs e)
         {
-            // Any choice triggers a full language switch in the main window, which calls
+            // The choice is stored, then the main window switches the language and calls
             // SetLanguage on panels such as this one.
+            if (ComboBox_Language.SelectedItem is LanguageSet lang)
+                ALVOTOR.Properties.Settings.Default.Language = lang.Name;
             MainWindow.AppWindow.SetLanguage();
         }
 

@@ -194,14 +194,14 @@ namespace ALVOTOR.User
             foreach (string name in parWriteNames)
             {
                 short id = def.Params.DefineToId(name);
-                if (id >= 0) parWrite.Add(new ParamValue(id));
+                if (id >= 0) parWrite.Add(new ParamValue(id, 0));
             }
             parRead = new List<ParamValue>();
             string[] parReadNames = { "ZOV_ENDAT_PARAM_ADR", "PAR_ENDAT_PARAM" };
             foreach (string name in parReadNames)
             {
                 short id = def.Params.DefineToId(name);
-                if (id >= 0) parRead.Add(new ParamValue(id));
+                if (id >= 0) parRead.Add(new ParamValue(id, 0));
             }
             // The panel stays unused if any parameter is missing or the source does not use EnDat.
             if (parWrite.Count != parWriteNames.Length ||

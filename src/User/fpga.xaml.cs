@@ -530,11 +530,11 @@ namespace ALVOTOR.User
 					textBlock_Value1_3.Text = $"{(double)(short)((values.GetByte2(48u) << 8) + (values.GetByte1(48u) & 0x80)) / 256.0:0.0} °C";
 					// The & 0xFFFF reads the word as unsigned. Full scale 65535 yields the product
 					// of the two parameters; 32768 yields about half of it.
-					textBlock_Value6_1.Text = $"{(double)(values.Value[50] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX1")) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC1")) / 65535.0:0.0} V";
-					textBlock_Value6_2.Text = $"{(double)(values.Value[51] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX2")) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC2")) / 65535.0:0.0} V";
+					textBlock_Value6_1.Text = $"{(double)(values.Value[50] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX1"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC1"), 0) / 65535.0:0.0} V";
+					textBlock_Value6_2.Text = $"{(double)(values.Value[51] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX2"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC2"), 0) / 65535.0:0.0} V";
 					// Raw 32767 is zero current. Deviation from it is scaled to ±1.5 and then
 					// converted with the two parameters.
-					textBlock_Value6_3.Text = $"{((double)(values.Value[52] & 0xFFFF) - 32767.0) * 1.5 / 32767.0 / base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UAIN_INOMDCT")) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_NOM_IDCT")):0.0} A";
+					textBlock_Value6_3.Text = $"{((double)(values.Value[52] & 0xFFFF) - 32767.0) * 1.5 / 32767.0 / base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UAIN_INOMDCT"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_NOM_IDCT"), 0):0.0} A";
 					// Unsigned word as percent of full scale: 65535 gives 100.0 %, 32768 gives
 					// 50.0 %.
 					textBlock_Value7_1.Text = $"{(double)((values.Value[53] & 0xFFFF) * 100) / 65535.0:0.0} %";
