@@ -149,7 +149,7 @@ namespace ALVOTOR.Params
                             out val.Value.Uint))
                             ss = ToolFuncs.GetText("UnknowVersion");
                         double ver = val.Value.Flt;
-                        defFile.Version = (int)(ver * 1000 + 0.5);
+                        defFile.Version = defFile.VersionHex ? val.Value.Int : (int)(ver * 1000 + 0.5);
                     }
                 }
             }

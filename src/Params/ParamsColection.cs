@@ -654,7 +654,7 @@ namespace ALVOTOR.Params
                             if (!Double.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out minD))
                                 return 0;
                             else
-                                return ((UInt32)(minD * Math.Pow(10, listId[Id].Digit)));
+                                return ((UInt32)(Int64)Math.Round(minD * Math.Pow(10, listId[Id].Digit), MidpointRounding.AwayFromZero));
                         }
                         if (dim == "x") return (0);
                         // SETVALUE_DMAX has a fixed numeric minimum. Only its maximum comes from
@@ -727,7 +727,7 @@ namespace ALVOTOR.Params
                             if (!Double.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out maxD))
                                 return 0;
                             else
-                                return ((UInt32)(maxD * Math.Pow(10, listId[Id].Digit)));
+                                return ((UInt32)(Int64)Math.Round(maxD * Math.Pow(10, listId[Id].Digit), MidpointRounding.AwayFromZero));
                         }
                         if (dim == "x") return (0xFFFFFFFF);
                         // SETVALUE_DMIN has a fixed numeric maximum. Only its minimum comes from

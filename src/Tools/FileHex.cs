@@ -152,7 +152,7 @@ namespace ALVOTOR.Tools
                 int cut = (int)(enddata - HexData[i].adr);
                 if (cut < HexData[i].data.Count)
                 {
-                    HexData.Insert(i + 1, new MemoryDataWord(enddata, useWait));
+                    HexData.Insert(i + 1, new MemoryDataWord(enddata, useWait, bit8));
                     HexData[i + 1].data.AddRange(HexData[i].data.GetRange(cut, HexData[i].data.Count - cut));
                     HexData[i].data.RemoveRange(cut, HexData[i].data.Count - cut);
                 }
@@ -173,7 +173,7 @@ namespace ALVOTOR.Tools
                         HexData[i].useWait = true;
                         if (HexData[i].data.Count > cut)
                         {
-                            HexData.Insert(i + 1, new MemoryDataWord((uint)(HexData[i].adr + cut), true));
+                            HexData.Insert(i + 1, new MemoryDataWord((uint)(HexData[i].adr + cut), true, bit8));
                             HexData[i + 1].data.AddRange(HexData[i].data.GetRange(cut, HexData[i].data.Count - cut));
                             HexData[i].data.RemoveRange(cut, HexData[i].data.Count - cut);
                         }
