@@ -80,13 +80,33 @@ namespace DeviceSim
         #region definition file
         /// <summary>
         /// Reads ids, defines, read-only flags and default values of the parameters. Like the
-        /// program: the first node per id and per define wins, nodes without index or define are skipped.
+        /// program: the first node per id and per define wins, nodes without index or define are
+        /// skipped, and a parameter is read-only (status value) when it or a folder above it has
+        /// attribute bit 0, climbing no higher than a node with the "no root" bit.
         /// </summary>
         Dictionary<short, uint> LoadXml(string path)
         {
             var doc = new XmlDocument();
             doc.Load(path);
+            var dims = new List<string>();
+            foreach (XmlNode d in doc.GetElementsByTagName("dimension"))
+            {
+                string text = "";
+                foreach (XmlNode ds in d.ChildNodes)
+                    if (ds.Attributes?["lng"]?.Value?.ToUpper() == "SKK") { text = ds.InnerText; break; }
+                if (text.Length > 0 && "+-_".IndexOf(text[0]) >= 0) text = text.Substring(1);
+                dims.Add(text);
+            }
+            int noRootBit = -1, bit = 0;
+            foreach (XmlNode b in doc.GetElementsByTagName("bit"))
+            {
+                if (b.InnerText == "Nepreberat root nastavenie") noRootBit = bit;
+                bit++;
+            }
+
             var defaults = new Dictionary<short, uint>();
+            var attribs = new Dictionary<short, int>();
+            var links = new Dictionary<short, short[]>();
             int max = -1;
             foreach (XmlNode n in doc.GetElementsByTagName("parameter"))
             {
@@ -99,37 +119,78 @@ namespace DeviceSim
                     continue;
                 defines[define] = id;
                 string type = n.Attributes["type"]?.Value ?? "";
-                int attrib;
+                int attrib, digits, dim;
                 int.TryParse(n["Atribreg"]?.InnerText, out attrib);
-                if ((attrib & 1) != 0)
-                    readOnly.Add(id);
+                int.TryParse(n["Digits"]?.InnerText, out digits);
+                int.TryParse(n.Attributes["dimension"]?.Value, out dim);
+                attribs[id] = attrib;
+                links[id] = new short[] { Link(n["FirstChild"]), Link(n["Next"]) };
                 if (define.StartsWith("ZOV_") && type != "ROOT" && type != "BITENUM" && define != "ZOV_SW" && snapshotIds.Count < 6)
                     snapshotIds.Add(id);
-                int digits;
-                int.TryParse(n["Digits"]?.InnerText, out digits);
-                defaults[id] = DecodeDefault(type, n["value"]?.InnerText?.Trim() ?? "", digits, n["options"]);
+                defaults[id] = DecodeDefault(type, dim < dims.Count ? dims[dim] : "", n["value"]?.InnerText?.Trim() ?? "", digits, n["options"]);
                 if (id > max) max = id;
             }
             CountId = max + 1;
+
+            // Folders: walk the tree from id 0 through FirstChild and Next.
+            var parent = new Dictionary<short, short>();
+            var todo = new Stack<short[]>();
+            todo.Push(new short[] { 0, -1 });
+            while (todo.Count > 0)
+            {
+                var t = todo.Pop();
+                for (short node = t[0]; links.ContainsKey(node) && !parent.ContainsKey(node); node = links[node][1])
+                {
+                    parent[node] = t[1];
+                    todo.Push(new short[] { links[node][0], node });
+                }
+            }
+            foreach (short id in attribs.Keys)
+            {
+                for (short node = id; node >= 0 && attribs.ContainsKey(node); node = parent.ContainsKey(node) ? parent[node] : (short)-1)
+                {
+                    if ((attribs[node] & 1) != 0) { readOnly.Add(id); break; }
+                    if (noRootBit >= 0 && (attribs[node] >> noRootBit & 1) != 0) break;
+                }
+            }
             return defaults;
         }
 
-        static uint DecodeDefault(string type, string text, int digits, XmlNode options)
+        static short Link(XmlNode n)
+        {
+            short v;
+            return n != null && short.TryParse(n.InnerText, out v) ? v : (short)-1;
+        }
+
+        /// <summary>Raw value of a default text, in the encodings the program uses (fixed point,
+        /// float, option index, BCD date and time, hex, IP address).</summary>
+        static uint DecodeDefault(string type, string dim, string text, int digits, XmlNode options)
         {
             double d;
             uint u;
+            DateTime t;
             var inv = CultureInfo.InvariantCulture;
+            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                return uint.TryParse(text.Substring(2), NumberStyles.HexNumber, inv, out u) ? u : 0;
             switch (type)
             {
                 case "INTEGER":
-                    if (!double.TryParse(text, NumberStyles.Float, inv, out d)) return 0;
-                    return (uint)(int)Math.Round(d * Math.Pow(10, digits), MidpointRounding.AwayFromZero);
                 case "SETVALUE":
                 case "SETVALUE_DMIN":
                 case "SETVALUE_DMAX":
                 case "SETVALUE_DMM":
+                    if (dim == "D")
+                        return DateTime.TryParseExact(text, "yyyy-MM-dd", inv, DateTimeStyles.None, out t) ? BcdDate(t) : 0;
+                    if (dim == "T")
+                        return DateTime.TryParseExact(text, "HH:mm:ss", inv, DateTimeStyles.None, out t) ? BcdTime(t) : 0;
+                    if (dim == "x" || dim == "io3" || dim == "io6" || dim == "U")
+                        return uint.TryParse(text, NumberStyles.Integer, inv, out u) ? u : 0;
                     if (!double.TryParse(text, NumberStyles.Float, inv, out d)) return 0;
+                    if (type == "INTEGER")
+                        return (uint)(int)Math.Round(d * Math.Pow(10, digits), MidpointRounding.AwayFromZero);
                     return FloatBits((float)d);
+                case "CONSTANT":
+                    return double.TryParse(text, NumberStyles.Float, inv, out d) ? FloatBits((float)d) : 0;
                 case "ENUM":
                     if (options != null)
                     {
@@ -143,9 +204,19 @@ namespace DeviceSim
                         }
                     }
                     return uint.TryParse(text, NumberStyles.Integer, inv, out u) ? u : 0;
+                case "SHORTCUT":
+                    return uint.TryParse(text.Trim('[', ']', ' ').Split(' ', ']')[0], NumberStyles.Integer, inv, out u) ? u : 65535;
+                case "IPADDRESS":
+                    var parts = text.Split('.');
+                    u = 0;
+                    foreach (var part in parts)
+                    {
+                        byte b;
+                        if (parts.Length != 4 || !byte.TryParse(part, out b)) return 0;
+                        u = u << 8 | b;
+                    }
+                    return u;
                 default:
-                    if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                        return uint.TryParse(text.Substring(2), NumberStyles.HexNumber, inv, out u) ? u : 0;
                     return uint.TryParse(text, NumberStyles.Integer, inv, out u) ? u : 0;
             }
         }
@@ -265,6 +336,18 @@ namespace DeviceSim
             return r;
         }
 
+        /// <summary>BCD 0x0CYYMMDD, C = 1 for 20xx.</summary>
+        public static uint BcdDate(DateTime t)
+        {
+            return (t.Year >= 2000 ? 0x01000000u : 0) | Bcd(t.Year % 100) << 16 | Bcd(t.Month) << 8 | Bcd(t.Day);
+        }
+
+        /// <summary>BCD 0xHHMMSS.</summary>
+        public static uint BcdTime(DateTime t)
+        {
+            return Bcd(t.Hour) << 16 | Bcd(t.Minute) << 8 | Bcd(t.Second);
+        }
+
         /// <summary>
         /// Writes one record (code = band*shiftHistory + word*32 + bit) at the ring index with a
         /// snapshot of up to six status values, then moves PAR_HISTORY_INDEX on and sets
@@ -277,8 +360,7 @@ namespace DeviceSim
                 if (Def.MaxHistory == 0) return;
                 int len = Def.HistoryLen;
                 var rec = new ushort[len];
-                uint time = Bcd(when.Hour) << 16 | Bcd(when.Minute) << 8 | Bcd(when.Second);
-                uint date = (when.Year >= 2000 ? 0x01000000u : 0) | Bcd(when.Year % 100) << 16 | Bcd(when.Month) << 8 | Bcd(when.Day);
+                uint time = BcdTime(when), date = BcdDate(when);
                 rec[0] = code;
                 bool l0 = Def.TypeHistoryItem == 0;
                 Put32(rec, l0 ? 2 : 4, time);
