@@ -475,7 +475,8 @@ namespace ALVOTOR.Communication
 						var rlen = ((ushort)((ushort)readBuffer[4] << 8 | readBuffer[5]));
 						// The reply must fill the expected buffer exactly, and its header length
 						// must equal the buffer size minus the 6 bytes before the length field.
-						if ((read != (readBuffer.Length)) || (rlen != (readBuffer.Length-6)))
+						// An exception reply (function | 0x80, 9 bytes) is shorter and is taken below.
+						if ((readBuffer[offsetbuffer-1] < 0x80) && ((read != (readBuffer.Length)) || (rlen != (readBuffer.Length-6))))
 						{
                             Result = ModbusResult.WrongLength;
 							break; 	// spatna delka zpravy
@@ -490,7 +491,7 @@ namespace ALVOTOR.Communication
 						if (readBuffer[offsetbuffer-1] >= 0x80)
 						{
 							CountException++;
-							LastException = readBuffer[offsetbuffer-1];
+							LastException = readBuffer[offsetbuffer];
 							Result = ModbusResult.Exception;
 							break;	// doslo k Exception Modbus protokolu
 						}

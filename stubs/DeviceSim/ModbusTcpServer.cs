@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace DeviceSim
 {
@@ -15,7 +14,7 @@ namespace DeviceSim
         readonly Simulator sim;
         readonly TcpListener listener;
         readonly List<TcpClient> clients = new List<TcpClient>();
-        readonly Task acceptTask;
+        readonly Thread acceptThread;
         volatile bool stopped;
 
         /// <summary>Listens on 127.0.0.1:port (0 = a free port, see Port).</summary>
@@ -25,19 +24,22 @@ namespace DeviceSim
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            acceptTask = Task.Run(AcceptLoop);
+            // Own threads, not the thread pool: the program's 100 ms reply timeout must hold even
+            // while the pool is busy with blocked callers.
+            acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "ModbusTcpServer" };
+            acceptThread.Start();
         }
 
         public int Port { get; private set; }
 
-        async Task AcceptLoop()
+        void AcceptLoop()
         {
             while (!stopped)
             {
                 TcpClient client;
                 try
                 {
-                    client = await listener.AcceptTcpClientAsync();
+                    client = listener.AcceptTcpClient();
                 }
                 catch
                 {
@@ -45,7 +47,7 @@ namespace DeviceSim
                 }
                 client.NoDelay = true;
                 lock (clients) clients.Add(client);
-                _ = Task.Run(() => Serve(client));
+                new Thread(() => Serve(client)) { IsBackground = true, Name = "ModbusTcpClient" }.Start();
             }
         }
 
@@ -104,7 +106,7 @@ namespace DeviceSim
             lock (clients)
                 foreach (var c in clients)
                     c.Close();
-            try { acceptTask.Wait(1000); } catch { }
+            acceptThread.Join(1000);
         }
     }
 }

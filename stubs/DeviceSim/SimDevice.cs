@@ -75,6 +75,7 @@ namespace DeviceSim
             Passwords[PackPassword("3333")] = 3;
             UpdateState();
             UpdateHistoryParams();
+            if (BmsModules > 0) SizeBms(BmsModules);
         }
 
         #region definition file
@@ -417,6 +418,8 @@ namespace DeviceSim
             }
         }
 
+        /// <summary>Keeps the module values when the number of packs changes; new modules get
+        /// cells around 3.3 V and temperatures around 25 °C.</summary>
         void SizeBms(int modules)
         {
             if (Cells.GetLength(0) == modules) return;

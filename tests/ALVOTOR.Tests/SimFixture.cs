@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using ALVOTOR.Params;
+using DeviceSim;
+
+namespace ALVOTOR.Tests
+{
+    /// <summary>
+    /// The device stand-in started in-process: a Simulator with the definition files the program
+    /// ships (copied to the test output's xml folder) and a Modbus TCP server on a free loopback port.
+    /// </summary>
+    public sealed class SimFixture : IDisposable
+    {
+        public static string XmlFolder { get { return Path.Combine(AppContext.BaseDirectory, "xml"); } }
+
+        public Simulator Sim { get; private set; }
+        public ModbusTcpServer Tcp { get; private set; }
+        public int Port { get { return Tcp.Port; } }
+
+        /// <summary>Devices as (type, bus address, version in thousandths).</summary>
+        public SimFixture(params (ushort type, byte address, int version)[] devices)
+        {
+            Sim = new Simulator(XmlFolder);
+            foreach (var d in devices)
+                Sim.Add(d.type, d.address, d.version);
+            Tcp = new ModbusTcpServer(Sim, 0);
+        }
+
+        public SimDevice Device(byte address)
+        {
+            return Sim.Find(address);
+        }
+
+        /// <summary>What ParamsColection.CreateParam does once the file is found.</summary>
+        public static void LoadParams(DeviceDef def)
+        {
+            string name = def.File + "_" + (def.Version / 1000) + "_" + (def.Version % 1000 / 10).ToString("00") + "x.xml";
+            def.Params = new ParamsColection(Path.Combine(XmlFolder, name), def);
+            def.SetStateId();
+        }
+
+        public void Dispose()
+        {
+            Tcp.Dispose();
+        }
+    }
+}
