@@ -531,6 +531,8 @@ namespace DeviceSim
                     SetControlWord(cw, reference);
                 if (written.Contains(DefineToId("PAR_MOVE")))
                     Move();
+                if (written.Contains(DefineToId("PAR_ENDAT_MRS")) || written.Contains(DefineToId("PAR_ENDAT_ADR")) || written.Contains(DefineToId("PAR_ENDAT_COMMAND")))
+                    EndatRead();
                 return true;
             }
         }
@@ -543,6 +545,22 @@ namespace DeviceSim
             SetGlobal(process, 100);
             if (count >= 0)
                 SetGlobal(count, Values[0][count] + 1);
+        }
+
+        /// <summary>Words of the attached EnDat encoder by (MRS &lt;&lt; 8 | address); absent words read 0.</summary>
+        public Dictionary<ushort, ushort> EndatMemory = new Dictionary<ushort, ushort>();
+
+        /// <summary>EnDat: reads the encoder word at PAR_ENDAT_MRS / PAR_ENDAT_ADR into
+        /// PAR_ENDAT_PARAM and reports the pair read in ZOV_ENDAT_PARAM_ADR.</summary>
+        void EndatRead()
+        {
+            short mrs = DefineToId("PAR_ENDAT_MRS"), adr = DefineToId("PAR_ENDAT_ADR");
+            if (mrs < 0 || adr < 0) return;
+            ushort key = (ushort)((Values[0][mrs] & 0xFF) << 8 | (Values[0][adr] & 0xFF));
+            ushort word;
+            EndatMemory.TryGetValue(key, out word);
+            SetGlobal(DefineToId("PAR_ENDAT_PARAM"), word);
+            SetGlobal(DefineToId("ZOV_ENDAT_PARAM_ADR"), key);
         }
 
         /// <summary>Input registers: the history ring from 0 (record i at i*len), BMS modules from
