@@ -1,5 +1,5 @@
 // Device stand-in (stand-in for the real drives, battery systems and FPGA boards): entry point.
-// Usage: DeviceSim --xml src/xml --tcp 5020 --device 3:1:1.05 [--device type:address:version ...]
+// Usage: DeviceSim --xml src/xml --tcp 5020 [--bus 5021[:baud]] --device 3:1:1.05 [--device type:address:version ...]
 // The version is given as 1.05 or in thousandths (1050). Runs until Ctrl+C or stdin closes.
 using System;
 using System.Collections.Generic;
@@ -22,7 +22,7 @@ namespace DeviceSim
         static int Usage(string error)
         {
             Console.Error.WriteLine(error);
-            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... --device <type>:<address>:<version> ...");
+            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... [--bus <port>[:<baud>]]... --device <type>:<address>:<version> ...");
             return 2;
         }
 
@@ -31,6 +31,7 @@ namespace DeviceSim
             string xml = "src/xml";
             var devices = new List<string>();
             var tcpPorts = new List<int>();
+            var buses = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -39,6 +40,7 @@ namespace DeviceSim
                     case "--xml": xml = value; i++; break;
                     case "--tcp": tcpPorts.Add(int.Parse(value)); i++; break;
                     case "--device": devices.Add(value); i++; break;
+                    case "--bus": buses.Add(value); i++; break;
                     default: return Usage("unknown option " + args[i]);
                 }
             }
@@ -61,6 +63,7 @@ namespace DeviceSim
                 servers.Add(s);
                 Console.WriteLine("Modbus TCP on 127.0.0.1:{0}", s.Port);
             }
+            foreach (var b in buses) servers.Add(Rs485Bus.Start(sim, b));
 
             var done = new ManualResetEventSlim();
             Console.CancelKeyPress += (o, e) => { e.Cancel = true; done.Set(); };
