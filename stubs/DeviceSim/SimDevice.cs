@@ -10,7 +10,7 @@ using System.Xml;
 
 namespace DeviceSim
 {
-    public class SimDevice
+    public partial class SimDevice
     {
         /// <summary>Record layout of file 61456 (control word, address, access and status).</summary>
         public const ushort FileControl = 61456;
@@ -536,6 +536,7 @@ namespace DeviceSim
         /// progress as done (PAR_PROCESS 100) and counts the run in PAR_PROCESS_COUNT.</summary>
         void Move()
         {
+            ApplyCache();
             short process = DefineToId("PAR_PROCESS"), count = DefineToId("PAR_PROCESS_COUNT");
             SetGlobal(process, 100);
             if (count >= 0)
@@ -597,7 +598,7 @@ namespace DeviceSim
                     }
                     return r;
                 }
-                return null;
+                return ReadMapFile(file, record, count);
             }
         }
 
@@ -618,7 +619,7 @@ namespace DeviceSim
                     SetControlWord(cw, reference);
                     return true;
                 }
-                return false;
+                return WriteMapFile(file, record, data);
             }
         }
         #endregion
