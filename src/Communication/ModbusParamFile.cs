@@ -18,10 +18,10 @@ namespace ALVOTOR.Communication
     ///                         WriteParams with cache fills it; a write of PAR_MOVE makes the
     ///                         device take the written values, counting PAR_PROCESS up to 100
     ///                         and PAR_PROCESS_COUNT up by one.
-    ///  FileDlog               DLOG: record 0 control word (0 hold, 1 run, 2 hold after trigger,
-    ///                         3 arm the trigger), 1 status (bit 0 run, bit 1 waiting for the
-    ///                         trigger, bit 2 full), 2 pointer (oldest sample), 3.. DLOG_VAR type
-    ///                         of each channel.
+    ///  FileDlog               DLOG: record 0 control word (0 hold, 1 record one ring, 2 hold
+    ///                         after the trigger, 3 arm the trigger), 1 status (bit 0 recording,
+    ///                         bit 1 waiting for the trigger, bit 2 full), 2 pointer (oldest
+    ///                         sample), 3.. DLOG_VAR type of each channel.
     ///  FileDlog + 1 + ch      samples of channel ch in ring order, dlog.itemSize records each.
     ///  FileFpga + type        FPGA buffer: 0 input, 1 output.
     ///  FileTerminal           text command: ASCII, two characters per record (first in the high
@@ -48,14 +48,7 @@ namespace ALVOTOR.Communication
         {
         }
 
-        // ProgressIndikator is a window: the overrides hand its progress to WPF-free methods, so the
-        // transfers also run where no window can be loaded.
         public override Task<bool> WriteParams(ParamValues par, ProgressIndikator prog, bool cache = true)
-        {
-            return WriteParamValues(par, prog == null ? null : prog.progress, cache);
-        }
-
-        internal Task<bool> WriteParamValues(ParamValues par, IProgress<double> progress, bool cache)
         {
             var save = mb.WorkTask;
             mb.WorkTask = Task.Run(() =>
@@ -84,7 +77,7 @@ namespace ALVOTOR.Communication
                         res = mb.WriteRegs((ushort)((par.Id + done) * 2 + 0x2000 * par.Sada), data, Address);
                     if (!ModbusEvaluationResult(res)) return false;
                     done += n;
-                    if (progress != null) progress.Report(done / (double)par.Values.Length);
+                    if (prog != null) prog.progress.Report(done / (double)par.Values.Length);
                 }
                 return true;
             });
@@ -92,11 +85,6 @@ namespace ALVOTOR.Communication
         }
 
         public override Task<bool> ReadFpga(FpgaValues fpga, ushort type, ProgressIndikator prog)
-        {
-            return ReadFpgaValues(fpga, type, prog == null ? null : prog.progress);
-        }
-
-        internal Task<bool> ReadFpgaValues(FpgaValues fpga, ushort type, IProgress<double> progress)
         {
             var save = mb.WorkTask;
             mb.WorkTask = Task.Run(() =>
@@ -110,7 +98,7 @@ namespace ALVOTOR.Communication
                     if (!ModbusEvaluationResult(mb.ReadFiles(files, Address))) return false;
                     fpga.AddData(done, files[0].data);
                     done += n;
-                    if (progress != null) progress.Report(done / (double)fpga.Value.Length);
+                    if (prog != null) prog.progress.Report(done / (double)fpga.Value.Length);
                 }
                 return true;
             });

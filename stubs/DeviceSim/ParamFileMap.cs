@@ -173,9 +173,9 @@ namespace DeviceSim
 
     /// <summary>
     /// Data logger: Count channels of Length samples in a ring, 10 samples per millisecond while
-    /// running. Channel c records c+1 per sample (a ramp of its own slope) in its type. Armed, it
-    /// keeps recording until the device status changes (start, stop, fault), records half a ring
-    /// more and stops.
+    /// running. Channel c records c+1 per sample (a ramp of its own slope) in its type. Run records
+    /// one ring and stops; armed, it records until the device status changes (start, stop, fault),
+    /// then half a ring more and stops.
     /// </summary>
     public class SimDlog
     {
@@ -267,7 +267,7 @@ namespace DeviceSim
             }
         }
 
-        /// <summary>0 hold, 1 run, 2 hold after the trigger, 3 arm the trigger (and run).</summary>
+        /// <summary>0 hold, 1 run (one ring), 2 hold after the trigger, 3 arm the trigger (and run).</summary>
         public bool Control(ushort cw)
         {
             if (cw > 3 || Length == 0) return false;
@@ -275,7 +275,7 @@ namespace DeviceSim
             run = cw == 1 || cw == 3;
             armed = cw == 3;
             armedStatus = dev.Status;
-            post = -1;
+            post = cw == 1 ? Length : -1;
             return true;
         }
 
