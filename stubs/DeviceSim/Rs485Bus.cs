@@ -11,8 +11,9 @@
 // CBUS2 high starts the ROM boot loader: after the autobaud 'A' it takes the boot table (key
 // 0x08AA, 8 reserved words, entry point, blocks of size, destination, data, ended by size 0;
 // 16-bit words low byte first). Once the table is complete the loaded boot loader runs and answers
-// Modbus RTU at address 1 and 115200 Bd, through BootTarget's flash handling. Leaving reset with
-// CBUS2 low runs the firmware again.
+// Modbus RTU at address 1 and 115200 Bd: the blocks are in the RAM of CPU 0 of BootTarget, which
+// is in flash mode (the file map of ParamFileMap.cs). Leaving reset with CBUS2 low runs the
+// firmware again. The other devices on the bus keep answering at their baud rate throughout.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,12 +43,13 @@ namespace DeviceSim
         public int Port { get; private set; }
         public BusMode Mode { get; private set; }
 
-        /// <summary>The device whose CPU the adapter's pins reset and boot (by default the first).</summary>
+        /// <summary>The device whose CPU the adapter's pins reset and boot (null: the first one).</summary>
         public SimDevice BootTarget;
 
-        /// <summary>Entry point and memory (address to word) of the last boot table the ROM took.</summary>
-        public uint EntryPoint { get; private set; }
-        public readonly Dictionary<uint, ushort> BootRam = new Dictionary<uint, ushort>();
+        SimDevice Target
+        {
+            get { return BootTarget ?? (sim.Devices.Count > 0 ? sim.Devices[0] : null); }
+        }
 
         bool resetPin, bootPin;
         readonly List<byte> rom = new List<byte>();
@@ -162,6 +164,13 @@ namespace DeviceSim
                     Mode = boot ? BusMode.RomBoot : BusMode.Run;
                     rom.Clear();
                     romNext = 0;
+                    var dev = Target;
+                    if (dev != null)
+                        lock (dev.Sync)
+                        {
+                            dev.FlashMode = false;
+                            foreach (var c in dev.Cpus) c.Reset();
+                        }
                 }
                 resetPin = reset;
                 bootPin = boot;
@@ -174,21 +183,13 @@ namespace DeviceSim
             var back = new List<byte>(data);
             lock (sync)
             {
-                switch (Mode)
-                {
-                    case BusMode.RomBoot:
-                        foreach (byte b in data) Rom(b);
-                        break;
-                    case BusMode.Run:
-                        if (lineBaud == Baud) Frame(data, back, a => sim.Handle(a.Item1, a.Item2));
-                        break;
-                    case BusMode.Bootloader:
-                        if (lineBaud == BootloaderBaud && data.Length > 0 && data[0] == BootloaderAddress)
-                            Frame(data, back, a => BootTarget == null ? null : BootTarget.Handle(a.Item2));
-                        else if (lineBaud == Baud && (data.Length == 0 || BootTarget == null || data[0] != BootTarget.Address))
-                            Frame(data, back, a => sim.Handle(a.Item1, a.Item2));
-                        break;
-                }
+                var target = Target;
+                if (Mode == BusMode.RomBoot)
+                    foreach (byte b in data) Rom(b);
+                else if (Mode == BusMode.Bootloader && lineBaud == BootloaderBaud && data.Length > 0 && data[0] == BootloaderAddress)
+                    Frame(data, back, a => target.Handle(a.Item2));
+                else if (lineBaud == Baud && (Mode == BusMode.Run || target == null || data.Length == 0 || data[0] != target.Address))
+                    Frame(data, back, a => sim.Handle(a.Item1, a.Item2));
             }
             return back.ToArray();
         }
@@ -252,21 +253,29 @@ namespace DeviceSim
             }
         }
 
-        /// <summary>The table is complete: its blocks are loaded and the boot loader starts.</summary>
+        /// <summary>The table is complete: its blocks go to the RAM of CPU 0 and the boot loader
+        /// starts at the entry point.</summary>
         void Boot()
         {
-            BootRam.Clear();
-            EntryPoint = (uint)RomWord(19) << 16 | RomWord(21);
-            for (int pos = 23; RomWord(pos) != 0;)
+            var dev = Target;
+            Mode = dev == null ? BusMode.Reset : BusMode.Bootloader;
+            if (dev == null) return;
+            lock (dev.Sync)
             {
-                int size = RomWord(pos);
-                uint adr = (uint)RomWord(pos + 2) << 16 | RomWord(pos + 4);
-                for (int i = 0; i < size; i++)
-                    BootRam[adr + (uint)i] = RomWord(pos + 6 + 2 * i);
-                pos += 6 + 2 * size;
+                var cpu = dev.Cpus[0];
+                for (int pos = 23; RomWord(pos) != 0;)
+                {
+                    int size = RomWord(pos);
+                    var data = new ushort[size];
+                    for (int i = 0; i < size; i++)
+                        data[i] = RomWord(pos + 6 + 2 * i);
+                    cpu.Write((uint)RomWord(pos + 2) << 16 | RomWord(pos + 4), data);
+                    pos += 6 + 2 * size;
+                }
+                cpu.EntryPoint = (uint)RomWord(19) << 16 | RomWord(21);
+                cpu.Started = true;
+                dev.FlashMode = true;
             }
-            if (BootTarget == null && sim.Devices.Count > 0) BootTarget = sim.Devices[0];
-            Mode = BusMode.Bootloader;
         }
 
         public void Dispose()
