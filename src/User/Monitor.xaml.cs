@@ -128,8 +128,8 @@ namespace ALVOTOR.User
                         {
                             // The version is stored in thousandths. For example, 1.234 in the file
                             // becomes 1234, and onSave writes it back as 1234 / 1000.0 with three
-                            // decimals.
-                            dev.Version = (int)(ver * 1000);
+                            // decimals. Rounded, as in the search, so 1.001 does not become 1000.
+                            dev.Version = (int)(ver * 1000 + 0.5);
                             ReconnectData rd = new ReconnectData() { connectType = connectType, connect = parts[2].Trim(), devOld = dev };
                             reconnectList.Add(rd);
                             connections.Add(parts[0].Trim(), rd);

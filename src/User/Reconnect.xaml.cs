@@ -34,7 +34,7 @@ namespace ALVOTOR.User
         /// </summary>
         public static readonly RoutedEvent ReconnectOkEvent = EventManager.RegisterRoutedEvent(
                             "ReconnectOk",
-                            RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(ALVOTOR.Tools.TabHeader));
+                            RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(Reconnect));
 
         public event RoutedEventHandler ReconnectOk
         {

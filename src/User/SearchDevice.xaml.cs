@@ -49,6 +49,7 @@ namespace ALVOTOR.User
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             UInt32 count = 0;
+            int firstNew = FoundDevices.Count;
 
             List<SearchedDevice> devicesAll = new List<SearchedDevice>();
             foreach (SearchedDevice searchDev in SearchedDevices)
@@ -306,10 +307,10 @@ namespace ALVOTOR.User
                 }
             }
 
-            // Every found device's connection is destroyed before the window closes, so the scan
-            // leaves no source of its own open.
-            foreach (FoundDevice dev in FoundDevices)
-                dev.device.Source.Destroy();
+            // The connection of every device this scan added is destroyed before the window closes,
+            // so the scan leaves no source of its own open. Entries from an earlier scan are kept.
+            for (int i = firstNew; i < FoundDevices.Count; i++)
+                FoundDevices[i].device.Source.Destroy();
 
             Close();
         }
