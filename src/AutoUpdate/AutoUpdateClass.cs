@@ -20,7 +20,7 @@ namespace ALVOTOR.AutoUpdate
         private int NormalXmlCount = 0;
         private bool StartupState = false;
 
-        public static readonly string FolderXml = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\VONSCH\\VDS\\xml\\";
+        public static readonly string FolderXml = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CYRETEC\\VDS\\xml\\";
         private readonly string FolderCyretec = "C:\\CYRETEC\\VDS\\" + "\\";
         public static readonly string FolderApp = Path.GetDirectoryName(Application.ExecutablePath) + "\\";
         public static readonly string FolderAppTemp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Temp\\";

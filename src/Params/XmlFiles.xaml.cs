@@ -28,6 +28,8 @@ namespace ALVOTOR.Params
 
             paths.Add(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VONSCH\VDS\xml\");
             paths.Add(AppDomain.CurrentDomain.BaseDirectory + @"\xml\");
+            // Definition files downloaded by the update check.
+            paths.Add(ALVOTOR.AutoUpdate.AutoUpdateClass.FolderXml);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
