@@ -119,6 +119,7 @@ namespace ALVOTOR.Tests
             direct.Values[1].Uint = 3000;
             Assert.True(await def.Source.WriteParams(direct, null, false));
             Assert.Equal(new uint[] { 77, 3000 }, new[] { dev.GetValue(112, 1), dev.GetValue(113, 1) });
+            def.Source.Destroy();
         }
 
         /// <summary>Dlog.ReadData for every channel: the samples in order from the pointer.</summary>
@@ -204,6 +205,7 @@ namespace ALVOTOR.Tests
             Assert.True(await def.Source.SetDlogCW(3));
             Assert.True(await def.Source.GetDlogSW(sw, true));
             Assert.True(sw.IsTriger());
+            def.Source.Destroy();
         }
 
         [Fact]
@@ -220,6 +222,7 @@ namespace ALVOTOR.Tests
             values = new FpgaValues(0, 32);
             Assert.True(await def.Source.ReadFpga(values, 1, null));
             Assert.Equal(dev.Fpga[1], values.Value);
+            def.Source.Destroy();
         }
 
         /// <summary>Intel HEX of 16-bit words (record address in words), 8 words per line.</summary>
@@ -310,6 +313,7 @@ namespace ALVOTOR.Tests
             Assert.Equal(0xFFFF, cpu.Read(0x081000));          // erased, not written
             Assert.Equal(0x0000, cpu.Read(0x084000));          // sector C untouched
             Assert.False(sim.Device(1).FlashMode);
+            def.Source.Destroy();
         }
 
         [Fact]
@@ -340,6 +344,7 @@ namespace ALVOTOR.Tests
             int chunk = ModbusTCP.GetTCPByIP("127.0.0.1", (ushort)sim.Port).MaxWriteOneFile / 2;
             Assert.Equal(0x3000 + (chunk - 1) * 7, cpu.Read(0x080000 + (uint)chunk - 1));
             Assert.Equal(0xFFFF, cpu.Read(0x080000 + (uint)chunk));
+            def.Source.Destroy();
         }
     }
 }
