@@ -2,6 +2,11 @@ using System;
 using System.IO;
 using ALVOTOR.Params;
 using DeviceSim;
+using Xunit;
+
+// The program's links wait 100 ms for a reply, as on a real bus: test classes run one at a time so
+// that the two cores are not shared between stand-ins.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ALVOTOR.Tests
 {
