@@ -113,7 +113,7 @@ namespace ALVOTOR.User
                 // cam number as the index. A failed read leaves that cam's cached Online values
                 // unchanged, and ShowCam still plots them.
                 ParamValues par = new ParamValues(idCam, i, MAX_ANGLE);
-                if (await def.Source.ReadParams(par))
+                if (await def.Source.ReadParams(par, null))
                     def.Params.SetValues(par, ParamSource.Online);
             }
             ShowCam();
@@ -223,7 +223,7 @@ namespace ALVOTOR.User
                     par.Values[a].Flt = (float)value[a, c];
                 // All four cams are always written, even if one write fails. ret only records that
                 // at least one failure happened.
-                if (!await def.Source.WriteParams(par))
+                if (!await def.Source.WriteParams(par, null))
                     ret = true;
             }
             if (ret)

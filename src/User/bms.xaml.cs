@@ -270,7 +270,7 @@ namespace ALVOTOR.User
             // cells. For example, 4 packs read addresses 0 to 8. 0x38 is one past the highest
             // register offset read below (0x37).
             BmsValues values = new BmsValues(0, (short)(parRead[0].Value.Int * 2 + 1), 0x38);
-            if (ok) ok = await def.Source.ReadBms(values);
+            if (ok) ok = await def.Source.ReadBms(values, null);
             bool commAll = true, fail = false;
 
             if (ok)

@@ -495,7 +495,7 @@ namespace ALVOTOR.User
 		{
 			Label_State.Content = ToolFuncs.GetText("Reading");
 			FpgaValues values = new FpgaValues(0, fpgaBufferWords[(int)base.def.fpgaIndex, 0]);
-			bool ok = await base.def.Source.ReadFpga(values, 0);
+			bool ok = await base.def.Source.ReadFpga(values, 0, null);
 			if (ok)
 			{
 				// Version word divided by 1000 with three decimals: 1234 shows as 1.234.
@@ -742,7 +742,7 @@ namespace ALVOTOR.User
 			if (ok && fpgaBufferWords[(int)base.def.fpgaIndex, 1] != 0)
 			{
 				values = new FpgaValues(0, fpgaBufferWords[(int)base.def.fpgaIndex, 1]);
-				ok = await base.def.Source.ReadFpga(values, 1);
+				ok = await base.def.Source.ReadFpga(values, 1, null);
 				valueOutRawShow = new ObservableCollection<FpgaRawShow>();
 				observableCollection = listView_FpgaOutRaw.ItemsSource as ObservableCollection<FpgaRawShow>;
 				if (observableCollection == null)
