@@ -307,8 +307,11 @@ namespace ALVOTOR.User
             SHOW_TREE_FILTER showTreeFilter = SHOW_TREE_FILTER.ALL;
             root = TreeParamNode.CreateTree(def, levelTree, SHOW_TREE.NORMAL, showTreeFilter);            
             treeView_Params.ItemsSource = root.Items;
-            root.Items[0].IsSelected = true;
-            root.Items[0].IsExpanded = true;
+            if (root.Items.Count > 0)
+            {
+                root.Items[0].IsSelected = true;
+                root.Items[0].IsExpanded = true;
+            }
 
             for (int i = 0; i < def.maxSada; i++)
                 GridViewParam.Columns[GridViewParam.Columns.Count - def.maxSada - 1 + i].Header = ToolFuncs.GetText("SetValue") + (i+1).ToString();
@@ -430,6 +433,8 @@ namespace ALVOTOR.User
             if (item != null)
                 item.BringIntoView();
             TreeParamNode node = (TreeParamNode)treeView_Params.SelectedItem;
+            if (node == null)
+                return;
             selectedId = node.Id;
 
             //Отобразить заданное, запросить нужные параметры
@@ -489,7 +494,7 @@ namespace ALVOTOR.User
         async Task SetAll(ParamValue par, bool all)
         {
             StatusDev status = new StatusDev();
-            Password passwd = new Password(def, def.Params.GetAccess(selectedId), false);
+            Password passwd = new Password(def, def.Params.GetAccess(selectedId), true);
             // One Password object is reused for every unit. Its dev is switched to each unit that
             // needs a higher access level.
             passwd.repeat = true;

@@ -84,7 +84,9 @@ namespace ALVOTOR.User
             root = TreeParamNode.CreateTree((comboBox_Devices.SelectedValue as DeviceDef), 2, SHOW_TREE.SELECT, SHOW_TREE_FILTER.ALL);
             treeView_Params.ItemsSource = root.Items;
             // The first top-level item is selected and expanded so the tree never opens with
-            // nothing selected.
+            // nothing selected, unless the tree is empty.
+            if (root.Items.Count == 0)
+                return;
             root.Items[0].IsSelected = true;
             root.Items[0].IsExpanded = true;
 

@@ -118,9 +118,12 @@ namespace ALVOTOR.User
             root = TreeParamNode.CreateTree(def,
                 lvl, SHOW_TREE.NORMAL, filter);
             treeView_Params.ItemsSource = root.Items;
-            // This assumes the filtered tree has at least one top-level node.
-            root.Items[0].IsSelected = true;
-            root.Items[0].IsExpanded = true;
+            // A filter can leave the tree empty; then nothing is selected.
+            if (root.Items.Count > 0)
+            {
+                root.Items[0].IsSelected = true;
+                root.Items[0].IsExpanded = true;
+            }
             for (int i = 0; i < def.maxSada; i++)
                 GridViewParam.Columns[i + 2].Header = ToolFuncs.GetText("SetValue") + (i + 1).ToString();
         }
@@ -204,6 +207,8 @@ namespace ALVOTOR.User
             if (treeViewItem != null)
                 treeViewItem.BringIntoView();
             TreeParamNode node = (TreeParamNode)treeView_Params.SelectedItem;
+            if (node == null)
+                return;
              selectedId = node.Id;
             // When a leaf is selected, its parent's children are listed instead, so the leaf
             // appears as a row among its siblings.
@@ -685,7 +690,7 @@ namespace ALVOTOR.User
                 {
                     // A value past a bound by less than epsilon is snapped to that bound, so
                     // rounding in the displayed text does not reject an edge value.
-                    float epsilon = Math.Abs(max.Value.Flt - min.Value.Flt / max.Value.Flt - min.Value.Flt) * 0.0001f;
+                    float epsilon = Math.Abs(max.Value.Flt - min.Value.Flt) * 0.0001f;
                     if (par.Value.Flt >= max.Value.Flt &&
                         par.Value.Flt - max.Value.Flt < epsilon)
                         par.Value.Flt = max.Value.Flt;
