@@ -2,7 +2,8 @@
 // It holds only the members that the program calls. The USB-serial adapters are simulated:
 // the environment setting FTD2XX_DEVICES lists them as "SERIAL=host:port;SERIAL=host:port...",
 // each naming the RS-485 bus endpoint of the device stand-in (DeviceSim --bus) that the adapter
-// is wired to. The adapters get the names COM1, COM2... in that order.
+// is wired to. Like the driver, the process gives each serial number its COM name when it first
+// sees it: COM1, COM2...
 //
 // An open adapter holds one loopback TCP connection to its bus endpoint. Towards the bus every
 // message is [kind][length lo][length hi][payload]:
@@ -109,6 +110,7 @@ namespace FTD2XX_NET
             public byte[] Cbus = { 3, 2, 0, 1, 5 };
             public byte BitMode, BitMask;
             public FTDI Owner;
+            public string ComPort;
         }
 
         static readonly Dictionary<string, Adapter> adapters = new Dictionary<string, Adapter>();
@@ -135,7 +137,7 @@ namespace FTD2XX_NET
         TcpClient client;
         NetworkStream stream;
         readonly List<byte> rx = new List<byte>();
-        string serial, comPort;
+        string serial;
         Adapter adapter;
         uint readTimeout = 1000;
         uint baud = 9600;
@@ -181,7 +183,7 @@ namespace FTD2XX_NET
             lock (adapters)
             {
                 if (!adapters.TryGetValue(serialnumber, out adapter))
-                    adapters[serialnumber] = adapter = new Adapter();
+                    adapters[serialnumber] = adapter = new Adapter { ComPort = "COM" + (adapters.Count + 1) };
                 if (adapter.Owner != null) return FT_STATUS.FT_DEVICE_NOT_OPENED;
                 try
                 {
@@ -199,7 +201,6 @@ namespace FTD2XX_NET
                 adapter.Owner = this;
             }
             serial = serialnumber;
-            comPort = "COM" + (index + 1);
             lock (rx) rx.Clear();
             var c = client;
             new Thread(() => Receive(c)) { IsBackground = true }.Start();
@@ -345,7 +346,7 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetCOMPort(out string ComPortName)
         {
-            ComPortName = IsOpen ? comPort : "";
+            ComPortName = IsOpen ? adapter.ComPort : "";
             return IsOpen ? FT_STATUS.FT_OK : FT_STATUS.FT_DEVICE_NOT_OPENED;
         }
 
