@@ -242,6 +242,8 @@ namespace ALVOTOR.Tests
                 reads.Add((pa, SimDevice.FloatBits(0)));
                 reads.Add((pb, SimDevice.FloatBits(9)));
             }
+            // The next request of either device queues behind the last one of both.
+            Assert.Same(tasks.Last(), a.src.mb.WorkTask);
             Assert.All(await Task.WhenAll(tasks), Assert.True);
             Assert.All(reads, r => Assert.Equal(r.expect, r.p.Value.Uint));
 
