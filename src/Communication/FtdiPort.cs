@@ -35,7 +35,7 @@ namespace ALVOTOR.Communication
 		byte stopBits = FT_STOP_BITS.FT_STOP_BITS_2;
 		int count = 0;
 
-		public FtdiPort(string sn, uint baud)
+		FtdiPort(string sn, uint baud)
 		{
 			this.sn = sn;
 			this.baud = baud;

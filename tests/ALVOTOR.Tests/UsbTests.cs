@@ -230,11 +230,19 @@ namespace ALVOTOR.Tests
             Assert.Same(a.port, b.port);
             Assert.NotSame((a.src.mb as ModbusRTU), (b.src.mb as ModbusRTU));
 
-            // Both pages poll at once: each request waits for the port, none collides on the bus.
+            SimDevice bms = buses.List[0].sim.Find(2);
+            SimFixture.LoadParams(b.def);
+            var packs = new ParamValue(b.def.Params.DefineToId("PAR_BAT_NUMBER"), 0);
+            Assert.True(await b.src.GetParam(packs));
+            BmsValues values = new BmsValues(0, (short)(packs.Value.Int * 2 + 1), 0x38);
+
+            // Both pages poll at once, the BMS page reading its modules (function 4) in between:
+            // each request waits for the port, none collides on the bus.
             var tasks = new List<Task<bool>>();
             var reads = new List<(ParamValue p, uint expect)>();
             for (int k = 0; k < 10; k++)
             {
+                if (k == 5) tasks.Add(b.def.Source.ReadBms(values, null));
                 var pa = new ParamValue(19, 0);
                 var pb = new ParamValue(19, 0);
                 tasks.Add(a.src.GetParam(pa));
@@ -246,6 +254,9 @@ namespace ALVOTOR.Tests
             Assert.Same(tasks.Last(), a.src.mb.WorkTask);
             Assert.All(await Task.WhenAll(tasks), Assert.True);
             Assert.All(reads, r => Assert.Equal(r.expect, r.p.Value.Uint));
+            Assert.Equal(packs.Value.Int * 2 + 1, values.Count);
+            Assert.Equal(bms.Cells[3, 2], values.GetFloat(3, 0x04));
+            Assert.Equal(bms.Temps[2, 1], values.GetFloat(2, 0x0E));
 
             // One Destroy per Create: the adapter stays open for the other device.
             a.src.Destroy();
