@@ -576,6 +576,13 @@ namespace ALVOTOR.Communication
                                     WorkComplete = true;
 
                             }
+                            else if (res == 0)
+                            {
+                                // The block stayed readable but the controller never echoed the
+                                // Ident within 2 seconds.
+                                CountTimeOut++;
+                                Result = ModbusResult.Timeout;
+                            }
                         }
                     }
                 }

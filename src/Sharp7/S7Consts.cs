@@ -1,5 +1,13 @@
 namespace Sharp7
 {
+    public static class S7Consts
+    {
+        // Area ID
+        public const int S7AreaDB = 0x84;
+        // Word Lengths (the byte length is the one S7DrvConsts holds)
+        public const int S7WLByte = S7DrvConsts.S7WLByte;
+    }
+
     public static class S7DrvConsts
     {
         // Word Lengths
