@@ -22,7 +22,7 @@ namespace DeviceSim
         static int Usage(string error)
         {
             Console.Error.WriteLine(error);
-            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... --device <type>:<address>:<version> ...");
+            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... [--plc <port>[_<db>]]... --device <type>:<address>:<version> ...");
             return 2;
         }
 
@@ -31,6 +31,7 @@ namespace DeviceSim
             string xml = "src/xml";
             var devices = new List<string>();
             var tcpPorts = new List<int>();
+            var plcs = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -38,6 +39,7 @@ namespace DeviceSim
                 {
                     case "--xml": xml = value; i++; break;
                     case "--tcp": tcpPorts.Add(int.Parse(value)); i++; break;
+                    case "--plc": plcs.Add(value); i++; break;
                     case "--device": devices.Add(value); i++; break;
                     default: return Usage("unknown option " + args[i]);
                 }
@@ -60,6 +62,13 @@ namespace DeviceSim
                 var s = new ModbusTcpServer(sim, port);
                 servers.Add(s);
                 Console.WriteLine("Modbus TCP on 127.0.0.1:{0}", s.Port);
+            }
+            foreach (string plc in plcs)
+            {
+                var p = plc.Split('_');
+                var s = new PlcEndpoint(sim, int.Parse(p[0]), p.Length > 1 ? int.Parse(p[1]) : 1);
+                servers.Add(s);
+                Console.WriteLine("S7 PLC on 127.0.0.1:{0}, data block {1} (S7_PLC_PORT={0}, PLC text 127.0.0.1_{1})", s.Port, s.DB);
             }
 
             var done = new ManualResetEventSlim();
