@@ -10,7 +10,7 @@ using System.Xml;
 
 namespace DeviceSim
 {
-    public class SimDevice
+    public partial class SimDevice
     {
         /// <summary>Record layout of file 61456 (control word, address, access and status).</summary>
         public const ushort FileControl = 61456;
@@ -75,6 +75,7 @@ namespace DeviceSim
             Passwords[PackPassword("3333")] = 3;
             UpdateState();
             UpdateHistoryParams();
+            if (BmsModules > 0) SizeBms(BmsModules);
         }
 
         #region definition file
@@ -417,6 +418,8 @@ namespace DeviceSim
             }
         }
 
+        /// <summary>Keeps the module values when the number of packs changes; new modules get
+        /// cells around 3.3 V and temperatures around 25 °C.</summary>
         void SizeBms(int modules)
         {
             if (Cells.GetLength(0) == modules) return;
@@ -536,6 +539,7 @@ namespace DeviceSim
         /// progress as done (PAR_PROCESS 100) and counts the run in PAR_PROCESS_COUNT.</summary>
         void Move()
         {
+            ApplyCache();
             short process = DefineToId("PAR_PROCESS"), count = DefineToId("PAR_PROCESS_COUNT");
             SetGlobal(process, 100);
             if (count >= 0)
@@ -597,7 +601,7 @@ namespace DeviceSim
                     }
                     return r;
                 }
-                return null;
+                return ReadMapFile(file, record, count);
             }
         }
 
@@ -618,7 +622,7 @@ namespace DeviceSim
                     SetControlWord(cw, reference);
                     return true;
                 }
-                return false;
+                return WriteMapFile(file, record, data);
             }
         }
         #endregion
