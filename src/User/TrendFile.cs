@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
+using ALVOTOR.Communication;
 using ALVOTOR.Params;
 using ALVOTOR.Tools;
 
@@ -18,6 +19,8 @@ namespace ALVOTOR.User
         public ObservableCollection<ReconnectData> listConnect = new ObservableCollection<ReconnectData>();
         public ObservableCollection<LoadAxes> loadAxes = new ObservableCollection<LoadAxes>();
         public ObservableCollection<LoadTrends> loadTrends = new ObservableCollection<LoadTrends>();
+        public List<LoadValues> loadValues = new List<LoadValues>();
+        public TimeSpan timeSpan;
         public String prevFile;
         public String file;
         public String nextFile;
@@ -60,6 +63,106 @@ namespace ALVOTOR.User
 
         }
 
+        /// <summary>
+        /// Reads one file written by TrendFileWriter into this item. conName is keyed by the device
+        /// number of the c line and t lines refer to it; y numbers are kept in AxisIndex (0 on a t
+        /// line means no axis). A v line is "v;trend;time;value": trend is the 1-based place of its
+        /// t line, the value is in the save culture, and an empty value marks a failed read. Lines
+        /// that cannot be used go to errors under their line number.
+        /// </summary>
+        public void ReadFile(String path, SortedList<uint, String> errors)
+        {
+            CultureInfo save = ParamsColection.GetCulture(ParamFormat.Save);
+            file = path;
+            using (StreamReader sr = new StreamReader(path))
+            {
+                String line;
+                uint lineNr = 0;
+                while ((line = sr.ReadLine()) != null)
+                {
+                    lineNr++;
+                    line = line.Trim();
+                    if (line.Length == 0) continue;
+                    String[] parts = line.Split(';');
+                    bool ok = false;
+                    if (parts[0] == "s")
+                    {
+                        // Status lines carry nothing to load except the time span of the settings.
+                        ok = parts.Length >= 2;
+                        if (ok && parts.Length >= 3 && parts[1] == "trendsettings" && parts[2] != "start" && parts[2] != "end")
+                            ok = TimeSpan.TryParse(parts[2], CultureInfo.InvariantCulture, out timeSpan);
+                    }
+                    else if (parts[0] == "c" && parts.Length >= 9 && !conName.ContainsKey(parts[1]))
+                    {
+                        DeviceDef dev = null;
+                        if (Connection.GetConnectType(parts[5], out CONNECT_TYPE connectType)
+                            && byte.TryParse(parts[7], out byte address) && ushort.TryParse(parts[4], out ushort devType)
+                            && (dev = new DeviceDef(address)).FindDevice(devType)
+                            && ParamsColection.DecodeReal(parts[8], out double ver))
+                        {
+                            dev.Version = (int)Math.Round(ver * 1000);
+                            ReconnectData rd = new ReconnectData() { connectType = connectType, connect = parts[6].Trim(), devOld = dev };
+                            listConnect.Add(rd);
+                            conName.Add(parts[1], rd);
+                            ok = true;
+                        }
+                    }
+                    else if (parts[0] == "y" && parts.Length >= 6)
+                    {
+                        if (int.TryParse(parts[1], out int axisNr) && FindAxis(axisNr) == null && ReadColour(parts[3], out OxyColor col)
+                            && Double.TryParse(parts[4], NumberStyles.Float, save, out double max)
+                            && Double.TryParse(parts[5], NumberStyles.Float, save, out double min))
+                        {
+                            loadAxes.Add(new LoadAxes() { AxisIndex = axisNr, AxisName = parts[2], Colour = col, Max = max, Min = min });
+                            ok = true;
+                        }
+                    }
+                    else if (parts[0] == "t" && parts.Length >= 5)
+                    {
+                        if (conName.ContainsKey(parts[1]) && int.TryParse(parts[1], out int conNr)
+                            && int.TryParse(parts[2], out int axisNr) && (axisNr == 0 || FindAxis(axisNr) != null)
+                            && short.TryParse(parts[3], out short id) && ReadColour(parts[4], out OxyColor col))
+                        {
+                            loadTrends.Add(new LoadTrends() { i_ConIndex = conNr, s_ConIndex = parts[1], AxisIndex = axisNr, ParamID = id, Colour = col });
+                            ok = true;
+                        }
+                    }
+                    else if (parts[0] == "v" && parts.Length >= 4)
+                    {
+                        double value = 0;
+                        if (int.TryParse(parts[1], out int trendNr) && trendNr >= 1 && trendNr <= loadTrends.Count
+                            && DateTime.TryParseExact(parts[2], "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime time)
+                            && (parts[3].Length == 0 || Double.TryParse(parts[3], NumberStyles.Float, save, out value)))
+                        {
+                            loadValues.Add(new LoadValues() { TrendIndex = trendNr - 1, Time = time, Value = value, NG = parts[3].Length == 0 });
+                            ok = true;
+                        }
+                    }
+                    if (!ok) errors.Add(lineNr, line);
+                }
+            }
+        }
+
+        private LoadAxes FindAxis(int axisNr)
+        {
+            foreach (LoadAxes axis in loadAxes)
+                if (axis.AxisIndex == axisNr)
+                    return axis;
+            return null;
+        }
+
+        /// <summary>
+        /// Reads the "#RRGGBB" colours the writer puts on y and t lines.
+        /// </summary>
+        private static bool ReadColour(String s, out OxyColor col)
+        {
+            col = OxyColors.Undefined;
+            if (s.Length != 7 || s[0] != '#' || !uint.TryParse(s.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint rgb))
+                return false;
+            col = OxyColor.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+            return true;
+        }
+
         public void Clear() { conName.Clear(); listConnect.Clear(); loadAxes.Clear(); loadTrends.Clear(); }
         #region class LoadVariables
         public class LoadAxes
@@ -77,6 +180,13 @@ namespace ALVOTOR.User
             public int AxisIndex;
             public Int16 ParamID;
             public OxyColor Colour;
+        }
+        public class LoadValues
+        {
+            public int TrendIndex;
+            public DateTime Time;
+            public double Value;
+            public bool NG;
         }
         #endregion
     }
@@ -146,9 +256,9 @@ namespace ALVOTOR.User
             FileName = FileNameWithoutExtension + DateTime.Now.ToString("_yyyy_MM_dd_HH_mm_ss_ff") + Extension;
         }
 
-        public String GetPath() { return Folder + "\\" + FileName; }
+        public String GetPath() { return System.IO.Path.Combine(Folder, FileName); }
 
-        public String GetNewPath() { return Folder + "\\" + FileNameWithoutExtension + DateTime.Now.ToString("_yyyy_MM_dd_HH_mm_ss_ff") + Extension; }
+        public String GetNewPath() { return System.IO.Path.Combine(Folder, FileNameWithoutExtension + DateTime.Now.ToString("_yyyy_MM_dd_HH_mm_ss_ff") + Extension); }
         
         /// <summary>
         /// With _folderIn null, every file of this recording moves from Folder to _folderOut and
@@ -165,6 +275,14 @@ namespace ALVOTOR.User
                     return false;
 
                 String[] files = Directory.GetFiles(Folder);
+                // The open file cannot be moved while the writer holds it, so a running writer is
+                // paused before the moves and resumed once after them, on the newest moved file:
+                // the writer always holds the newest one, and the time stamps in the names sort
+                // by time. A stopped writer stays stopped.
+                bool resume = !fw.IsClosed();
+                String newest = null;
+                if (resume)
+                    fw.PauseStream();
                 foreach (String f in files)
                 {
                     String[] paths = System.IO.Path.GetFileNameWithoutExtension(f).Split('_');
@@ -182,20 +300,16 @@ namespace ALVOTOR.User
                     {
                         try
                         {
-                            // The open file cannot be moved while the writer holds it, so the
-                            // stream is closed first and reopened at its new place. Files of the
-                            // recording that the writer does not hold reach the resume branch too,
-                            // since the writer is closed then, so the writer ends on whichever was
-                            // moved last.
-                            if(!fw.IsClosed())
-                                fw.PauseStream();
-                            System.IO.File.Move(f, _folderOut + "\\" + System.IO.Path.GetFileName(f));
-                            if (fw.IsClosed())
-                                fw.ResumeStream(_folderOut + "\\" + System.IO.Path.GetFileName(f));
+                            String moved = System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f));
+                            System.IO.File.Move(f, moved);
+                            if (newest == null || String.CompareOrdinal(moved, newest) > 0)
+                                newest = moved;
                         }
                         catch { }
                     }
                 }
+                if (resume && newest != null)
+                    fw.ResumeStream(newest);
                 // Saved and Folder change even if some moves failed, so later sizes and deletes
                 // look in _folderOut.
                 Saved = true;
@@ -215,7 +329,7 @@ namespace ALVOTOR.User
                     }
                     try
                     {
-                        System.IO.File.Move(f, _folderOut + "\\" + System.IO.Path.GetFileName(f));
+                        System.IO.File.Move(f, System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f)));
                     }
                     catch { }
                 }
@@ -424,6 +538,15 @@ namespace ALVOTOR.User
                 sw.Write(String.Format("v;{0};{1} {2}.{3};{4}\r\n", number, time.ToString("d", ParamsColection.GetCulture(ParamFormat.Save)), time.ToString("T", ParamsColection.GetCulture(ParamFormat.Save)), time.ToString("fff"), data));
             }
             catch { }
+        }
+
+        /// <summary>
+        /// The Trend page's v line: the 1-based trend number and the value in the save culture,
+        /// as TrendLoadItem.ReadFile reads it. A failed read is written as an empty string instead.
+        /// </summary>
+        public void WriteValue(int number, DateTime time, double value)
+        {
+            WriteValue(number, time, value.ToString(ParamsColection.GetCulture(ParamFormat.Save)));
         }
 
         public void WriteStop()

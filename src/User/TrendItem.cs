@@ -189,7 +189,7 @@ namespace ALVOTOR.User
             }
         }
 
-        private ControlTemplate Image_ = null;
+        private ControlTemplate Image_;
 
         public ControlTemplate Image
         {
