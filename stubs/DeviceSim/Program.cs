@@ -22,7 +22,7 @@ namespace DeviceSim
         static int Usage(string error)
         {
             Console.Error.WriteLine(error);
-            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... [--bus <port>[:<baud>]]... --device <type>:<address>:<version> ...");
+            Console.Error.WriteLine("usage: DeviceSim --xml <folder> [--tcp <port>]... [--bus <port>[:<baud>]]... [--plc <port>[_<db>]]... --device <type>:<address>:<version> ...");
             return 2;
         }
 
@@ -32,6 +32,7 @@ namespace DeviceSim
             var devices = new List<string>();
             var tcpPorts = new List<int>();
             var buses = new List<string>();
+            var plcs = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -39,6 +40,7 @@ namespace DeviceSim
                 {
                     case "--xml": xml = value; i++; break;
                     case "--tcp": tcpPorts.Add(int.Parse(value)); i++; break;
+                    case "--plc": plcs.Add(value); i++; break;
                     case "--device": devices.Add(value); i++; break;
                     case "--bus": buses.Add(value); i++; break;
                     default: return Usage("unknown option " + args[i]);
@@ -64,6 +66,13 @@ namespace DeviceSim
                 Console.WriteLine("Modbus TCP on 127.0.0.1:{0}", s.Port);
             }
             foreach (var b in buses) servers.Add(Rs485Bus.Start(sim, b));
+            foreach (string plc in plcs)
+            {
+                var p = plc.Split('_');
+                var s = new PlcEndpoint(sim, int.Parse(p[0]), p.Length > 1 ? int.Parse(p[1]) : 1);
+                servers.Add(s);
+                Console.WriteLine("S7 PLC on 127.0.0.1:{0}, data block {1} (S7_PLC_PORT={0}, PLC text 127.0.0.1_{1})", s.Port, s.DB);
+            }
 
             var done = new ManualResetEventSlim();
             Console.CancelKeyPress += (o, e) => { e.Cancel = true; done.Set(); };
