@@ -47,7 +47,7 @@ namespace ALVOTOR.User
         {
             InitializeComponent();
             ErrorClose = false;
-            Image = ToolFuncs.GetIcon("IcoTrend");
+            Image = ToolFuncs.GetIcon("IcoMonitor");
             file = ToolFuncs.GetText("Trend");
             // TrendItem expects the time axis first, and "Ycommon" for series without an axis.
             model.Axes.Add(timeAxis);
