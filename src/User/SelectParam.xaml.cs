@@ -95,9 +95,9 @@ namespace ALVOTOR.User
             {
                 bool run = true;
                 TreeParamNode node = (TreeParamNode)treeView_Params.Items[0];
-                // Walks the tree with Next until a node with the wanted id turns up; the loop has
-                // no other exit.
-                while (run)
+                // Walks the tree with Next until a node with the wanted id turns up, or to the end
+                // of the tree when the id is not in it.
+                while (run && node != null)
                 {
                     if (selectedId >= 0 && node.Id == selectedId) run = false;
                     if (!run)
@@ -153,7 +153,7 @@ namespace ALVOTOR.User
                     if (CheckBox_AllDevices.IsChecked == true)
                     {
                         foreach (KeyValuePair<string, DeviceDef> pair in devices)
-                            if (pair.Value.type == def.type && def.Params.IsParam(selectedId) && pair.Value != def)
+                            if (pair.Value.type == def.type && pair.Value.Params.IsParam(selectedId) && pair.Value != def)
                                 selectedDevices.Add(pair.Value);
                     }
                     return true;
