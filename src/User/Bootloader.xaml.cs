@@ -33,9 +33,9 @@ namespace ALVOTOR.User
             dispatcherTimer.Tick += new System.EventHandler(dispatcherTimer_Tick);
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 5);
             dispatcherTimer.Start();
+            Run = true;
             comboBox_ConnectionType.SelectedIndex = 0;
             comboBox_ConnectionType.Visibility = Visibility.Collapsed;
-            Run = true;
             SetLanguage();
             SetEnable(true, false);
         }
