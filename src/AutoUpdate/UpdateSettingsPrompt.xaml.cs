@@ -41,6 +41,8 @@ namespace ALVOTOR.AutoUpdate
         }
         private void ContinueButton(object sender, RoutedEventArgs e)
         {
+            // The AllowUpdates choice is bound with an explicit trigger: it is stored on Continue only.
+            ComboBox_AllowUpdates.GetBindingExpression(ComboBox.SelectedIndexProperty).UpdateSource();
             DialogResult = true;
         }
 
