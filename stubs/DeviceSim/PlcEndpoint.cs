@@ -13,14 +13,11 @@
 // starts with three words (function code, byte count, 0).
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 
 namespace DeviceSim
 {
-    public class PlcEndpoint : IDisposable
+    public class PlcEndpoint : LoopbackServer
     {
         public const int SlotCount = 3;
         public const int SlotSize = 276;
@@ -29,70 +26,32 @@ namespace DeviceSim
         const ushort StatusException = 0x8380;
 
         readonly Simulator sim;
-        readonly TcpListener listener;
         readonly byte[] block = new byte[SlotCount * SlotSize];
         // The connection that holds each slot (null = free).
         readonly TcpClient[] holders = new TcpClient[SlotCount];
         // Window request waiting for its read at 0xF000, per bus address.
         readonly Dictionary<byte, byte[]> windows = new Dictionary<byte, byte[]>();
-        readonly List<TcpClient> clients = new List<TcpClient>();
-        volatile bool stopped;
 
         /// <summary>Serves data block db on 127.0.0.1:port (0 = a free port, see Port).</summary>
-        public PlcEndpoint(Simulator sim, int port, int db)
+        public PlcEndpoint(Simulator sim, int port, int db) : base(port)
         {
             this.sim = sim;
             DB = db;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(AcceptLoop);
+            StartAccepting();
         }
 
-        public int Port { get; private set; }
         public int DB { get; private set; }
 
         /// <summary>False = the PLC program is stopped: the block is served but no request is answered.</summary>
         public bool Running { get; set; } = true;
 
-        async Task AcceptLoop()
-        {
-            while (!stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync();
-                }
-                catch
-                {
-                    return;
-                }
-                client.NoDelay = true;
-                lock (clients) clients.Add(client);
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        static bool ReadExact(Stream s, byte[] buf, int count)
-        {
-            int got = 0;
-            while (got < count)
-            {
-                int n = s.Read(buf, got, count - got);
-                if (n <= 0) return false;
-                got += n;
-            }
-            return true;
-        }
-
-        void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             try
             {
                 var stream = client.GetStream();
                 var head = new byte[9];
-                while (!stopped && ReadExact(stream, head, 9))
+                while (!Stopped && ReadExact(stream, head, 9))
                 {
                     int db = head[1] << 8 | head[2];
                     int start = head[3] << 24 | head[4] << 16 | head[5] << 8 | head[6];
@@ -120,9 +79,6 @@ namespace DeviceSim
                     stream.Write(answer, 0, answer.Length);
                 }
             }
-            catch
-            {
-            }
             finally
             {
                 lock (block)
@@ -132,8 +88,6 @@ namespace DeviceSim
                             holders[s] = null;
                             block[s * SlotSize] &= 0xFE;
                         }
-                lock (clients) clients.Remove(client);
-                client.Close();
             }
         }
 
@@ -274,16 +228,6 @@ namespace DeviceSim
             if ((reply[0] & 0x80) != 0)
                 return (ushort)(StatusException + (reply.Length > 1 && reply[1] >= 1 && reply[1] <= 4 ? reply[1] : 4));
             return 0;
-        }
-
-        public void Dispose()
-        {
-            if (stopped) return;
-            stopped = true;
-            listener.Stop();
-            lock (clients)
-                foreach (var c in clients)
-                    c.Close();
         }
     }
 }

@@ -16,14 +16,11 @@
 // firmware again. The other devices on the bus keep answering at their baud rate throughout.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace DeviceSim
 {
-    public class Rs485Bus : IDisposable
+    public class Rs485Bus : LoopbackServer
     {
         public enum BusMode { Run, Reset, RomBoot, Bootloader }
 
@@ -32,15 +29,10 @@ namespace DeviceSim
         const ushort BootKey = 0x08AA;
 
         readonly Simulator sim;
-        readonly TcpListener listener;
-        readonly List<TcpClient> clients = new List<TcpClient>();
-        readonly Thread acceptThread;
         readonly object sync = new object();
-        volatile bool stopped;
 
         /// <summary>Baud rate the devices on the bus talk at.</summary>
         public uint Baud { get; private set; }
-        public int Port { get; private set; }
         public BusMode Mode { get; private set; }
 
         /// <summary>The device whose CPU the adapter's pins reset and boot (null: the first one).</summary>
@@ -56,16 +48,12 @@ namespace DeviceSim
         int romNext;
 
         /// <summary>Listens on 127.0.0.1:port (0 = a free port, see Port).</summary>
-        public Rs485Bus(Simulator sim, int port, uint baud = 115200)
+        public Rs485Bus(Simulator sim, int port, uint baud = 115200) : base(port)
         {
             this.sim = sim;
             Baud = baud;
             Mode = BusMode.Run;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            acceptThread = new Thread(AcceptLoop) { IsBackground = true };
-            acceptThread.Start();
+            StartAccepting();
         }
 
         /// <summary>"--bus PORT[:BAUD]" of Program.Main.</summary>
@@ -78,38 +66,7 @@ namespace DeviceSim
             return bus;
         }
 
-        void AcceptLoop()
-        {
-            while (!stopped)
-            {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch
-                {
-                    return;
-                }
-                client.NoDelay = true;
-                lock (clients) clients.Add(client);
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
-        }
-
-        static bool ReadExact(Stream s, byte[] buf, int count)
-        {
-            int got = 0;
-            while (got < count)
-            {
-                int n = s.Read(buf, got, count - got);
-                if (n <= 0) return false;
-                got += n;
-            }
-            return true;
-        }
-
-        void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             uint lineBaud = 9600;
             bool drives = false;
@@ -117,7 +74,7 @@ namespace DeviceSim
             {
                 var stream = client.GetStream();
                 var head = new byte[3];
-                while (!stopped && ReadExact(stream, head, 3))
+                while (!Stopped && ReadExact(stream, head, 3))
                 {
                     var payload = new byte[head[1] | head[2] << 8];
                     if (!ReadExact(stream, payload, payload.Length)) break;
@@ -141,15 +98,10 @@ namespace DeviceSim
                     }
                 }
             }
-            catch
-            {
-            }
             finally
             {
                 // An adapter that goes away no longer drives the pins.
                 if (drives) Pins(false, false);
-                lock (clients) clients.Remove(client);
-                client.Close();
             }
         }
 
@@ -276,17 +228,6 @@ namespace DeviceSim
                 cpu.Started = true;
                 dev.FlashMode = true;
             }
-        }
-
-        public void Dispose()
-        {
-            if (stopped) return;
-            stopped = true;
-            listener.Stop();
-            lock (clients)
-                foreach (var c in clients)
-                    c.Close();
-            acceptThread.Join(1000);
         }
     }
 }
