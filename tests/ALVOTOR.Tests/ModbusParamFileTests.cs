@@ -9,6 +9,7 @@ using ALVOTOR.Params;
 using ALVOTOR.Tools;
 using DeviceSim;
 using Xunit;
+using static ALVOTOR.Tests.TestFiles;
 
 namespace ALVOTOR.Tests
 {
@@ -224,30 +225,6 @@ namespace ALVOTOR.Tests
             Assert.Equal(dev.Fpga[1], values.Value);
             def.Source.Destroy();
         }
-
-        /// <summary>Intel HEX of 16-bit words (record address in words), 8 words per line.</summary>
-        static string Hex(params (uint adr, ushort[] words)[] blocks)
-        {
-            var sb = new StringBuilder();
-            void Line(byte type, ushort adr, byte[] data)
-            {
-                var b = new List<byte> { (byte)data.Length, (byte)(adr >> 8), (byte)adr, type };
-                b.AddRange(data);
-                b.Add((byte)-b.Sum(x => x));
-                sb.Append(':').Append(string.Concat(b.Select(x => x.ToString("X2")))).Append('\n');
-            }
-            foreach (var (adr, words) in blocks)
-                for (int i = 0; i < words.Length; i += 8)
-                {
-                    uint a = adr + (uint)i;
-                    Line(4, 0, new[] { (byte)(a >> 24), (byte)(a >> 16) });
-                    Line(0, (ushort)a, words.Skip(i).Take(8).SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray());
-                }
-            Line(1, 0, new byte[0]);
-            return sb.ToString();
-        }
-
-        static StreamReader Reader(string text) { return new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(text))); }
 
         static ushort[] Words(int n, int seed) { return Enumerable.Range(0, n).Select(i => (ushort)(seed + i * 7)).ToArray(); }
 

@@ -1,8 +1,7 @@
-using System.IO;
 using System.Linq;
-using System.Text;
 using ALVOTOR.Tools;
 using Xunit;
+using static ALVOTOR.Tests.TestFiles;
 
 namespace ALVOTOR.Tests
 {
@@ -48,12 +47,10 @@ namespace ALVOTOR.Tests
 
     public class FirmwareFileTests
     {
-        static StreamReader Text(string s) => new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(s)));
-
         [Fact]
         public void SectorConfigAndHexGiveBlocksInUsedSectors()
         {
-            var cfg = new FileSectorCfg(Text("[NAME]\nDev\n[DATAWIDE]\n16\n[SECTOR]\nA;0x0000;0x00FF\nB;0x0100;0x01FF\nC;0x0200;0x02FF\n"));
+            var cfg = new FileSectorCfg(Reader("[NAME]\nDev\n[DATAWIDE]\n16\n[SECTOR]\nA;0x0000;0x00FF\nB;0x0100;0x01FF\nC;0x0200;0x02FF\n"));
             Assert.Equal("", cfg.msg);
             Assert.Equal("Dev", cfg.name);
             Assert.False(cfg.bit8);
@@ -61,7 +58,7 @@ namespace ALVOTOR.Tests
             Assert.Equal(0x1FFu, cfg.sectors[1].endAdr);
 
             // Record addresses count words: 4 words at 0 (sector A), one word at 0x104 (sector B).
-            var hex = new FileHex(Text(":0800000011223344AABBCCDD40\n:020104001234B3\n:00000001FF\n"), cfg.sectors, true, cfg.bit8);
+            var hex = new FileHex(Reader(":0800000011223344AABBCCDD40\n:020104001234B3\n:00000001FF\n"), cfg.sectors, true, cfg.bit8);
             Assert.Equal("", hex.msg);
             Assert.Equal(2, hex.HexData.Count);
             Assert.Equal(0u, hex.HexData[0].adr);

@@ -14,6 +14,7 @@ using ALVOTOR.Tools;
 using DeviceSim;
 using FTD2XX_NET;
 using Xunit;
+using static ALVOTOR.Tests.TestFiles;
 
 namespace ALVOTOR.Tests
 {
@@ -319,8 +320,6 @@ namespace ALVOTOR.Tests
             return sb.Append("\x03$S0000,\n").ToString();
         }
 
-        static StreamReader Reader(string text) { return new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(text))); }
-
         [Fact]
         public void BootImageGivesTheRawBytesTheBlocksAndTheEntryPoint()
         {
@@ -337,24 +336,6 @@ namespace ALVOTOR.Tests
             var hex8 = new FileHexSci(Reader(sci), false, true);
             Assert.Equal(new ushort[] { 0x34, 0x12, 0xCD, 0xAB, 0x01, 0x00 }, hex8.HexData[0].data);
             Assert.True(hex8.HexData[0].bit8);
-        }
-
-        /// <summary>Intel HEX of 16-bit words, record address in words.</summary>
-        static string Hex(uint adr, ushort[] words)
-        {
-            var sb = new StringBuilder();
-            void Line(byte type, ushort a, byte[] data)
-            {
-                var b = new List<byte> { (byte)data.Length, (byte)(a >> 8), (byte)a, type };
-                b.AddRange(data);
-                b.Add((byte)-b.Sum(x => x));
-                sb.Append(':').Append(string.Concat(b.Select(x => x.ToString("X2")))).Append('\n');
-            }
-            Line(4, 0, new[] { (byte)(adr >> 24), (byte)(adr >> 16) });
-            for (int i = 0; i < words.Length; i += 8)
-                Line(0, (ushort)(adr + i), words.Skip(i).Take(8).SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray());
-            Line(1, 0, new byte[0]);
-            return sb.ToString();
         }
 
         [Fact]
@@ -402,7 +383,7 @@ namespace ALVOTOR.Tests
             ushort[] boot = Enumerable.Range(0, 40).Select(i => (ushort)(0x3000 + i)).ToArray();
             var hexS = new FileHexSci(Reader(Sci(0x00008000, (0x8000, boot))), false, cfg.bit8);
             ushort[] fw = Enumerable.Range(0, 0x30).Select(i => (ushort)(0x7000 + i * 3)).ToArray();
-            var hex = new FileHex(Reader(Hex(0x082000, fw)), cfg.sectors, false, cfg.bit8);
+            var hex = new FileHex(Reader(Hex((0x082000, fw))), cfg.sectors, false, cfg.bit8);
             Assert.Equal("", cfg.msg + hexS.msg + hex.msg);
 
             port = OpenPort();
