@@ -27,9 +27,9 @@ namespace ALVOTOR.Params
             InitializeComponent();
 
             paths.Add(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\VONSCH\VDS\xml\");
-            paths.Add(AppDomain.CurrentDomain.BaseDirectory + @"\xml\");
-            // Definition files downloaded by the update check.
+            // Definition files downloaded by the update check, before the ones shipped with the program.
             paths.Add(ALVOTOR.AutoUpdate.AutoUpdateClass.FolderXml);
+            paths.Add(AppDomain.CurrentDomain.BaseDirectory + @"\xml\");
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -222,8 +222,9 @@ namespace ALVOTOR.User
                 for (Int16 a = 0; a < MAX_ANGLE; a++)
                     par.Values[a].Flt = (float)value[a, c];
                 // All four cams are always written, even if one write fails. ret only records that
-                // at least one failure happened.
-                if (!await def.Source.WriteParams(par, null))
+                // at least one failure happened. The values go straight to the parameters, not
+                // through the upload cache that only PAR_MOVE applies.
+                if (!await def.Source.WriteParams(par, null, false))
                     ret = true;
             }
             if (ret)

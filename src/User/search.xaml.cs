@@ -37,15 +37,15 @@ namespace ALVOTOR.User
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 5);
             Run = true;
             dispatcherTimer.Start();
+            // Runs one refresh immediately so the USB port list is filled before the first five
+            // second tick.
+            dispatcherTimer_Tick(null, null);
 
             Image = ToolFuncs.GetIcon("IcoConnect");
             // Selecting index 0 raises the selection handler, which shows the port list and hides
             // the address box before the view appears.
             comboBox_ConnectionType.SelectedIndex = 0;
             comboBox_Port.ItemsSource = AvailablePorts;
-            // Runs one refresh immediately so the USB port list is filled before the first five
-            // second tick.
-            dispatcherTimer_Tick(null, null);
         }
         public override void SetLanguage()
         {

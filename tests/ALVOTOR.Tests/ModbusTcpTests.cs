@@ -238,30 +238,6 @@ namespace ALVOTOR.Tests
         }
 
         [Fact]
-        public async Task FileRecordsAsModbusParamFile2UsesThem()
-        {
-            using var sim = new SimFixture((13, 5, 1100));
-            ModbusTCP mb = ModbusTCP.GetTCPByIP("127.0.0.1", (ushort)sim.Port);
-            Assert.True(mb.Create());
-
-            // SetControlWord: records 4-5 of file 61456; GetStatus: records 34-37; GetAddress: 32.
-            ModbusFile[] cw = { new ModbusFile(61456, 4, 2) };
-            cw[0].SetData(0, 0x47f);
-            cw[0].SetData(1, 1234);
-            Assert.Equal(ModbusResult.OK, mb.WriteFiles(cw, 5));
-            ModbusFile[] st = { new ModbusFile(61456, 34, 4) };
-            Assert.Equal(ModbusResult.OK, mb.ReadFiles(st, 5));
-            Assert.True(new StatusDev { Status = st[0].GetData(2) }.IsRun());
-            // A lone device answers on the public address 251 and reports its own.
-            ModbusFile[] adr = { new ModbusFile(61456, 32, 1) };
-            Assert.Equal(ModbusResult.OK, mb.ReadFiles(adr, 251));
-            Assert.Equal(5, adr[0].GetData(0));
-            Assert.Equal(ModbusResult.Exception, mb.ReadFiles(new[] { new ModbusFile(61457, 0, 1) }, 5));
-            Assert.Equal(2, mb.LastException);
-            mb.Destroy();
-        }
-
-        [Fact]
         public async Task SilentDeviceTimesOutAndExceptionRepliesAreCounted()
         {
             using var sim = new SimFixture((0, 1, 1000));

@@ -56,9 +56,8 @@ namespace ALVOTOR.Tests
             // State ids: every named one resolves (the BMS has no set parameter, "" gives -1).
             for (int i = 0; i < def.stateIdDef.Length; i++)
                 Assert.True(def.stateIdDef[i] == "" ? def.stateId[i] == -1 : def.stateId[i] >= 0, def.stateIdDef[i]);
-            // Home, Synchro (type 13 names type 12's list), Set control, ZOV_ERROR/ZOV_WARNING and the page defines.
-            var names = def.InfoId.Concat(def.startDef.Select(s => s.name)).Concat(pageDefines).Concat(new[] { "ZOV_ERROR", "ZOV_WARNING" });
-            if (type != 13) names = names.Concat(def.SynchroId);
+            // Home, Synchro, Set control, ZOV_ERROR/ZOV_WARNING and the page defines.
+            var names = def.InfoId.Concat(def.SynchroId).Concat(def.startDef.Select(s => s.name)).Concat(pageDefines).Concat(new[] { "ZOV_ERROR", "ZOV_WARNING" });
             foreach (string n in names)
                 Assert.True(p.DefineToId(n) >= 0, n);
             Assert.Equal(19, p.DefineToId("PAR_DEVICE_TYPE"));

@@ -227,10 +227,15 @@ namespace ALVOTOR.Tests
 
             // a slot comes free when its client disconnects
             others[1].Disconnect();
-            System.Threading.Thread.Sleep(200);
-            plc = ModbusSnap7.GetPLCByIP(Ip, 15);
-            Assert.True(plc.Create());
-            plc.Destroy();
+            bool free = false;
+            for (int i = 0; i < 20 && !free; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                plc = ModbusSnap7.GetPLCByIP(Ip, 15);
+                free = plc.Create();
+                plc.Destroy();
+            }
+            Assert.True(free);
             others.ForEach(o => o.Disconnect());
         }
 

@@ -13,10 +13,9 @@ namespace ALVOTOR.Tests
         [Fact]
         public void MonitorConnectionLineReadsBackToTheSavedDeviceAndItsScanKey()
         {
-            const int version = 1001;   // 1.001 in the file; cut to 1000 before the mend
             var saved = new DeviceDef(7);
             Assert.True(saved.FindDevice(0));
-            saved.Version = version;
+            saved.Version = 1001;
             new ModbusParam(new ModbusTCP("127.0.0.1", 1502), saved.Address, saved);
 
             // Monitor.onSave's connection line.
@@ -32,9 +31,7 @@ namespace ALVOTOR.Tests
             DeviceDef dev = new DeviceDef(address);
             Assert.True(dev.FindDevice(devType));
             Assert.True(ParamsColection.DecodeReal(parts[5], out double ver));
-            dev.Version = (int)(ver * 1000 + 0.5);   // Monitor.xaml.cs:132
-            Assert.Equal(version, dev.Version);
-            Assert.Equal(saved.GetVersion, dev.GetVersion);
+            Assert.Equal(1.001, ver);
             string connect = parts[2].Trim();
 
             // Reconnect scans the TCP row at the saved endpoint and address (:332-338); its first

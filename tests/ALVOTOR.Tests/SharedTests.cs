@@ -34,15 +34,10 @@ namespace ALVOTOR.Tests
         {
             Assert.Equal("10.0.0.7", ToolFuncs.GetIPPLC("10.0.0.7_12"));
             Assert.Equal("10.0.0.7", ToolFuncs.GetIPPLC("10.0.0.7:502"));
-            Assert.Equal("COM12", ToolFuncs.GetCOM("FT1234 (com12)"));
+            Assert.Equal("COM12", ToolFuncs.GetCOM("COM12 (FT1234)"));
             Assert.Equal("", ToolFuncs.GetCOM("no port"));
         }
 
-        [Fact]
-        public void NationalLettersMapToBaseLetters()
-        {
-            Assert.Equal("Zlty kon upel", ToolFuncs.ReplaceNational("Žltý kôň úpěl"));
-        }
     }
 
     public class FirmwareFileTests

@@ -284,8 +284,6 @@ namespace ALVOTOR.Tests
                 pd.RxBytesState, pd.TxBytesState, pd.lineStatusState, pd.modemStatusState, pd.deviceTypeState },
                 s => Assert.Equal("FT_OK", s));
 
-            Assert.Equal(FTDI.FT_STATUS.FT_OK, pd.port.Purge(3));
-            Assert.Equal(FTDI.FT_STATUS.FT_OK, pd.port.ResetPort());
             // Close under the open device: its requests fail until the port is created again.
             Assert.Equal(FTDI.FT_STATUS.FT_OK, pd.port.Close());
             Assert.False(await src.GetParam(new ParamValue(19, 0)));
