@@ -102,7 +102,7 @@ namespace ALVOTOR.Tools
         }
 
         /// <summary>
-        /// This shares the same handler as Update Settings and differs only in the isBoot argument.
+        /// This shares the same handler as Update Settings and differs only in the second argument (show the settings prompt).
         /// </summary>
         private void cm_Update_Click(Object sender, RoutedEventArgs e)
         {

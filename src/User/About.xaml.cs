@@ -33,7 +33,7 @@ namespace ALVOTOR.User
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // The links are passed to the shell, so a mailto link opens the default mail program.
-            Process.Start(e.Uri.ToString());
+            Process.Start(new ProcessStartInfo(e.Uri.ToString()) { UseShellExecute = true });
         }
     }
 }

@@ -128,7 +128,7 @@ namespace ALVOTOR.User
                         {
                             // The version is stored in thousandths. For example, 1.234 in the file
                             // becomes 1234, and onSave writes it back as 1234 / 1000.0 with three
-                            // decimals. Rounded, as in the search, so 1.001 does not become 1000.
+                            // decimals, rounded as in the search.
                             dev.Version = (int)(ver * 1000 + 0.5);
                             ReconnectData rd = new ReconnectData() { connectType = connectType, connect = parts[2].Trim(), devOld = dev };
                             reconnectList.Add(rd);

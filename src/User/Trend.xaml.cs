@@ -300,6 +300,9 @@ namespace ALVOTOR.User
             }
             else writer = new TrendFileWriter(trendFile.GetNewPath(), false);
             trendFile.numOfFiles++;
+            // The day check compares its last two calls: both are taken now, for this file.
+            trendFile.IsSameDay();
+            trendFile.IsSameDay();
             writer.WriteSettings(devices, trends, axes, span);
             writer.WriteStart();
             foreach (TrendItem item in trends) item.LastNG = true;

@@ -1,6 +1,6 @@
 // Device stand-in (stand-in for the real drives, battery systems and FPGA boards): entry point.
-// Usage: DeviceSim --xml src/xml --tcp 5020 [--bus 5021[:baud]] --device 3:1:1.05 [--device type:address:version ...]
-// The version is given as 1.05 or in thousandths (1050). Runs until Ctrl+C or stdin closes.
+// Usage: DeviceSim --xml src/xml --tcp 5020 [--bus 5021[:baud]] [--plc 1102[_db]] --device 0:1:1.00 [--device type:address:version ...]
+// The version is given as 1.00 or in thousandths (1000). Runs until Ctrl+C or stdin closes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
