@@ -25,7 +25,7 @@ namespace ALVOTOR.Communication
 		/// </summary>
 		public static ObservableCollection<ComPort> Available { get; } = new ObservableCollection<ComPort>();
 
-		// Ticho na lince po poslednim prijatem bytu = konec ramce (vic nez latency timer adapteru 16ms)
+		// Silence on the line after the last received byte ends a frame (more than the adapter's 16 ms latency timer)
 		const int FrameGap = 20;
 
 		string sn;
@@ -90,7 +90,7 @@ namespace ALVOTOR.Communication
 						if (p.sn == node.SerialNumber && p.com != "")
 							name = p.com;
 				}
-				// Jmeno COM vraci driver jen pro otevreny adapter
+				// The driver gives the COM name only for an open adapter
 				if (name == null)
 				{
 					FTDI tmp = new FTDI();

@@ -13,7 +13,8 @@ namespace ALVOTOR.Communication
     /// status, password and control word keep the register access of ModbusParam.
     ///
     /// File map (function 20 read / 21 write, reference type 6, one 16-bit word per record,
-    /// 32-bit values high word first as in the holding registers):
+    /// 32-bit values high word first as in the holding registers; transfers are cut to
+    /// mb.MaxReadOneFile / MaxWriteOneFile bytes of file data, e.g. 248 = one full reply):
     ///  FileParamCache + set   parameter cache of a set: records 2*id, 2*id+1 = value of id.
     ///                         WriteParams with cache fills it; a write of PAR_MOVE makes the
     ///                         device take the written values, counting PAR_PROCESS up to 100
