@@ -329,7 +329,7 @@ namespace ALVOTOR.User
                     }
                     try
                     {
-                        System.IO.File.Move(f, System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f)));
+                        System.IO.File.Move(f, _folderOut + "\\" + System.IO.Path.GetFileName(f));
                     }
                     catch { }
                 }
