@@ -21,6 +21,12 @@ namespace ALVOTOR.Communication
 		static List<FtdiPort> Opened = new List<FtdiPort>();
 
 		/// <summary>
+		/// Every port made in this run, by serial number: callers compare port objects, so an
+		/// adapter keeps one port after it was closed.
+		/// </summary>
+		static Dictionary<string, FtdiPort> All = new Dictionary<string, FtdiPort>();
+
+		/// <summary>
 		/// Adapters found by the last GetAvailables, without the "All" entry.
 		/// </summary>
 		public static ObservableCollection<ComPort> Available { get; } = new ObservableCollection<ComPort>();
@@ -34,6 +40,11 @@ namespace ALVOTOR.Communication
 		uint timeout = 256;
 		byte stopBits = FT_STOP_BITS.FT_STOP_BITS_2;
 		int count = 0;
+		// Line of the last user that joined the open port (a device found or opened on it); the
+		// port gets it back when its last user leaves, so a search or flash that set other rates
+		// leaves the devices' line for the next open.
+		uint usedBaud, usedTimeout;
+		byte usedStopBits;
 
 		FtdiPort(string sn, uint baud)
 		{
@@ -50,18 +61,18 @@ namespace ALVOTOR.Communication
 		public Task<bool> WorkTask { get; set; }
 
 		/// <summary>
-		/// The shared port of an adapter: the one already created if there is one (its baud rate
-		/// stays), otherwise a new port that opens at baud.
+		/// The shared port of an adapter, the same object for the whole run: its baud rate stays,
+		/// a port made now opens at baud.
 		/// </summary>
 		public static FtdiPort GetPortBySN(string sn, uint baud)
 		{
 			lock (Opened)
 			{
-				foreach (FtdiPort p in Opened)
-					if (p.sn == sn)
-						return p;
+				FtdiPort p;
+				if (!All.TryGetValue(sn, out p))
+					All.Add(sn, p = new FtdiPort(sn, baud));
+				return p;
 			}
-			return new FtdiPort(sn, baud);
 		}
 
 		/// <summary>
@@ -167,6 +178,12 @@ namespace ALVOTOR.Communication
 				}
 				if (count == 0)
 					Opened.Add(this);
+				else
+				{
+					usedBaud = baud;
+					usedTimeout = timeout;
+					usedStopBits = stopBits;
+				}
 				count++;
 				return true;
 			}
@@ -182,6 +199,8 @@ namespace ALVOTOR.Communication
 				{
 					if (IsOpen) Close();
 					Opened.Remove(this);
+					if (usedBaud != 0)
+						SetBaudRate(usedBaud, usedTimeout, usedStopBits);
 				}
 			}
 		}

@@ -66,10 +66,11 @@ namespace ALVOTOR.Tests
         const byte AdrPublic = 251;
 
         /// <summary>SearchDevice.Window_Loaded for one port and range, with no device open in the
-        /// main window: the devices found, their sources still created as the dialog leaves them.</summary>
-        static async Task<List<DeviceDef>> Search(ComPort cp, byte fromAddress, byte toAddress)
+        /// main window: the devices found, their sources still created as the dialog leaves them.
+        /// With "Add to list" the scan appends to the list shown (found).</summary>
+        static async Task<List<DeviceDef>> Search(ComPort cp, byte fromAddress, byte toAddress, List<DeviceDef> found = null)
         {
-            var found = new List<DeviceDef>();
+            found ??= new List<DeviceDef>();
             FtdiPort port = FtdiPort.GetPortBySN(cp.SN, 115200);
             bool open = port.IsOpen;
             if (!port.Create()) return found;
@@ -97,7 +98,7 @@ namespace ALVOTOR.Tests
                 }
                 for (byte adr = fromAddress; adr <= toAddress; adr++)
                 {
-                    if (found.Any(d => d.Address == adr)) continue;
+                    if (found.Any(d => ((d.Source as ModbusParam).mb as ModbusRTU).port == port && d.Address == adr)) continue;
                     DeviceDef x = new DeviceDef(adr);
                     ModbusRTU rtu = new ModbusRTU(port);
                     IParamWork mbParam = adrOne ? new ModbusParamFile2(rtu, AdrPublic, x) : new ModbusParamFile(rtu, adr, x);
@@ -184,6 +185,32 @@ namespace ALVOTOR.Tests
             Environment.SetEnvironmentVariable(FTDI.DevicesSetting, "FS2=127.0.0.1:" + buses.List[1].bus.Port);
             FtdiPort.GetAvailables(list, true);
             Assert.Equal(new[] { "All", "FS2" }, list.Select(p => p.SN));
+        }
+
+        [Fact]
+        public async Task SecondSearchAddingToTheListKeepsOneRowPerDeviceAndBothOpen()
+        {
+            using var buses = new Buses("FA");
+            buses.Add(57600, (0, 1, 1000), (9, 3, 1000));
+            buses.Plug();
+            FtdiPort.GetAvailables(new ObservableCollection<ComPort>(), false);
+            ComPort cp = FtdiPort.Available.Single(p => p.SN == "FA1");
+
+            // The dialog destroys its finds; the second scan knows them by their port and address.
+            var found = await Search(cp, 1, 3);
+            foreach (DeviceDef d in found) d.Source.Destroy();
+            await Search(cp, 1, 3, found);
+            Assert.Equal(new[] { 1, 3 }, found.Select(d => (int)d.Address));
+
+            // Both tabs open on the one adapter, at the rate the devices were found at.
+            foreach (DeviceDef d in found) Assert.True(d.Source.Create());
+            var src = found.Select(d => d.Source as ModbusParam).ToList();
+            Assert.True(await src[0].SetParam(new ParamValue(122, 1, 4000u)));
+            Assert.Equal(4000u, buses.List[0].sim.Find(1).GetValue(122, 1));
+            var type = new ParamValue(19, 0);
+            Assert.True(await src[1].GetParam(type));
+            Assert.Equal(SimDevice.FloatBits(9), type.Value.Uint);
+            foreach (DeviceDef d in found) d.Source.Destroy();
         }
 
         [Fact]
