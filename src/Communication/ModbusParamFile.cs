@@ -51,6 +51,8 @@ namespace ALVOTOR.Communication
 
         public override Task<bool> WriteParams(ParamValues par, ProgressIndikator prog, bool cache = true)
         {
+            // Only PAR_MOVE applies the cache: a device without it takes the values straight.
+            if (device.Params.DefineToId("PAR_MOVE") < 0) cache = false;
             var save = mb.WorkTask;
             mb.WorkTask = Task.Run(() =>
             {

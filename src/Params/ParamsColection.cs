@@ -1225,7 +1225,7 @@ namespace ALVOTOR.Params
                                     return (true);
                                 }
                             }
-                            if (listId[Id].Type == "SETVALUE" || listId[Id].Type == "SETVALUE_DMIN" || listId[Id].Type == "SETVALUE_DMAX" || listId[Id].Type == "SETVALUE_DMM")
+                            if (listId[Id].Type == "CONSTANT" || listId[Id].Type == "SETVALUE" || listId[Id].Type == "SETVALUE_DMIN" || listId[Id].Type == "SETVALUE_DMAX" || listId[Id].Type == "SETVALUE_DMM")
                             {
                                 Double tmpReal;
                                 ParamValue vid = new ParamValue(Id, Sada);

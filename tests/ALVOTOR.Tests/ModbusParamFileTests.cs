@@ -123,6 +123,33 @@ namespace ALVOTOR.Tests
             def.Source.Destroy();
         }
 
+        [Fact]
+        public async Task UploadToADeviceWithoutPARMOVEWritesTheParameters()
+        {
+            using var sim = new SimFixture((9, 8, 1000), (9, 9, 1000));
+            DeviceDef from = await Open(sim, 8), to = await Open(sim, 9);
+            Assert.True(to.Params.DefineToId("PAR_MOVE") < 0);
+            short uv = to.Params.DefineToId("PAR_UCELL_UV"), ov = to.Params.DefineToId("PAR_UCELL_OV");
+
+            // The file: battery system 8's parameters (reload) with two of them changed.
+            var file = new ParamValues(0, 0, from.Params.CountId);
+            Assert.True(await from.Source.ReadParams(file, null));
+            file.Values[uv].Flt = 2.5f;
+            file.Values[ov].Flt = 4.3f;
+            from.Params.SetValues(file, ParamSource.Online);
+
+            // upload(): one cached WriteParams per set, then no PAR_MOVE to send.
+            for (short sada = 0; sada < to.maxSada; sada++)
+            {
+                ParamValues par = new ParamValues(0, sada, from.Params.CountId);
+                from.Params.GetValues(par, ParamSource.Online);
+                Assert.True(await to.Source.WriteParams(par, null, true));
+            }
+            Assert.Equal(new[] { 2.5f, 4.3f }, new[] { uv, ov }.Select(id => new Value_(sim.Device(9).GetValue(id, 0)).Flt));
+            from.Source.Destroy();
+            to.Source.Destroy();
+        }
+
         /// <summary>Dlog.ReadData for every channel: the samples in order from the pointer.</summary>
         static async Task<uint[][]> ReadPage(DeviceDef def, DlogSW sw)
         {

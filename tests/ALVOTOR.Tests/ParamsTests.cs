@@ -85,6 +85,13 @@ namespace ALVOTOR.Tests
             Assert.Equal(type, t);
             Assert.True(ParamsColection.DecodeReal(p.GetStrValueFull(def.VersionId, 0, ParamSource.Online, ParamFormat.Save, true), out double v));
             Assert.Equal(version, (int)(v * 1000 + 0.5));
+            // Its value pass then stores both again, with no "Invalid data" question.
+            foreach (short pid in new[] { (short)19, def.VersionId })
+            {
+                uint raw = 0;
+                Assert.True(p.DecodeStrValue(pid, 0, p.GetStrValueFull(pid, 0, ParamSource.Online, ParamFormat.Save, true), ref raw, ParamSource.Online, ParamFormat.Save));
+                Assert.Equal(p.GetValue(pid, 0), raw);
+            }
         }
 
         [Fact]

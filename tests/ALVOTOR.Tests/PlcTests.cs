@@ -88,6 +88,8 @@ namespace ALVOTOR.Tests
             var plc = Connect(12);
             var def = new DeviceDef(3);
             def.FindDevice(0);
+            def.Version = 1000;
+            SimFixture.LoadParams(def);
             var source = new ModbusParamFile(plc, 3, def);
             short unom = drive.DefineToId("PAR_MOT_UNOM"), fmin = drive.DefineToId("PAR_F_MIN"), fmax = drive.DefineToId("PAR_F_MAX");
 
