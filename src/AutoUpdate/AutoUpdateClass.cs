@@ -24,9 +24,22 @@ namespace ALVOTOR.AutoUpdate
         private readonly string FolderCyretec = "C:\\CYRETEC\\VDS\\" + "\\";
         public static readonly string FolderApp = Path.GetDirectoryName(Application.ExecutablePath) + "\\";
         public static readonly string FolderAppTemp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Temp\\";
-        private readonly string ServerURL = "https://vds.example/";
+        private readonly string ServerURL = Server("https://vds.example/");
         private readonly string ServerXmlURL = "xml/";
-        private readonly string ServerJsonURL = "https://vds.example/updater.php";
+        private readonly string ServerJsonURL = Server("https://vds.example/") + "updater.php";
+
+        /// <summary>
+        /// Setting (environment variable) with the base address of another update server, e.g. a stand-in on
+        /// this machine: used by the update check and the definition download (XmlFiles).
+        /// </summary>
+        public const string ServerSetting = "UPDATE_SERVER";
+
+        /// <summary>The base address of the setting ServerSetting when it is set, else address.</summary>
+        public static string Server(string address)
+        {
+            string setting = Environment.GetEnvironmentVariable(ServerSetting);
+            return string.IsNullOrEmpty(setting) ? address : setting.TrimEnd('/') + "/";
+        }
 
         public void AutoUpdateHandle(bool _startupState, bool _showSettings)
         {
@@ -78,10 +91,10 @@ namespace ALVOTOR.AutoUpdate
                 catch (Exception ex)
                 {
                     ConnectionOK = false;
+                    AutoUpdater.ParseUpdateInfoEvent -= AutoUpdaterOnParseUpdateInfoEvent;
+                    AutoUpdater.CheckForUpdateEvent -= AutoUpdaterOnCheckForUpdateEvent;
                     if (!ConnectionOK && !StartupState)
                     {
-                        AutoUpdater.ParseUpdateInfoEvent -= AutoUpdaterOnParseUpdateInfoEvent;
-                        AutoUpdater.CheckForUpdateEvent -= AutoUpdaterOnCheckForUpdateEvent;
                         MessageBox.Show(ToolFuncs.GetText("NoAccesMessage") + "\n\nError Message: " + ex.Message, ToolFuncs.GetText("NoAccesTitle"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 }
@@ -130,9 +143,11 @@ namespace ALVOTOR.AutoUpdate
                     RemoteFileSize = json_param.Files[idx].FileSizeBytes;
                     string ProductLine = FileName.Substring(0, FileName.IndexOf("_"));
 
-                    if(File.Exists(FolderXml + FileName))
+                    // A definition not downloaded yet is compared with the one shipped in <exe>\xml\
+                    string LocalFile = File.Exists(FolderXml + FileName) ? FolderXml + FileName : FolderApp + "xml\\" + FileName;
+                    if(File.Exists(LocalFile))
                     {
-                        LocalFileSize = new FileInfo(FolderXml + FileName).Length;
+                        LocalFileSize = new FileInfo(LocalFile).Length;
                         if (LocalFileSize == RemoteFileSize)
                         {
                             NormalXmlCount++;

@@ -177,6 +177,7 @@ namespace ALVOTOR.AutoUpdate
                     // Define FileStream and use it for creating script file at program temp folder
                     FileStream fs = new FileStream(AutoUpdateClass.FolderAppTemp + "update_hidden.vbs", FileMode.Create, FileAccess.Write,
                         FileShare.Read);
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);   // code page 1252 is not built into .NET
                     StreamWriter ws = new StreamWriter(fs, Encoding.GetEncoding(1252));
                     // Write the script that runs the batch file hidden
                     ws.WriteLine("Set objShell = CreateObject(\"WScript.Shell\")");
@@ -212,7 +213,7 @@ namespace ALVOTOR.AutoUpdate
                     // Close it for any communication
                     ws.Close();
                     // Start the batch file that was created
-                    Process.Start(AutoUpdateClass.FolderAppTemp + "update_hidden.vbs");
+                    Process.Start(new ProcessStartInfo(AutoUpdateClass.FolderAppTemp + "update_hidden.vbs") { UseShellExecute = true });
                     // Close it current process
                     Process.GetCurrentProcess().Kill();
                 }

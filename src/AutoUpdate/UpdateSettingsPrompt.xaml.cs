@@ -19,7 +19,8 @@ namespace ALVOTOR.AutoUpdate
             settingsView.ItemsSource = colSettings;
             SettingsView = (CollectionView)CollectionViewSource.GetDefaultView(settingsView.ItemsSource);
             SettingsView.SortDescriptions.Add(new SortDescription("Formatted_FilterName", ListSortDirection.Ascending));
-            updateSettingsWindow.MinHeight = updateSettingsWindow.Height;
+            // The height comes from the content (SizeToContent): it is known once the window is laid out.
+            updateSettingsWindow.Loaded += (s, e) => updateSettingsWindow.MinHeight = updateSettingsWindow.ActualHeight;
             updateSettingsWindow.MinWidth = updateSettingsWindow.Width;
         }
 

@@ -53,7 +53,7 @@ namespace ALVOTOR.Params
             }
 
             string name = Files[item].Name;
-            Uri url = new Uri("http://www.xmlfiles.example/xml/" + name);
+            Uri url = new Uri(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("http://www.xmlfiles.example/") + "xml/" + name);
             pbFile.Value = 0;
             lbFile.Content = name;
             using (var wc = new WebClient())
@@ -139,7 +139,7 @@ namespace ALVOTOR.Params
 
             using (var wc = new WebClient())
             {
-                var json = wc.DownloadString("http://xmlfiles.example/xml/check.csv.php");
+                var json = wc.DownloadString(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("http://xmlfiles.example/") + "xml/check.csv.php");
                 lines = json.Split('\n');
             }
 
