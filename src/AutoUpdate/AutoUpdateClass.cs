@@ -21,7 +21,7 @@ namespace ALVOTOR.AutoUpdate
         private bool StartupState = false;
 
         public static readonly string FolderXml = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CYRETEC\\VDS\\xml\\";
-        private readonly string FolderCyretec = "C:\\CYRETEC\\VDS\\" + "\\";
+        private readonly string FolderCyretec = "C:\\CYRETEC\\VDS\\";
         public static readonly string FolderApp = Path.GetDirectoryName(Application.ExecutablePath) + "\\";
         public static readonly string FolderAppTemp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Temp\\";
         private readonly string ServerURL = Server("https://vds.example/");
@@ -85,8 +85,8 @@ namespace ALVOTOR.AutoUpdate
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ServerJsonURL);
                     request.Method = "HEAD";
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    ConnectionOK = response.StatusCode == HttpStatusCode.OK;
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                        ConnectionOK = response.StatusCode == HttpStatusCode.OK;
                 }
                 catch (Exception ex)
                 {

@@ -61,8 +61,9 @@ namespace ALVOTOR.AutoUpdate
             }
             finally
             {
+                client?.Dispose();
                 await Task.Delay(100);
-                if (this.DialogResult != false) this.DialogResult = true;
+                if (this.DialogResult != false) this.DialogResult = !cancelFlag;
             }
         }
 
@@ -91,8 +92,9 @@ namespace ALVOTOR.AutoUpdate
                     //count the finished file once the download is completed
                     client.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
 
-                    //the actual download happens here
-                    await client.DownloadFileTaskAsync(new Uri(colUpdateInfo[index].DownloadURL), filePath);
+                    //the actual download happens here; Cancel aborts it and the partial file is removed below
+                    try { await client.DownloadFileTaskAsync(new Uri(colUpdateInfo[index].DownloadURL), filePath); }
+                    catch (Exception) when (cancelFlag) { }
                 }
 
                 if (cancelFlag == true)
@@ -254,17 +256,17 @@ namespace ALVOTOR.AutoUpdate
             double bytesIn = double.Parse(e.BytesReceived.ToString()); // bytes downloaded yet per file
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString()); // bytes total per file
 
-            double percentage = bytesIn / totalBytes * 100; // percentage per file
+            double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0; // percentage per file, 0 while the size is unknown
 
             // set progress bar and progress text
             singleFileProgress_bar.Value = int.Parse(Math.Truncate(percentage).ToString());
             singleFileProgress_text.Text = Math.Truncate(percentage).ToString() + " %";
-            numTotalBytes = totalBytes;
+            numTotalBytes = Math.Max(totalBytes, bytesIn);
 
             //sums up number of downloaded bytes per folder and bytes downloaded of current file
             double bytesInTotal = numBytesDownloaded + bytesIn;
             double totalBytesDouble = double.Parse(totalDownloadSize.ToString());
-            percentage = bytesInTotal / totalBytesDouble * 100;
+            percentage = totalBytesDouble > 0 ? bytesInTotal / totalBytesDouble * 100 : 0;
 
             // set progress bar and progress text
             multiFileProgress_bar.Value = int.Parse(Math.Truncate(percentage).ToString());
@@ -300,6 +302,7 @@ namespace ALVOTOR.AutoUpdate
         private void CancelButton(object sender, RoutedEventArgs e)
         {
             cancelFlag = true;
+            client?.CancelAsync();
             DialogResult = false;
         }
 

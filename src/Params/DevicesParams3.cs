@@ -20,6 +20,7 @@ namespace ALVOTOR.Params
 		private SortedList<short, paramTextCsv> paramText = new SortedList<short, paramTextCsv>();
 		private List<HistoryItem> history = new List<HistoryItem>();
 		protected DeviceDef defFile = null;
+		private bool messageShow;
 		private class paramTextCsv
 		{
 			public uint line;
@@ -54,6 +55,7 @@ namespace ALVOTOR.Params
 		/// </summary>
 		public ParamCSV(string file, bool useHistory, bool messageShow = true)
 		{
+			this.messageShow = messageShow;
 			try
 			{
 				ReadFile(file, useHistory);
@@ -242,7 +244,7 @@ namespace ALVOTOR.Params
 		{
 			// Turns the parameter text into values on a new DeviceDef. Parameter 19 holds the
 			// device type, and the device definition gives the Id of the version parameter. If any
-			// of these checks fails, an error is shown and defFile is set to null.
+			// of these checks fails, an error is shown (when messages are on) and defFile is set to null.
 			string exp = "";
 			defFile = new DeviceDef(0);
 			string sss;
@@ -272,7 +274,8 @@ namespace ALVOTOR.Params
 			}
 			if (exp != "")
 			{//плохой заголовок
-				MessageBox.Show(exp, ToolFuncs.GetText("Open"), MessageBoxButton.OK, MessageBoxImage.Error);
+				if (messageShow)
+					MessageBox.Show(exp, ToolFuncs.GetText("Open"), MessageBoxButton.OK, MessageBoxImage.Error);
 				defFile = null;
 			} 
 			else if (ParamsColection.CreateParam(defFile) == null)

@@ -13,6 +13,7 @@ namespace ALVOTOR.Params
     {
         SortedList<short, paramTextLog> paramText = new SortedList<short, paramTextLog>();
         protected DeviceDef defFile = null;
+        bool messageShow;
 
         class paramTextLog
         {
@@ -32,6 +33,7 @@ namespace ALVOTOR.Params
 
         public ParamLog(string file, bool messageShow = true)
         {
+            this.messageShow = messageShow;
             try
             {
                 ReadFile(file);
@@ -156,7 +158,8 @@ namespace ALVOTOR.Params
 
             if (ss != "")
             {
-                MessageBox.Show(ss, ToolFuncs.GetText("Open"), MessageBoxButton.OK, MessageBoxImage.Error);
+                if (messageShow)
+                    MessageBox.Show(ss, ToolFuncs.GetText("Open"), MessageBoxButton.OK, MessageBoxImage.Error);
                 defFile = null;
                 return;
             }

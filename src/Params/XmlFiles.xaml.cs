@@ -53,7 +53,7 @@ namespace ALVOTOR.Params
             }
 
             string name = Files[item].Name;
-            Uri url = new Uri(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("http://www.xmlfiles.example/") + "xml/" + name);
+            Uri url = new Uri(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("https://www.xmlfiles.example/") + "xml/" + name);
             pbFile.Value = 0;
             lbFile.Content = name;
             using (var wc = new WebClient())
@@ -82,10 +82,16 @@ namespace ALVOTOR.Params
         public void update()
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            List<FileData> local = getLocalList();
-            List<FileData> web = getWebList();
-            getList(local, web);
-            Mouse.OverrideCursor = Cursors.Arrow;
+            try
+            {
+                List<FileData> local = getLocalList();
+                List<FileData> web = getWebList();
+                getList(local, web);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = Cursors.Arrow;
+            }
 
             if (Files.Count > 0)
                 ShowDialog();
@@ -139,7 +145,7 @@ namespace ALVOTOR.Params
 
             using (var wc = new WebClient())
             {
-                var json = wc.DownloadString(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("http://xmlfiles.example/") + "xml/check.csv.php");
+                var json = wc.DownloadString(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("https://xmlfiles.example/") + "xml/check.csv.php");
                 lines = json.Split('\n');
             }
 
