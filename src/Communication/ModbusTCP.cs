@@ -451,8 +451,18 @@ namespace ALVOTOR.Communication
 				{
 					try
 					{
+						// A reply that came after its request had timed out is dropped before sending.
+						while (stream.DataAvailable)
+							stream.Read(readBuffer, 0, readBuffer.Length);
 						stream.Write(writeBuffer, 0, writeBuffer.Length);
 						read = stream.Read(readBuffer, 0, readBuffer.Length);
+						// A reply may come in several segments: read on up to the length in its header.
+						int part = read;
+						while (part > 0 && read < (read < 6 ? 6 : Math.Min(readBuffer.Length, 6 + (readBuffer[4] << 8 | readBuffer[5]))))
+						{
+							part = stream.Read(readBuffer, read, readBuffer.Length - read);
+							read += part;
+						}
 					}
 					catch
 					{
@@ -558,6 +568,8 @@ namespace ALVOTOR.Communication
         {
             if (client == null || client.Connected == false)
             {
+                if (client != null)
+                    client.Close();
                 try
                 {
                     client = new TcpClient();
@@ -570,6 +582,7 @@ namespace ALVOTOR.Communication
                 }
                 catch
                 {
+                    client.Close();
                     client = null;
                     return false;
                 }

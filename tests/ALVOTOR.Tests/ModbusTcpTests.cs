@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using ALVOTOR.Communication;
 using ALVOTOR.Params;
@@ -262,6 +264,54 @@ namespace ALVOTOR.Tests
             mb.Destroy();
             Assert.Equal("127.0.0.1:" + sim.Port + " OK: 3  Exception: 1  ", src.GetStateConnection());
             Assert.Equal("127.0.0.1:" + sim.Port + " Timeout: 1  ", silent.GetStateConnection());
+        }
+
+        /// <summary>The stand-in's devices behind a link that answers the first request after the
+        /// program's 100 ms time-out and sends the third reply in two segments.</summary>
+        sealed class SlowLink : LoopbackServer
+        {
+            readonly Simulator sim;
+            public SlowLink(Simulator sim) : base(0) { this.sim = sim; StartAccepting(); }
+
+            protected override void Serve(TcpClient client)
+            {
+                var stream = client.GetStream();
+                var head = new byte[7];
+                for (int n = 0; ReadExact(stream, head, 7); n++)
+                {
+                    var pdu = new byte[(head[4] << 8 | head[5]) - 1];
+                    ReadExact(stream, pdu, pdu.Length);
+                    var resp = sim.Handle(head[6], pdu);
+                    var frame = new byte[7 + resp.Length];
+                    Array.Copy(head, frame, 7);
+                    frame[5] = (byte)(resp.Length + 1);
+                    Array.Copy(resp, 0, frame, 7, resp.Length);
+                    if (n == 0) Thread.Sleep(150);
+                    stream.Write(frame, 0, n == 2 ? 9 : frame.Length);
+                    if (n == 2) { Thread.Sleep(30); stream.Write(frame, 9, frame.Length - 9); }
+                }
+            }
+        }
+
+        [Fact]
+        public async Task LateAndSegmentedRepliesKeepTheLinkInStep()
+        {
+            using var sim = new SimFixture((9, 1, 1000));
+            using var link = new SlowLink(sim.Sim);
+            var mb = ModbusTCP.GetTCPByIP("127.0.0.1", (ushort)link.Port);
+            Assert.True(mb.Create());
+            var src = new ModbusParam(mb, 1, new DeviceDef(1));
+            var type = new ParamValue(19, 0);
+            // The resent request's reply follows the late one; each later request reads its own.
+            Assert.True(await src.GetParam(type));
+            await Task.Delay(50);
+            for (int i = 0; i < 2; i++)
+            {
+                type.Value.Uint = 0;
+                Assert.True(await src.GetParam(type));
+                Assert.Equal(9, (int)type.Value.Flt);
+            }
+            mb.Destroy();
         }
     }
 }
