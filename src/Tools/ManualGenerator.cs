@@ -119,7 +119,7 @@ xmlns=""http://www.w3.org/TR/REC-html40"">
 <style><!--
 	@page
 	{
-	size:21cm 29.7cmt;  /* A4 */
+	size:21cm 29.7cm;  /* A4 */
 	margin:1cm 1cm 1cm 1cm; /* Margins: 2.5 cm on each side */
 	mso-page-orientation: portrait;
 	}
