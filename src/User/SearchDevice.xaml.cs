@@ -185,8 +185,8 @@ namespace ALVOTOR.User
                     }
 
                     bool foundedFirst = false;
-                    // The range is inclusive. If toAddress is 255, adr wraps from 255 to 0 and the
-                    // condition stays true.
+                    // The range is inclusive. The loop ends after toAddress at the foot of the body,
+                    // since at 255 adr would wrap to 0 and the condition would stay true.
                     for (byte adr = dev.fromAddress; adr <= dev.toAddress; adr++)
                     {
                         label_Address.Content = ToolFuncs.GetText("Device") + " " + adr;
@@ -292,6 +292,7 @@ namespace ALVOTOR.User
                         }
 
                         x = null;
+                        if (adr == dev.toAddress) break;
                     }
 
                     if(cancel)

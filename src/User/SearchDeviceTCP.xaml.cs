@@ -102,8 +102,8 @@ namespace ALVOTOR.User
                     ParamValue parDevice = new ParamValue(19, 0);
 
                     bool foundedFirst = false;
-                    // The range is inclusive. If toAddress is 255, the byte wraps to 0 and the
-                    // loop does not end on its own.
+                    // The range is inclusive. The loop ends after toAddress at the foot of the body,
+                    // since at 255 the byte would wrap to 0 and the condition would stay true.
                     for (byte adr = dev.fromAddress; adr <= dev.toAddress; adr++)
                     {
                         label_Address.Content = ToolFuncs.GetText("Device") + " " + adr;
@@ -201,6 +201,7 @@ namespace ALVOTOR.User
                         }
 
                         def = null;
+                        if (adr == dev.toAddress) break;
                     }
                     mb_tcp.Destroy();
 

@@ -101,7 +101,8 @@ namespace ALVOTOR.User
                 ParamValue parDevice = new ParamValue(19, 0);
                 bool foundedFirst = false;
                 // The loop condition is written as not greater than toAddress; with byte addresses
-                // and toAddress 255, adr++ would wrap to 0 and never stop.
+                // and toAddress 255, adr++ would wrap to 0, so the loop ends after toAddress at
+                // the foot of the body.
                 for (byte adr = dev.fromAddress; !(adr > dev.toAddress); adr++)
                 {
                     label_Address.Content = ToolFuncs.GetText("Device") + " " + adr;
@@ -182,6 +183,7 @@ namespace ALVOTOR.User
                     if (cancel || skip) { skip = false; break; }
 
                     def = null;
+                    if (adr == dev.toAddress) break;
                 }
                 // The PLC connection is released after every range, whether the scan finished, was
                 // skipped or cancelled.
