@@ -264,7 +264,7 @@ namespace ALVOTOR.User
                             }
                         }
 
-                        if (ok)
+                        if (ok && !founded)
                         {
                             FoundDevices.Add(new FoundDevice(){port = dev.port, device = x});
                             // Once something answers, the port is marked as open. The remaining

@@ -174,7 +174,7 @@ namespace ALVOTOR.User
                             }
                         }
 
-                        if (ok)
+                        if (ok && !founded)
                         {
                             FoundDevices.Add(new FoundDevice()
                             {

@@ -112,7 +112,7 @@ namespace ALVOTOR.User
                     bool founded = false;
 
                     // An open device with the same IP, DB and address counts as found and is added
-                    // to the list again.
+                    // to the list again, unless the list already holds it (below).
                     foreach (KeyValuePair<string, DeviceDef> openDev in openDevices)
                     {
                         if (openDev.Value.Source is ModbusParam &&
@@ -162,7 +162,7 @@ namespace ALVOTOR.User
                             }
                     }
 
-                    if (ok)
+                    if (ok && !founded)
                     {
                         FoundDevices.Add(new FoundDevice() { device = def });
                         foundedFirst = true;
