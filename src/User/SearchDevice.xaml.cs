@@ -161,6 +161,7 @@ namespace ALVOTOR.User
                     }
 
                     bool adrOne = false;
+                    byte fromAddress = dev.fromAddress, toAddress = dev.toAddress;
                     label_Address.Content = ToolFuncs.GetText("Device") + " " + adrPublic;
                     {
                         DeviceDef def = new DeviceDef(adrPublic);
@@ -171,13 +172,13 @@ namespace ALVOTOR.User
                             ActiveAddress address = new ActiveAddress();
                             if (await mbParam.GetAddress(address))
                             {
-                                // Only an address inside the requested range narrows the scan.
-                                // When it does, the loop below visits that single address and
-                                // talks to it through the public address.
+                                // Only an address inside the requested range narrows the scan at
+                                // this baud rate. When it does, the loop below visits that single
+                                // address and talks to it through the public address.
                                 if(address.Address >= dev.fromAddress && address.Address <= dev.toAddress)
                                 {
-                                    dev.fromAddress = address.Address;
-                                    dev.toAddress = address.Address;
+                                    fromAddress = address.Address;
+                                    toAddress = address.Address;
                                     adrOne = true;
                                 }
                             }
@@ -187,7 +188,7 @@ namespace ALVOTOR.User
                     bool foundedFirst = false;
                     // The range is inclusive. The loop ends after toAddress at the foot of the body,
                     // since at 255 adr would wrap to 0 and the condition would stay true.
-                    for (byte adr = dev.fromAddress; adr <= dev.toAddress; adr++)
+                    for (byte adr = fromAddress; adr <= toAddress; adr++)
                     {
                         label_Address.Content = ToolFuncs.GetText("Device") + " " + adr;
                         progressBar_Address.Value = adr;
@@ -292,7 +293,7 @@ namespace ALVOTOR.User
                         }
 
                         x = null;
-                        if (adr == dev.toAddress) break;
+                        if (adr == toAddress) break;
                     }
 
                     if(cancel)
