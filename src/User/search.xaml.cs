@@ -190,8 +190,8 @@ namespace ALVOTOR.User
         private void FindDevicesTCP(bool all)
         {
             // The parsed address and port come from the call with its second argument true, while
-            // WriteIPSettings uses false for its checks.
-            ToolFuncs.CheckIPTCP(comboBox_IP.Text, true, out string tmpIP, out ushort tmpPort);
+            // WriteIPSettings uses false for its checks. A text that does not parse opens no scan.
+            if (!ToolFuncs.CheckIPTCP(comboBox_IP.Text, true, out string tmpIP, out ushort tmpPort)) return;
             // Writing and then reading the history refreshes the drop down so the address just
             // used appears at the top.
             WriteIPSettings();
@@ -215,7 +215,7 @@ namespace ALVOTOR.User
 
         private void FindDevicesPLC(bool all)
         {
-            ToolFuncs.CheckIPPLC(comboBox_IP.Text, true, out string tmpIP, out ushort tmpDB);
+            if (!ToolFuncs.CheckIPPLC(comboBox_IP.Text, true, out string tmpIP, out ushort tmpDB)) return;
             WriteIPSettings();
             ReadIPSettings();
             SearchDevicePLC sd;
