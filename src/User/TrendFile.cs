@@ -263,10 +263,12 @@ namespace ALVOTOR.User
         /// <summary>
         /// With _folderIn null, every file of this recording moves from Folder to _folderOut and
         /// Folder then points there; otherwise every ".vt" file in _folderIn moves, whatever its
-        /// recording number. Failed moves are ignored, yet the method still returns true.
+        /// recording number. A file that cannot be moved stays where it was and false is returned;
+        /// the recording then stays unsaved in Folder.
         /// </summary>
         public bool SaveTrends(String _folderOut, String _folderIn, TrendFileWriter fw)
         {
+            bool ok = true;
             if (!Directory.Exists(_folderOut))
                 return false;
             if (_folderIn == null)
@@ -276,9 +278,9 @@ namespace ALVOTOR.User
 
                 String[] files = Directory.GetFiles(Folder);
                 // The open file cannot be moved while the writer holds it, so a running writer is
-                // paused before the moves and resumed once after them, on the newest moved file:
-                // the writer always holds the newest one, and the time stamps in the names sort
-                // by time. A stopped writer stays stopped.
+                // paused before the moves and resumed once after them, on the newest file, moved
+                // or not: the writer always holds the newest one, and the time stamps in the names
+                // sort by time. A stopped writer stays stopped.
                 bool resume = !fw.IsClosed();
                 String newest = null;
                 if (resume)
@@ -298,22 +300,25 @@ namespace ALVOTOR.User
                     int.TryParse(paths[1], out tmpD);
                     if (tmpD == FileIdentificator)
                     {
+                        String moved = System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f));
                         try
                         {
-                            String moved = System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f));
                             System.IO.File.Move(f, moved);
-                            if (newest == null || String.CompareOrdinal(moved, newest) > 0)
-                                newest = moved;
                         }
-                        catch { }
+                        catch { moved = f; ok = false; }
+                        if (newest == null || String.CompareOrdinal(System.IO.Path.GetFileName(moved), System.IO.Path.GetFileName(newest)) > 0)
+                            newest = moved;
                     }
                 }
                 if (resume && newest != null)
                     fw.ResumeStream(newest);
-                // Saved and Folder change even if some moves failed, so later sizes and deletes
-                // look in _folderOut.
-                Saved = true;
-                Folder = _folderOut;
+                // Saved and Folder change only when every move succeeded; otherwise later sizes
+                // and deletes still look in the old folder.
+                if (ok)
+                {
+                    Saved = true;
+                    Folder = _folderOut;
+                }
             }
             else
             {
@@ -331,10 +336,10 @@ namespace ALVOTOR.User
                     {
                         System.IO.File.Move(f, _folderOut + "\\" + System.IO.Path.GetFileName(f));
                     }
-                    catch { }
+                    catch { ok = false; }
                 }
             }
-            return true;
+            return ok;
         }
 
         /// <summary>
@@ -377,14 +382,13 @@ namespace ALVOTOR.User
         public void DataLoad() { Saved = true; }
 
         /// <summary>
-        /// Each call shifts the stamps: it compares the two previous calls, so the answer lags one
-        /// call behind. The first call compares the two construction stamps and is true unless
-        /// construction straddled midnight.
+        /// Each call shifts the stamps and compares the time of this call with that of the
+        /// previous one (the construction for the first call).
         /// </summary>
         public bool IsSameDay() {
-            Boolean same = (TimeA.Date == TimeB.Date);
             TimeB = TimeA;
             TimeA = DateTime.Now;
+            Boolean same = (TimeA.Date == TimeB.Date);
             return same;  
         }
 

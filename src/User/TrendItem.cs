@@ -111,7 +111,14 @@ namespace ALVOTOR.User
 
                 return _selectedItems;
             }
-            set => _selectedItems = value;
+            set
+            {
+                // A new collection gets the same handler, and the new selection recomputes Mask.
+                _selectedItems = value;
+                if (value != null)
+                    value.CollectionChanged += delegate { NotifyPropertyChanged("SelectedItems"); };
+                NotifyPropertyChanged("SelectedItems");
+            }
         }
 
         /// <summary>

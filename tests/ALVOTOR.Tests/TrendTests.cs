@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ALVOTOR.Communication;
@@ -190,6 +191,50 @@ namespace ALVOTOR.Tests
             Assert.True(tf.SaveTrends(outDir2, null, w));
             Assert.True(w.IsClosed());
             Assert.Equal(2, VtFiles(outDir2).Length);
+        }
+
+        [Fact]
+        public void SaveThatCannotMoveAFileFailsAndTheWriterGoesOnWhereItWas()
+        {
+            string tmp = Path.Combine(dir, "tmp"), outDir = Path.Combine(dir, "out");
+            Directory.CreateDirectory(outDir);
+            TrendFile tf = new TrendFile(tmp, "trend");
+            TrendFileWriter w = new TrendFileWriter(tf.GetPath(), false);
+            w.WriteStart();
+            File.WriteAllText(Path.Combine(outDir, Path.GetFileName(tf.GetPath())), "other");
+            Assert.False(tf.SaveTrends(outDir, null, w));
+            Assert.False(tf.IsSaved());
+            Assert.Equal(tmp, Path.GetDirectoryName(tf.GetPath()));
+            Assert.False(w.IsClosed());
+            w.WriteValue(1, new DateTime(2024, 5, 1, 12, 0, 0, 0), 7);
+            w.CloseStream();
+            Assert.EndsWith("v;1;2024-05-01 12:00:00.000;7\r\ns;stop\r\n", File.ReadAllText(tf.GetPath()));
+        }
+
+        [Fact]
+        public void DayChangeIsSeenOnTheFirstCallOfTheNewDay()
+        {
+            TrendFile tf = new TrendFile(dir, "trend");
+            Assert.True(tf.IsSameDay());
+            // The two previous calls were made yesterday, shortly before midnight.
+            foreach (string stamp in new[] { "TimeA", "TimeB" })
+                typeof(TrendFile).GetField(stamp, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tf, DateTime.Now.AddDays(-1));
+            Assert.False(tf.IsSameDay());
+            Assert.True(tf.IsSameDay());
+        }
+
+        [Fact]
+        public void ANewSelectionCollectionSetsTheMaskAndFollowsItsChanges()
+        {
+            TrendItem item = new TrendItem { MaskItems = new ObservableCollection<string> { "A", "B", "C" } };
+            var changed = new List<string>();
+            item.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            ObservableCollection<string> selection = new ObservableCollection<string> { "C" };
+            item.SelectedItems = selection;
+            Assert.Equal(4u, item.Mask);
+            Assert.Contains("SelectedItems", changed);
+            selection.Add("A");
+            Assert.Equal(5u, item.Mask);
         }
 
         [Fact]
