@@ -429,7 +429,7 @@ namespace ALVOTOR.User
         //Выделен параметр в дереве
         private void TreeView_Params_Selected(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            TreeViewItem item = treeView_Params.ItemContainerGenerator.ContainerFromItem(sender) as TreeViewItem;
+            TreeViewItem item = treeView_Params.ItemContainerGenerator.ContainerFromItem(e.NewValue) as TreeViewItem;
             if (item != null)
                 item.BringIntoView();
             TreeParamNode node = (TreeParamNode)treeView_Params.SelectedItem;
@@ -483,9 +483,9 @@ namespace ALVOTOR.User
                 SetAllWaiting();
                 prog = new ProgressIndikator(true);
                 // The task is started before ShowDialog, because ShowDialog blocks until SetAll
-                // closes the progress window.
+                // closes the progress window. A SetAll that has already finished has closed it.
                 Task tt = SetAll(par, all);
-                prog.ShowDialog();
+                if (!tt.IsCompleted) prog.ShowDialog();
                 await tt;
                 Communication = 0;
             }

@@ -243,7 +243,8 @@ namespace ALVOTOR.User
                     Label_State.Content = (ALVOTOR.Tools.ToolFuncs.GetText("WaitTrigger"));
                     return;
                 }
-                ok = await def.Source.SetDlogCW(2);
+                if (ok)
+                    ok = await def.Source.SetDlogCW(2);
             }
             if (ok)
                 ok = await ReadData();
@@ -1062,6 +1063,11 @@ namespace ALVOTOR.User
             short temp = activePage;
             
             DlogSaving.Visibility = Visibility.Visible;
+            // Reading pauses while the pages are shown one by one, and a read already under way
+            // is let finish first, so no page is added or dropped during the export.
+            ready = false;
+            while (Communication > 0)
+                await Task.Delay(50);
             for (int i = 0; i < pages.Count; i++)
             {
                 activePage = (short)i;
@@ -1079,7 +1085,8 @@ namespace ALVOTOR.User
                     {
                         MessageBox.Show(ALVOTOR.Tools.ToolFuncs.GetText("Unknow"), ALVOTOR.Tools.ToolFuncs.GetText("Save"), MessageBoxButton.OK, MessageBoxImage.Error);
                         // Returning here leaves the saving overlay visible and does not restore
-                        // the original page.
+                        // the original page; reading goes on again.
+                        ChangeState();
                         return;
                     }
 
@@ -1087,6 +1094,7 @@ namespace ALVOTOR.User
                     if (source == null)
                     {
                         MessageBox.Show(ALVOTOR.Tools.ToolFuncs.GetText("Unknow"), ALVOTOR.Tools.ToolFuncs.GetText("Save"), MessageBoxButton.OK, MessageBoxImage.Error);
+                        ChangeState();
                         return;
                     }
 
@@ -1131,6 +1139,7 @@ namespace ALVOTOR.User
             ShowDlog();
 
             DlogSaving.Visibility = Visibility.Collapsed;
+            ChangeState();
         }
 
         private void Button_DeletePages_Click(object sender, RoutedEventArgs e)

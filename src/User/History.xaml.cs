@@ -133,9 +133,10 @@ namespace ALVOTOR.User
             block = true;
             ProgressIndikator prog = new ProgressIndikator(true);
             prog.SetRange( new ProgressData(1, 0, ALVOTOR.Tools.ToolFuncs.GetText("ReadHistory")));
-            // The read starts before ShowDialog, which blocks until reload closes the dialog.
+            // The read starts before ShowDialog, which blocks until reload closes the dialog. A
+            // reload that has already finished has closed it.
             System.Threading.Tasks.Task task = reload(prog);
-            prog.ShowDialog();
+            if (!task.IsCompleted) prog.ShowDialog();
             await task;
             block = false;
         }
@@ -260,7 +261,7 @@ namespace ALVOTOR.User
                 {
                     // Ids that are not parameters are skipped entirely, separator included.
                     if (!def.Params.IsParam(item.Id[i])) continue;
-                    if (i != 0) data += separator;
+                    if (data != "") data += separator;
                     bool idShow = true;
                     if (item.Id[i] != Id)
                     {

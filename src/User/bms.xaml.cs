@@ -199,11 +199,10 @@ namespace ALVOTOR.User
 
             if (update || ToggleButton_CyclicUpdate.IsChecked == true)
             {
+                // Cleared before the read, so a press during the read asks for one more.
+                update = false;
                 await read();
             }
-
-            // This is cleared after the read, so one button press gives exactly one read.
-            update = false;
 
             Communication--;
             dispatcherTimer.IsEnabled = true;
@@ -439,7 +438,7 @@ namespace ALVOTOR.User
                 // paused, or when balancing is off. Otherwise the last snapshot stays, so the
                 // chart and min/max keep values taken without balancing current. The table above
                 // always shows the fresh reading.
-                bool updateCBVoltages = !ignoreCBVoltages || (balancingActive && CBisPaused);
+                bool updateCBVoltages = !ignoreCBVoltages || !balancingActive || CBisPaused;
                 // Clone gives the snapshot its own array, so later writes to CellVoltage do not
                 // change it.
                 if (updateCBVoltages) { CellVoltage_shown = (float[])CellVoltage.Clone(); }
@@ -562,6 +561,7 @@ namespace ALVOTOR.User
                 lineAnnotation_TempMax.Text = textBlock_TMAX.Text;
                 lineAnnotation_TempMax.TextColor = Colors.Blue;
                 plot_Cell.InvalidatePlot();
+                plot_Temp.InvalidatePlot();
 
                 LedComm.Template = commAll ? ToolFuncs.GetIcon("StatusOK") : ToolFuncs.GetIcon("StatusInvalid");
                 LedFail.Template = fail ? ToolFuncs.GetIcon("StatusInvalid") : ToolFuncs.GetIcon("StatusOK");
