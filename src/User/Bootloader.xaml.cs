@@ -80,7 +80,7 @@ namespace ALVOTOR.User
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
                 // If nothing is selected, the first port is picked.
-                if (comboBox_Port.SelectedIndex < 0 && !(AvailablePorts.Count < 0)) comboBox_Port.SelectedIndex = 0;
+                if (comboBox_Port.SelectedIndex < 0 && AvailablePorts.Count > 0) comboBox_Port.SelectedIndex = 0;
                 dispatcherTimer.IsEnabled = true;
             }
         }

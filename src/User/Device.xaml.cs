@@ -66,9 +66,9 @@ namespace ALVOTOR.User
         //Обновление вывода Execute - функция таймера отвечает за читку с устройства и обновление ее, так же входящий обработчик полученных данных с устройства, лучще тут же и обрабатывать принятые пакеты 
         public override async void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            // Until the first full read succeeds, initLoad is false and polling goes ahead even
-            // when Run is false. After a successful read, polling pauses whenever the device is
-            // not running.
+            // Until a full read succeeds, initLoad is false and polling goes ahead even when Run
+            // is false. After a successful read, polling pauses whenever the device is not
+            // running; a later failed read sets initLoad back to false.
             if ((initLoad && !Run) || devices.Count < 1) return; // Перед запуском устройства, подписываем (задаем) адреса для периодического мониторинга параметров 
 
             // The timer is turned off for the whole asynchronous exchange, so ticks never overlap
@@ -203,9 +203,9 @@ namespace ALVOTOR.User
                 ret = await devices[0].Source.ReadParams(par, prog);
                 if (ret) devices[0].Params.SetValues(par, ParamSource.Online);
             }
-           // initLoad becomes true only when every sada was read. One failure leaves the controls
+           // initLoad is true only when every sada was read. One failure leaves the controls
            // in their stopped state.
-           if (ret) initLoad = true;
+           initLoad = ret;
 
             prog.SetRange(new ProgressData(1, 0, ToolFuncs.GetText("ReadHistory")));
             if (ret) await devHistory.read(prog, false);

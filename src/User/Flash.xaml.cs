@@ -68,7 +68,7 @@ namespace ALVOTOR.User
                     // A failed adapter search ends the whole process once the prompt is closed.
                     Process.GetCurrentProcess().Kill();
                 }
-                if (comboBox_Port.SelectedIndex < 0 && !(AvailablePorts.Count < 0)) comboBox_Port.SelectedIndex = 0;
+                if (comboBox_Port.SelectedIndex < 0 && AvailablePorts.Count > 0) comboBox_Port.SelectedIndex = 0;
                 dispatcherTimer.IsEnabled = true;
             }
         }

@@ -169,7 +169,7 @@ namespace ALVOTOR.User
                 else res = Message.Show(msg, ToolFuncs.GetText("Open"), MessageBoxButton.OKCancel);
                 // Loading continues only on Yes. When the file has no valid connection, only
                 // OK/Cancel is offered, so the monitor is never opened in that case.
-                if (res != MessageBoxResult.Yes) return;
+                if (res != MessageBoxResult.Yes) { monitor.dispatcherTimer.Stop(); return; }
             }
             monitor.reconnectTable.AddConnections(reconnectList);
             MainWindow.AppWindow.AddItem(monitor);
@@ -555,6 +555,7 @@ namespace ALVOTOR.User
             TabControl_Monitor.SelectedIndex = 1;
             SetColumnSize();
             Run = true;
+            SetVisibility();
 
             // Opening devices can switch the active window item, so the current one is saved here
             // and restored afterward.

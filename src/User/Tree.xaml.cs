@@ -202,7 +202,7 @@ namespace ALVOTOR.User
         }
         private void TreeView_Params_Selected(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var treeViewItem = treeView_Params.ItemContainerGenerator.ContainerFromItem(sender)
+            var treeViewItem = treeView_Params.ItemContainerGenerator.ContainerFromItem(e.NewValue)
                 as TreeViewItem;
             if (treeViewItem != null)
                 treeViewItem.BringIntoView();
@@ -215,6 +215,7 @@ namespace ALVOTOR.User
             if (node.Items.Count == 0)
                 node = node.Parent;
             List<ListParamItem> items = new List<ListParamItem>();
+            ListParamItem selected = null;
             // The online poll list is rebuilt to hold only the parameters of the rows now shown.
             parList.Clear();
             foreach (TreeParamNode itemNode in node.Items)
@@ -247,9 +248,10 @@ namespace ALVOTOR.User
                 // This reselects the row of the tree node that was clicked, so the edit area
                 // matches the tree selection.
                 if (selectedId == itemNode.Id)
-                    listView_Params.SelectedItem = items.Last();
+                    selected = items.Last();
             }
             listView_Params.ItemsSource = items;
+            listView_Params.SelectedItem = selected;
             ShowValue();
             ShowEdit(false, false, selectedId, def, this, Grid_Param, controls, TextBox_ID, BitEnumOptions, SetParam);
         }

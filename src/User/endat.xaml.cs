@@ -349,7 +349,7 @@ namespace ALVOTOR.User
             foreach (EnDatData data in value)
             {
                 // Index 1 entries are read by every button, index 2 entries only by Encoder and
-                // Read all, and OEM areas only by Read all.
+                // Read all, and index 3 entries and OEM areas only by Read all.
                 if (data.index != 1) continue;
                 await ReadItem(data);
             }
@@ -372,6 +372,11 @@ namespace ALVOTOR.User
             }
             if (index == 3)
             {
+                foreach (EnDatData data in value)
+                {
+                    if (data.index != 3 || data.type != 1) continue;
+                    await ReadItem(data);
+                }
                 // The OEM entries are rebuilt on every full read. Their old rows are removed first
                 // so they are not shown twice.
                 foreach (EnDatData data in valueOEM)

@@ -578,6 +578,7 @@ namespace ALVOTOR.User
 				}
 				else if (base.def.fpgaIndex == 1)
 				{
+					textBlock_Value1_3.Text = "-";
 					textBlock_Value6_1.Text = "-";
 					textBlock_Value6_2.Text = "-";
 					textBlock_Value6_3.Text = "-";
