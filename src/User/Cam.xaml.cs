@@ -44,9 +44,9 @@ namespace ALVOTOR.User
             pc.BindMouseDown(OxyMouseButton.Right, OxyModifierKeys.None, 2, PlotCommands.ResetAt);
             MyModel.IsLegendVisible = false;
             pc.BindMouseEnter(PlotCommands.HoverTrack);
-            // Hover tracking uses WpbTrackerManipulator while the mouse is over the plot.
+            // Hover tracking uses TrackerManipulator while the mouse is over the plot.
             pc.BindMouseEnter(new DelegatePlotCommand<OxyMouseEventArgs>((view, controller, args)
-                => controller.AddHoverManipulator(view, new WpbTrackerManipulator(view), args)));
+                => controller.AddHoverManipulator(view, new TrackerManipulator(view), args)));
             PlotView1.Controller = pc;
             MyModel.Axes.Add(new LinearAxis
             {

@@ -104,7 +104,7 @@ namespace ALVOTOR.User
             controller.BindMouseEnter(PlotCommands.HoverTrack);
 
             controller.BindMouseEnter(new DelegatePlotCommand<OxyMouseEventArgs>((view, plotController, args) =>
-                    plotController.AddHoverManipulator(view, new WpbTrackerManipulator(view), args)));
+                    plotController.AddHoverManipulator(view, new TrackerManipulator(view), args)));
 
             PlotView1.Controller = controller;
 
