@@ -385,49 +385,49 @@ namespace ALVOTOR.User
 		{
 			// The panel is enabled through isUse only when the index fits fpgaBufferWords and the
 			// source has an FPGA. Otherwise read() would index past the tables.
-			if (base.def.fpgaIndex >= 0 && base.def.fpgaIndex < fpgaBufferWords.GetLength(0) && base.def.Source.useFpga)
+			if (def.fpgaIndex >= 0 && def.fpgaIndex < fpgaBufferWords.GetLength(0) && def.Source.useFpga)
 			{
-				if (fpgaBufferWords[(int)base.def.fpgaIndex, 1] == 0)
+				if (fpgaBufferWords[def.fpgaIndex, 1] == 0)
 				{
 					listView_FpgaOutRaw.Visibility = Visibility.Collapsed;
 					gridSplitter_FpgaOutRaw.Visibility = Visibility.Collapsed;
 				}
-				textBlock_Name1_1.Text = defName[(int)base.def.fpgaIndex][0];
-				textBlock_Name1_2.Text = defName[(int)base.def.fpgaIndex][1];
-				textBlock_Name1_3.Text = defName[(int)base.def.fpgaIndex][2];
-				textBlock_Name1_4.Text = defName[(int)base.def.fpgaIndex][3];
-				textBlock_Name2_1.Text = defName[(int)base.def.fpgaIndex][4];
-				textBlock_Name2_2.Text = defName[(int)base.def.fpgaIndex][5];
-				textBlock_Name2_3.Text = defName[(int)base.def.fpgaIndex][6];
-				textBlock_Name2_4.Text = defName[(int)base.def.fpgaIndex][7];
-				textBlock_Name3_1.Text = defName[(int)base.def.fpgaIndex][8];
-				textBlock_Name3_2.Text = defName[(int)base.def.fpgaIndex][9];
-				textBlock_Name3_3.Text = defName[(int)base.def.fpgaIndex][10];
-				textBlock_Name3_4.Text = defName[(int)base.def.fpgaIndex][11];
-				textBlock_Name4_1.Text = defName[(int)base.def.fpgaIndex][12];
-				textBlock_Name4_2.Text = defName[(int)base.def.fpgaIndex][13];
-				textBlock_Name4_3.Text = defName[(int)base.def.fpgaIndex][14];
-				textBlock_Name4_4.Text = defName[(int)base.def.fpgaIndex][15];
-				textBlock_Name5_1.Text = defName[(int)base.def.fpgaIndex][16];
-				textBlock_Name5_2.Text = defName[(int)base.def.fpgaIndex][17];
-				textBlock_Name5_3.Text = defName[(int)base.def.fpgaIndex][18];
-				textBlock_Name5_4.Text = defName[(int)base.def.fpgaIndex][19];
-				textBlock_Name6_1.Text = defName[(int)base.def.fpgaIndex][20];
-				textBlock_Name6_2.Text = defName[(int)base.def.fpgaIndex][21];
-				textBlock_Name6_3.Text = defName[(int)base.def.fpgaIndex][22];
-				textBlock_Name6_4.Text = defName[(int)base.def.fpgaIndex][23];
-				textBlock_Name7_1.Text = defName[(int)base.def.fpgaIndex][24];
-				textBlock_Name7_2.Text = defName[(int)base.def.fpgaIndex][25];
-				textBlock_Name7_3.Text = defName[(int)base.def.fpgaIndex][26];
-				textBlock_Name7_4.Text = defName[(int)base.def.fpgaIndex][27];
-				textBlock_Name8_1.Text = defName[(int)base.def.fpgaIndex][28];
-				textBlock_Name8_2.Text = defName[(int)base.def.fpgaIndex][29];
-				textBlock_Name8_3.Text = defName[(int)base.def.fpgaIndex][30];
-				textBlock_Name8_4.Text = defName[(int)base.def.fpgaIndex][31];
+				textBlock_Name1_1.Text = defName[def.fpgaIndex][0];
+				textBlock_Name1_2.Text = defName[def.fpgaIndex][1];
+				textBlock_Name1_3.Text = defName[def.fpgaIndex][2];
+				textBlock_Name1_4.Text = defName[def.fpgaIndex][3];
+				textBlock_Name2_1.Text = defName[def.fpgaIndex][4];
+				textBlock_Name2_2.Text = defName[def.fpgaIndex][5];
+				textBlock_Name2_3.Text = defName[def.fpgaIndex][6];
+				textBlock_Name2_4.Text = defName[def.fpgaIndex][7];
+				textBlock_Name3_1.Text = defName[def.fpgaIndex][8];
+				textBlock_Name3_2.Text = defName[def.fpgaIndex][9];
+				textBlock_Name3_3.Text = defName[def.fpgaIndex][10];
+				textBlock_Name3_4.Text = defName[def.fpgaIndex][11];
+				textBlock_Name4_1.Text = defName[def.fpgaIndex][12];
+				textBlock_Name4_2.Text = defName[def.fpgaIndex][13];
+				textBlock_Name4_3.Text = defName[def.fpgaIndex][14];
+				textBlock_Name4_4.Text = defName[def.fpgaIndex][15];
+				textBlock_Name5_1.Text = defName[def.fpgaIndex][16];
+				textBlock_Name5_2.Text = defName[def.fpgaIndex][17];
+				textBlock_Name5_3.Text = defName[def.fpgaIndex][18];
+				textBlock_Name5_4.Text = defName[def.fpgaIndex][19];
+				textBlock_Name6_1.Text = defName[def.fpgaIndex][20];
+				textBlock_Name6_2.Text = defName[def.fpgaIndex][21];
+				textBlock_Name6_3.Text = defName[def.fpgaIndex][22];
+				textBlock_Name6_4.Text = defName[def.fpgaIndex][23];
+				textBlock_Name7_1.Text = defName[def.fpgaIndex][24];
+				textBlock_Name7_2.Text = defName[def.fpgaIndex][25];
+				textBlock_Name7_3.Text = defName[def.fpgaIndex][26];
+				textBlock_Name7_4.Text = defName[def.fpgaIndex][27];
+				textBlock_Name8_1.Text = defName[def.fpgaIndex][28];
+				textBlock_Name8_2.Text = defName[def.fpgaIndex][29];
+				textBlock_Name8_3.Text = defName[def.fpgaIndex][30];
+				textBlock_Name8_4.Text = defName[def.fpgaIndex][31];
 				// Poll every 2 s. Whether a tick actually reads depends on the cyclic toggle or
 				// the one-shot update flag.
-				base.dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 2, 0);
-				base.isUse = true;
+				dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 2, 0);
+				isUse = true;
 			}
 		}
 
@@ -453,14 +453,14 @@ namespace ALVOTOR.User
 
 		public override async void dispatcherTimer_Tick(object sender, EventArgs e)
 		{
-			if (!base.ready)
+			if (!ready)
 			{
 				return;
 			}
 			// The timer is paused while the async read is awaited, so a slow read cannot overlap
 			// with the next tick. Communication is raised for the same span.
-			base.dispatcherTimer.IsEnabled = false;
-			base.Communication = base.Communication + 1;
+			dispatcherTimer.IsEnabled = false;
+			Communication++;
 			if (update || ToggleButton_CyclicUpdate.IsChecked == true)
 			{
 				await read();
@@ -468,8 +468,8 @@ namespace ALVOTOR.User
 			// Cleared even when cyclic is on, so a click made during cyclic mode does not cause an
 			// extra read later.
 			update = false;
-			base.Communication = base.Communication - 1;
-			base.dispatcherTimer.IsEnabled = true;
+			Communication--;
+			dispatcherTimer.IsEnabled = true;
 		}
 
 		private void ToggleButton_CyclicUpdate_Checked(object sender, RoutedEventArgs e)
@@ -494,13 +494,13 @@ namespace ALVOTOR.User
 		private async Task read()
 		{
 			Label_State.Content = ToolFuncs.GetText("Reading");
-			FpgaValues values = new FpgaValues(0, fpgaBufferWords[(int)base.def.fpgaIndex, 0]);
-			bool ok = await base.def.Source.ReadFpga(values, 0, null);
+			FpgaValues values = new FpgaValues(0, fpgaBufferWords[def.fpgaIndex, 0]);
+			bool ok = await def.Source.ReadFpga(values, 0, null);
 			if (ok)
 			{
 				// Version word divided by 1000 with three decimals: 1234 shows as 1.234.
 				textBlock_Value1_1.Text = $"0x{values.GetByte2(0u):X2}";
-				textBlock_Value1_2.Text = $"{(double)values.Value[7] / 1000.0:0.000}";
+				textBlock_Value1_2.Text = $"{values.Value[7] / 1000.0:0.000}";
 				textBlock_Value2_1.Text = $"0x{values.Value[0]:X4}";
 				textBlock_Value2_2.Text = $"0x{values.Value[1]:X4}";
 				textBlock_Value2_3.Text = $"0x{values.Value[2]:X4}";
@@ -513,44 +513,44 @@ namespace ALVOTOR.User
 				textBlock_Value5_1.Text = $"{values.Value[6]:D}";
 				// Shows the last word of the input buffer, whose index depends on the buffer size
 				// (223 for 224 words).
-				textBlock_Value5_2.Text = $"0x{values.Value[fpgaBufferWords[(int)base.def.fpgaIndex, 0] - 1]:X4}";
+				textBlock_Value5_2.Text = $"0x{values.Value[fpgaBufferWords[def.fpgaIndex, 0] - 1]:X4}";
 				textBlock_Value5_3.Text = $"{values.Value[5]:D}";
-				if (base.def.fpgaIndex == 0)
+				if (def.fpgaIndex == 0)
 				{
 					// High byte as integer degrees plus only bit 7 of the low byte, read as a
 					// signed 8.8 value, giving 0.5 °C steps. 0x19,0x80 gives 0x1980 = 6528 / 256 =
 					// 25.5 °C; 0xFF,0x80 gives (short)0xFF80 = -128 / 256 = -0.5 °C.
-					textBlock_Value1_3.Text = $"{(double)(short)((values.GetByte2(208u) << 8) + (values.GetByte1(208u) & 0x80)) / 256.0:0.0} °C";
-					textBlock_Value6_1.Text = $"{(double)(short)((values.GetByte2(72u) << 8) + (values.GetByte1(72u) & 0x80)) / 256.0:0.0} °C";
-					textBlock_Value6_2.Text = $"{(double)(short)((values.GetByte2(136u) << 8) + (values.GetByte1(136u) & 0x80)) / 256.0:0.0} °C";
-					textBlock_Value6_3.Text = $"{(double)(short)((values.GetByte2(200u) << 8) + (values.GetByte1(200u) & 0x80)) / 256.0:0.0} °C";
+					textBlock_Value1_3.Text = $"{(short)((values.GetByte2(208u) << 8) + (values.GetByte1(208u) & 0x80)) / 256.0:0.0} °C";
+					textBlock_Value6_1.Text = $"{(short)((values.GetByte2(72u) << 8) + (values.GetByte1(72u) & 0x80)) / 256.0:0.0} °C";
+					textBlock_Value6_2.Text = $"{(short)((values.GetByte2(136u) << 8) + (values.GetByte1(136u) & 0x80)) / 256.0:0.0} °C";
+					textBlock_Value6_3.Text = $"{(short)((values.GetByte2(200u) << 8) + (values.GetByte1(200u) & 0x80)) / 256.0:0.0} °C";
 				}
-				else if (base.def.fpgaIndex == 1)
+				else if (def.fpgaIndex == 1)
 				{
-					textBlock_Value1_3.Text = $"{(double)(short)((values.GetByte2(48u) << 8) + (values.GetByte1(48u) & 0x80)) / 256.0:0.0} °C";
+					textBlock_Value1_3.Text = $"{(short)((values.GetByte2(48u) << 8) + (values.GetByte1(48u) & 0x80)) / 256.0:0.0} °C";
 					// The & 0xFFFF reads the word as unsigned. Full scale 65535 yields the product
 					// of the two parameters; 32768 yields about half of it.
-					textBlock_Value6_1.Text = $"{(double)(values.Value[50] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX1"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC1"), 0) / 65535.0:0.0} V";
-					textBlock_Value6_2.Text = $"{(double)(values.Value[51] & 0xFFFF) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UDCAINMAX2"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_K_TUNE_UDC2"), 0) / 65535.0:0.0} V";
+					textBlock_Value6_1.Text = $"{(double)(values.Value[50] & 0xFFFF) * def.Params.GetFltValue(def.Params.DefineToId("PAR_UDCAINMAX1"), 0) * def.Params.GetFltValue(def.Params.DefineToId("PAR_K_TUNE_UDC1"), 0) / 65535.0:0.0} V";
+					textBlock_Value6_2.Text = $"{(double)(values.Value[51] & 0xFFFF) * def.Params.GetFltValue(def.Params.DefineToId("PAR_UDCAINMAX2"), 0) * def.Params.GetFltValue(def.Params.DefineToId("PAR_K_TUNE_UDC2"), 0) / 65535.0:0.0} V";
 					// Raw 32767 is zero current. Deviation from it is scaled to ±1.5 and then
 					// converted with the two parameters.
-					textBlock_Value6_3.Text = $"{((double)(values.Value[52] & 0xFFFF) - 32767.0) * 1.5 / 32767.0 / base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_UAIN_INOMDCT"), 0) * base.def.Params.GetFltValue(base.def.Params.DefineToId("PAR_NOM_IDCT"), 0):0.0} A";
+					textBlock_Value6_3.Text = $"{((values.Value[52] & 0xFFFF) - 32767.0) * 1.5 / 32767.0 / def.Params.GetFltValue(def.Params.DefineToId("PAR_UAIN_INOMDCT"), 0) * def.Params.GetFltValue(def.Params.DefineToId("PAR_NOM_IDCT"), 0):0.0} A";
 					// Unsigned word as percent of full scale: 65535 gives 100.0 %, 32768 gives
 					// 50.0 %.
-					textBlock_Value7_1.Text = $"{(double)((values.Value[53] & 0xFFFF) * 100) / 65535.0:0.0} %";
-					textBlock_Value7_2.Text = $"{(double)((values.Value[54] & 0xFFFF) * 100) / 65535.0:0.0} %";
-					double num = values.Value[55];
-					num = Math.Log(53739520.0 / num - 914.0);
-					num += 2.9971452288;
-					num = 3433.0 / num - 273.15;
-					num *= 1.2423;
-					textBlock_Value7_3.Text = $"{num:0.0} °C";
-					num = values.Value[56];
-					num = Math.Log(53739520.0 / num - 914.0);
-					num += 2.9971452288;
-					num = 3433.0 / num - 273.15;
-					num *= 1.2423;
-					textBlock_Value7_4.Text = $"{num:0.0} °C";
+					textBlock_Value7_1.Text = $"{(values.Value[53] & 0xFFFF) * 100 / 65535.0:0.0} %";
+					textBlock_Value7_2.Text = $"{(values.Value[54] & 0xFFFF) * 100 / 65535.0:0.0} %";
+					double temperature = values.Value[55];
+					temperature = Math.Log(53739520.0 / temperature - 914.0);
+					temperature += 2.9971452288;
+					temperature = 3433.0 / temperature - 273.15;
+					temperature *= 1.2423;
+					textBlock_Value7_3.Text = $"{temperature:0.0} °C";
+					temperature = values.Value[56];
+					temperature = Math.Log(53739520.0 / temperature - 914.0);
+					temperature += 2.9971452288;
+					temperature = 3433.0 / temperature - 273.15;
+					temperature *= 1.2423;
+					textBlock_Value7_4.Text = $"{temperature:0.0} °C";
 				}
 			}
 			else
@@ -569,14 +569,14 @@ namespace ALVOTOR.User
 				textBlock_Value5_1.Text = "-";
 				textBlock_Value5_2.Text = "-";
 				textBlock_Value5_3.Text = "-";
-				if (base.def.fpgaIndex == 0)
+				if (def.fpgaIndex == 0)
 				{
 					textBlock_Value1_3.Text = "-";
 					textBlock_Value6_1.Text = "-";
 					textBlock_Value6_2.Text = "-";
 					textBlock_Value6_3.Text = "-";
 				}
-				else if (base.def.fpgaIndex == 1)
+				else if (def.fpgaIndex == 1)
 				{
 					textBlock_Value1_3.Text = "-";
 					textBlock_Value6_1.Text = "-";
@@ -592,66 +592,66 @@ namespace ALVOTOR.User
 			// A new collection is built each read and swapped in as ItemsSource, so FpgaShow does
 			// not need to raise change notifications.
 			valueShow = new ObservableCollection<FpgaShow>();
-			for (uint i = 0u; i < defNameTable[(int)base.def.fpgaIndex].Length; i++)
+			for (uint i = 0u; i < defNameTable[def.fpgaIndex].Length; i++)
 			{
 				FpgaShow item = new FpgaShow();
-				item.address = defNameTable[(int)base.def.fpgaIndex][i];
+				item.address = defNameTable[def.fpgaIndex][i];
 				// A chip is shown only when its first byte is neither 0 nor 255. On a failed read,
 				// or for a row failing this test, every cell shows "-" with no colour.
-				bool flag = values.GetByte2(defOffset[(int)base.def.fpgaIndex][i]) != 0 && values.GetByte2(defOffset[(int)base.def.fpgaIndex][i]) != 255;
-				if (ok && flag)
+				bool chipPresent = values.GetByte2(defOffset[def.fpgaIndex][i]) != 0 && values.GetByte2(defOffset[def.fpgaIndex][i]) != 255;
+				if (ok && chipPresent)
 				{
-					item.RDYSTAT = $"0x{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i]):X2}";
-					item.colRDYSTAT = SetVisibility(columnName[0], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i]));
-					item.SECUVEVT = $"0x{values.GetByte1(defOffset[(int)base.def.fpgaIndex][i]):X2}";
-					item.colSECUVEVT = SetVisibility(columnName[1], values.GetByte1(defOffset[(int)base.def.fpgaIndex][i]));
-					item.GFLTEVT = $"0x{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 1):X2}";
-					item.colGFLTEVT = SetVisibility(columnName[2], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 1));
-					item.FLTEVT = $"0x{values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 1):X2}";
-					item.colFLTEVT = SetVisibility(columnName[3], values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 1));
-					item.PINSTAT = $"0x{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 2):X2}";
-					item.colPINSTAT = SetVisibility(columnName[4], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 2));
-					item.COMERRST = $"0x{values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 2):X2}";
-					item.colCOMERRST = SetVisibility(columnName[5], values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 2));
-					item.CHIPSTAT = $"0x{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 3):X2}";
-					item.colCHIPSTAT = SetVisibility(columnName[6], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 3));
-					item.EVTSTICK = $"0x{values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 3):X2}";
-					item.colEVTSTICK = SetVisibility(columnName[7], values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 3));
-					item.UV1FCNT = $"{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 4):D}";
-					item.colUV1FCNT = SetVisibility(columnName[8], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 4));
-					item.UV2FCNT = $"{values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 4):D}";
-					item.colUV2FCNT = SetVisibility(columnName[9], values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 4));
-					item.D2ECNT = $"{values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 5):D}";
-					item.colD2ECNT = SetVisibility(columnName[10], values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 5));
+					item.RDYSTAT = $"0x{values.GetByte2(defOffset[def.fpgaIndex][i]):X2}";
+					item.colRDYSTAT = SetVisibility(columnName[0], values.GetByte2(defOffset[def.fpgaIndex][i]));
+					item.SECUVEVT = $"0x{values.GetByte1(defOffset[def.fpgaIndex][i]):X2}";
+					item.colSECUVEVT = SetVisibility(columnName[1], values.GetByte1(defOffset[def.fpgaIndex][i]));
+					item.GFLTEVT = $"0x{values.GetByte2(defOffset[def.fpgaIndex][i] + 1):X2}";
+					item.colGFLTEVT = SetVisibility(columnName[2], values.GetByte2(defOffset[def.fpgaIndex][i] + 1));
+					item.FLTEVT = $"0x{values.GetByte1(defOffset[def.fpgaIndex][i] + 1):X2}";
+					item.colFLTEVT = SetVisibility(columnName[3], values.GetByte1(defOffset[def.fpgaIndex][i] + 1));
+					item.PINSTAT = $"0x{values.GetByte2(defOffset[def.fpgaIndex][i] + 2):X2}";
+					item.colPINSTAT = SetVisibility(columnName[4], values.GetByte2(defOffset[def.fpgaIndex][i] + 2));
+					item.COMERRST = $"0x{values.GetByte1(defOffset[def.fpgaIndex][i] + 2):X2}";
+					item.colCOMERRST = SetVisibility(columnName[5], values.GetByte1(defOffset[def.fpgaIndex][i] + 2));
+					item.CHIPSTAT = $"0x{values.GetByte2(defOffset[def.fpgaIndex][i] + 3):X2}";
+					item.colCHIPSTAT = SetVisibility(columnName[6], values.GetByte2(defOffset[def.fpgaIndex][i] + 3));
+					item.EVTSTICK = $"0x{values.GetByte1(defOffset[def.fpgaIndex][i] + 3):X2}";
+					item.colEVTSTICK = SetVisibility(columnName[7], values.GetByte1(defOffset[def.fpgaIndex][i] + 3));
+					item.UV1FCNT = $"{values.GetByte2(defOffset[def.fpgaIndex][i] + 4):D}";
+					item.colUV1FCNT = SetVisibility(columnName[8], values.GetByte2(defOffset[def.fpgaIndex][i] + 4));
+					item.UV2FCNT = $"{values.GetByte1(defOffset[def.fpgaIndex][i] + 4):D}";
+					item.colUV2FCNT = SetVisibility(columnName[9], values.GetByte1(defOffset[def.fpgaIndex][i] + 4));
+					item.D2ECNT = $"{values.GetByte2(defOffset[def.fpgaIndex][i] + 5):D}";
+					item.colD2ECNT = SetVisibility(columnName[10], values.GetByte2(defOffset[def.fpgaIndex][i] + 5));
 					// ADC bytes scale by 0.15165 V per count: 100 shows as 15.17 V.
-					item.ADCMVDIF = $"{(double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 6) * 0.15165:0.00} V";
-					item.colADCMVDIF = SetVisibility(columnName[11], inverted: false, (double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 6) * 0.15165);
+					item.ADCMVDIF = $"{values.GetByte1(defOffset[def.fpgaIndex][i] + 6) * 0.15165:0.00} V";
+					item.colADCMVDIF = SetVisibility(columnName[11], inverted: false, values.GetByte1(defOffset[def.fpgaIndex][i] + 6) * 0.15165);
 					// Displayed with a leading minus. The inverted overload negates the value
 					// before the range check, so Min/Max for this column are given as negative
 					// volts.
-					item.ADCMGND2 = $"-{(double)values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 6) * 0.15165:0.00} V";
-					item.colADCMGND2 = SetVisibility(columnName[12], inverted: true, (double)values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 6) * 0.15165);
-					item.ADCMVCC2 = $"{(double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 5) * 0.15165:0.00} V";
-					item.colADCMVCC2 = SetVisibility(columnName[13], inverted: false, (double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 5) * 0.15165);
+					item.ADCMGND2 = $"-{values.GetByte2(defOffset[def.fpgaIndex][i] + 6) * 0.15165:0.00} V";
+					item.colADCMGND2 = SetVisibility(columnName[12], inverted: true, values.GetByte2(defOffset[def.fpgaIndex][i] + 6) * 0.15165);
+					item.ADCMVCC2 = $"{values.GetByte1(defOffset[def.fpgaIndex][i] + 5) * 0.15165:0.00} V";
+					item.colADCMVCC2 = SetVisibility(columnName[13], inverted: false, values.GetByte1(defOffset[def.fpgaIndex][i] + 5) * 0.15165);
 					// Offset of 85 counts, then 3.2203 per count: byte 100 gives (100-85)*3.2203 =
 					// 48.3 °C.
-					item.ADCMTEMP = $"{((double)values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 7) - 85.0) * 3.2203:0.0} °C";
-					item.colADCMTEMP = SetVisibility(columnName[14], inverted: false, ((double)values.GetByte2(defOffset[(int)base.def.fpgaIndex][i] + 7) - 85.0) * 3.2203);
-					if (!defNameTable[(int)base.def.fpgaIndex][i].Contains("TMP"))
+					item.ADCMTEMP = $"{(values.GetByte2(defOffset[def.fpgaIndex][i] + 7) - 85.0) * 3.2203:0.0} °C";
+					item.colADCMTEMP = SetVisibility(columnName[14], inverted: false, (values.GetByte2(defOffset[def.fpgaIndex][i] + 7) - 85.0) * 3.2203);
+					if (!defNameTable[def.fpgaIndex][i].Contains("TMP"))
 					{
-						item.ADCMVEXT = $"{(double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 7) * 0.0112:0.00} V";
-						item.colADCMVEXT = SetVisibility(columnName[15], inverted: false, (double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 7) * 0.0112);
+						item.ADCMVEXT = $"{values.GetByte1(defOffset[def.fpgaIndex][i] + 7) * 0.0112:0.00} V";
+						item.colADCMVEXT = SetVisibility(columnName[15], inverted: false, values.GetByte1(defOffset[def.fpgaIndex][i] + 7) * 0.0112);
 					}
 					else
 					{
-						// A zero byte is replaced by one count (0.0112 V) so that 5.0 / num2 below
+						// A zero byte is replaced by one count (0.0112 V) so that the 5.0 / voltage below
 						// never divides by zero.
-						double num2 = ((flag && values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 7) != 0) ? ((double)values.GetByte1(defOffset[(int)base.def.fpgaIndex][i] + 7) * 0.0112) : 0.0112);
-						num2 = Math.Log((5.0 / num2 - 1.0) * 330.0 - 150.0);
-						num2 += 2.9971452288;
-						num2 = 3433.0 / num2 - 273.15;
-						item.ADCMVEXT = $"{num2:0.0} °C";
-						item.colADCMVEXT = SetVisibility(columnName[15], inverted: false, num2);
+						double temperature = ((chipPresent && values.GetByte1(defOffset[def.fpgaIndex][i] + 7) != 0) ? (values.GetByte1(defOffset[def.fpgaIndex][i] + 7) * 0.0112) : 0.0112);
+						temperature = Math.Log((5.0 / temperature - 1.0) * 330.0 - 150.0);
+						temperature += 2.9971452288;
+						temperature = 3433.0 / temperature - 273.15;
+						item.ADCMVEXT = $"{temperature:0.0} °C";
+						item.colADCMVEXT = SetVisibility(columnName[15], inverted: false, temperature);
 					}
 				}
 				else
@@ -696,88 +696,88 @@ namespace ALVOTOR.User
 			// The previous dump, if one is shown, becomes the reference for change marking. On the
 			// first read the reference is the collection being filled, so each byte is compared
 			// with itself and nothing is marked.
-			ObservableCollection<FpgaRawShow> observableCollection = listView_FpgaInRaw.ItemsSource as ObservableCollection<FpgaRawShow>;
-			if (observableCollection == null)
+			ObservableCollection<FpgaRawShow> previousRaw = listView_FpgaInRaw.ItemsSource as ObservableCollection<FpgaRawShow>;
+			if (previousRaw == null)
 			{
-				observableCollection = valueInRawShow;
+				previousRaw = valueInRawShow;
 			}
 			if (ok)
 			{
 				// Line i covers words i*8..i*8+7, and its address is the byte offset i*16: line 3
 				// is 0x0030. GetByte2 of a word fills the even column and GetByte1 the odd one.
-				for (uint i = 0u; i < fpgaBufferWords[(int)base.def.fpgaIndex, 0] / 8; i++)
+				for (uint i = 0u; i < fpgaBufferWords[def.fpgaIndex, 0] / 8; i++)
 				{
 					FpgaRawShow fpgaRawShow = new FpgaRawShow();
 					valueInRawShow.Add(fpgaRawShow);
-					FpgaRawShow fpgaRawShow2 = observableCollection[(int)i];
+					FpgaRawShow previousRawShow = previousRaw[(int)i];
 					fpgaRawShow.address = $"0x{i * 16:X4}";
 					for (uint j = 0u; j < 8; j++)
 					{
-						fpgaRawShow.value[(int)(j * 2)] = $"{values.GetByte2(i * 8 + j):X2}";
-						fpgaRawShow.value[(int)((int)j * 2 + 1)] = $"{values.GetByte1(i * 8 + j):X2}";
+						fpgaRawShow.value[j * 2] = $"{values.GetByte2(i * 8 + j):X2}";
+						fpgaRawShow.value[j * 2 + 1] = $"{values.GetByte1(i * 8 + j):X2}";
 						// Yellow marks a byte whose text differs from the same cell in the
 						// previous dump. After a failed read the previous cells hold "-", so the
 						// next good read marks every byte.
-						fpgaRawShow.color[(int)(j * 2)] = ((fpgaRawShow.value[(int)j * 2] == fpgaRawShow2.value[(int)j * 2]) ? Brushes.Transparent : Brushes.Yellow);
-						fpgaRawShow.color[(int)(j * 2 + 1)] = ((fpgaRawShow.value[(int)j * 2 + 1] == fpgaRawShow2.value[(int)j * 2 + 1]) ? Brushes.Transparent : Brushes.Yellow);
+						fpgaRawShow.color[j * 2] = ((fpgaRawShow.value[j * 2] == previousRawShow.value[j * 2]) ? Brushes.Transparent : Brushes.Yellow);
+						fpgaRawShow.color[j * 2 + 1] = ((fpgaRawShow.value[j * 2 + 1] == previousRawShow.value[j * 2 + 1]) ? Brushes.Transparent : Brushes.Yellow);
 					}
 				}
 			}
 			else
 			{
-				for (uint i = 0u; i < fpgaBufferWords[(int)base.def.fpgaIndex, 0] / 8; i++)
+				for (uint i = 0u; i < fpgaBufferWords[def.fpgaIndex, 0] / 8; i++)
 				{
 					FpgaRawShow fpgaRawShow = new FpgaRawShow();
 					valueInRawShow.Add(fpgaRawShow);
 					fpgaRawShow.address = $"0x{i * 16:X4}";
 					for (uint j = 0u; j < 16; j++)
 					{
-						fpgaRawShow.value[(int)j] = "-";
-						fpgaRawShow.color[(int)j] = Brushes.Transparent;
+						fpgaRawShow.value[j] = "-";
+						fpgaRawShow.color[j] = Brushes.Transparent;
 					}
 				}
 			}
 			listView_FpgaInRaw.ItemsSource = valueInRawShow;
 			// The output buffer is read only after a good input read and only where it exists. ok
 			// is overwritten here, so the status label reflects the last read attempted.
-			if (ok && fpgaBufferWords[(int)base.def.fpgaIndex, 1] != 0)
+			if (ok && fpgaBufferWords[def.fpgaIndex, 1] != 0)
 			{
-				values = new FpgaValues(0, fpgaBufferWords[(int)base.def.fpgaIndex, 1]);
-				ok = await base.def.Source.ReadFpga(values, 1, null);
+				values = new FpgaValues(0, fpgaBufferWords[def.fpgaIndex, 1]);
+				ok = await def.Source.ReadFpga(values, 1, null);
 				valueOutRawShow = new ObservableCollection<FpgaRawShow>();
-				observableCollection = listView_FpgaOutRaw.ItemsSource as ObservableCollection<FpgaRawShow>;
-				if (observableCollection == null)
+				previousRaw = listView_FpgaOutRaw.ItemsSource as ObservableCollection<FpgaRawShow>;
+				if (previousRaw == null)
 				{
-					observableCollection = valueOutRawShow;
+					previousRaw = valueOutRawShow;
 				}
 				if (ok)
 				{
-					for (uint i = 0u; i < fpgaBufferWords[(int)base.def.fpgaIndex, 1] / 8; i++)
+					for (uint i = 0u; i < fpgaBufferWords[def.fpgaIndex, 1] / 8; i++)
 					{
 						FpgaRawShow fpgaRawShow = new FpgaRawShow();
 						valueOutRawShow.Add(fpgaRawShow);
-						FpgaRawShow fpgaRawShow2 = observableCollection[(int)i];
+						FpgaRawShow previousRawShow = previousRaw[(int)i];
 						fpgaRawShow.address = $"0x{i * 16:X4}";
 						for (uint j = 0u; j < 8; j++)
 						{
-							fpgaRawShow.value[(int)(j * 2)] = $"{values.GetByte2(i * 8 + j):X2}";
-							fpgaRawShow.value[(int)((int)j * 2 + 1)] = $"{values.GetByte1(i * 8 + j):X2}";
-							fpgaRawShow.color[(int)(j * 2)] = ((fpgaRawShow.value[(int)j * 2] == fpgaRawShow2.value[(int)j * 2]) ? Brushes.Transparent : Brushes.Yellow);
-							fpgaRawShow.color[(int)(j * 2 + 1)] = ((fpgaRawShow.value[(int)j * 2 + 1] == fpgaRawShow2.value[(int)j * 2 + 1]) ? Brushes.Transparent : Brushes.Yellow);
+							fpgaRawShow.value[j * 2] = $"{values.GetByte2(i * 8 + j):X2}";
+							fpgaRawShow.value[j * 2 + 1] = $"{values.GetByte1(i * 8 + j):X2}";
+							fpgaRawShow.color[j * 2] = ((fpgaRawShow.value[j * 2] == previousRawShow.value[j * 2]) ? Brushes.Transparent : Brushes.Yellow);
+							fpgaRawShow.color[j * 2 + 1] = ((fpgaRawShow.value[j * 2 + 1] == previousRawShow.value[j * 2 + 1]) ? Brushes.Transparent : Brushes.Yellow);
 						}
 					}
 				}
 				else
 				{
-					for (uint i = 0u; i < fpgaBufferWords[(int)base.def.fpgaIndex, 1] / 8; i++)
+					for (uint i = 0u; i < fpgaBufferWords[def.fpgaIndex, 1] / 8; i++)
 					{
 						FpgaRawShow fpgaRawShow = new FpgaRawShow();
 						valueOutRawShow.Add(fpgaRawShow);
 						fpgaRawShow.address = $"0x{i * 16:X4}";
 						for (uint j = 0u; j < 16; j++)
 						{
-							fpgaRawShow.value[(int)j] = "-";
-							fpgaRawShow.color[(int)j] = Brushes.Transparent;
+							fpgaRawShow.value[j] = "-";
+							fpgaRawShow.color[j] = Brushes.Transparent;
 						}
 					}
 				}
@@ -829,11 +829,11 @@ namespace ALVOTOR.User
 			Brush result = Brushes.Transparent;
 			foreach (FpgaMonitor item in monitor)
 			{
-				if (!(item.Name == name) || !item.Use || !int.TryParse(item.Set, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var result2))
+				if (item.Name != name || !item.Use || !int.TryParse(item.Set, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var setValue))
 				{
 					continue;
 				}
-				if ((int)v == result2)
+				if (v == setValue)
 				{
 					result = Brushes.Yellow;
 					break;
@@ -854,13 +854,13 @@ namespace ALVOTOR.User
 			Brush result = Brushes.Transparent;
 			if (inverted)
 			{
-				v = 0.0 - v;
+				v = -v;
 			}
 			foreach (FpgaMonitor item in monitor)
 			{
 				if (item.Name == name && item.Use)
 				{
-					if (v >= (double)item.Min && v <= (double)item.Max)
+					if (v >= item.Min && v <= item.Max)
 					{
 						result = Brushes.LightGreen;
 						break;
