@@ -33,11 +33,11 @@ namespace ALVOTOR.User
 
         public override void Init()
         {
-            short iii;
+            short parId;
             foreach (string p in def.InfoId)                    //define parList from definition
             {
-                iii = def.Params.DefineToId(p);
-                parList.Add(new ParamValue(iii, 0));
+                parId = def.Params.DefineToId(p);
+                parList.Add(new ParamValue(parId, 0));
             }
 
             foreach (ParamValue pv in parList)
@@ -56,8 +56,8 @@ namespace ALVOTOR.User
             {
                 string name = "ZOV_ERROR";
                 if (i != 1) name += i.ToString();
-                iii = def.Params.DefineToId(name);
-                if (iii >= 0) errList.Add(new ParamValue(iii, 0));
+                parId = def.Params.DefineToId(name);
+                if (parId >= 0) errList.Add(new ParamValue(parId, 0));
                 else
                 {
                     errCount = i - 1;
@@ -69,8 +69,8 @@ namespace ALVOTOR.User
             {
                 string name = "ZOV_WARNING";
                 if (i != 1) name += i.ToString();
-                iii = def.Params.DefineToId(name);
-                if (iii >= 0) errList.Add(new ParamValue(iii, 0));
+                parId = def.Params.DefineToId(name);
+                if (parId >= 0) errList.Add(new ParamValue(parId, 0));
                 else
                 {
                     break;
@@ -136,18 +136,18 @@ namespace ALVOTOR.User
                 {
                     int errorCode = block * 32 + bit;
                     bool set = (err & (1 << bit)) != 0;
-                    int ii = 0;
+                    int pos = 0;
                     // actualError stays sorted by code, and errListVal is kept at the same
                     // positions so both lists can be indexed together.
-                    while (ii < actualError.Count && actualError[ii].code < errorCode) { ii++; }               //find possition in List
-                    if (!set && ii < actualError.Count && actualError[ii].code == errorCode)                 //Do not contain error and is in list => remove  
+                    while (pos < actualError.Count && actualError[pos].code < errorCode) { pos++; }               //find possition in List
+                    if (!set && pos < actualError.Count && actualError[pos].code == errorCode)                 //Do not contain error and is in list => remove  
                     {
-                        actualError.RemoveAt(ii);
-                        errListVal.RemoveAt(ii);
+                        actualError.RemoveAt(pos);
+                        errListVal.RemoveAt(pos);
                     }
-                    else if (set && (ii >= actualError.Count || actualError[ii].code != errorCode))          //is not in list and do contain => insert             
+                    else if (set && (pos >= actualError.Count || actualError[pos].code != errorCode))          //is not in list and do contain => insert             
                     {
-                        actualError.Insert(ii, new HomeItem
+                        actualError.Insert(pos, new HomeItem
                         {
                             code = errorCode,
                             Name = def.Params.GetStrValue(errList[block].Id, errList[block].Sada, (uint)1 << bit, ParamSource.Online, ParamFormat.Current),
@@ -159,7 +159,7 @@ namespace ALVOTOR.User
                         if (block < errCount) Desc = "E" + ((block * 32 + bit) + 1).ToString();
                         else Desc = "W" + ((block - errCount) * 32 + bit + 1).ToString();
                         // Errors without a description entry get id -1.
-                        errListVal.Insert(ii, new ParamValue((short)((errDesc.ContainsKey(Desc)) ? errDesc[Desc] : -1), 0));
+                        errListVal.Insert(pos, new ParamValue((short)((errDesc.ContainsKey(Desc)) ? errDesc[Desc] : -1), 0));
                     }
 
                 }
