@@ -155,8 +155,8 @@ namespace ALVOTOR.User
                 DeviceControl dev = item.Content as DeviceControl;
                 // Only the visible tab is made active, and only while this item is active and
                 // running. The other tabs get the run state but stay inactive.
-                bool a = (TabControl_Device.SelectedContent == dev) && Active && Run;
-                dev.SetState(Run, a);
+                bool active = (TabControl_Device.SelectedContent == dev) && Active && Run;
+                dev.SetState(Run, active);
             }
             Button_Reload.Visibility = (devices[0].Source.useUpload) ? Visibility.Visible : Visibility.Collapsed;
             Button_Save.Visibility = (Run) ? Visibility.Visible : Visibility.Collapsed;
@@ -331,13 +331,13 @@ namespace ALVOTOR.User
                     while (res)
                     {
                         res = await devices[0].Source.GetParam(parProcess);
-                        int sign = parProcess.Value.Int;
+                        int progress = parProcess.Value.Int;
                         // A negative progress value from the device means the restore failed. A
                         // value of 100 or more means it finished. Values in between are shown as a
                         // fraction, so 37 appears as 0.37 on the bar.
-                        if (sign < 0) res = false;
-                        if (sign >= 100) break;
-                        ((IProgress<double>)prog.progress).Report(sign / 100.0);
+                        if (progress < 0) res = false;
+                        if (progress >= 100) break;
+                        ((IProgress<double>)prog.progress).Report(progress / 100.0);
                     }
                     if (res)
                     {
