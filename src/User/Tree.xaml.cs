@@ -222,7 +222,7 @@ namespace ALVOTOR.User
             {
                 // Hidden parameters get an empty default and are not polled.
                 string def_value = def.Params.IsShow(itemNode.Id) ?
-                     def.Params.GetStrValueFull((short)itemNode.Id, 0, ParamSource.Default, ParamFormat.Current)
+                     def.Params.GetStrValueFull(itemNode.Id, 0, ParamSource.Default, ParamFormat.Current)
                     :"";
                 items.Add(new ListParamItem()
                 {
@@ -266,7 +266,7 @@ namespace ALVOTOR.User
                     // Parameters stored once fill only the first set column; the other columns
                     // keep their empty strings.
                     for (short sada = 0; sada < cnt; sada++)
-                        item[sada] = def.Params.GetStrValueFull((short)item.Id, sada, ParamSource.Online, ParamFormat.Current);
+                        item[sada] = def.Params.GetStrValueFull(item.Id, sada, ParamSource.Online, ParamFormat.Current);
                 }
             }
             // The list is only filled for read-only bit enums, so only those checkboxes follow the
@@ -317,22 +317,22 @@ namespace ALVOTOR.User
                 devParams[sada].def = def;
                 devParams[sada].value = def.Params.GetValue(Id, sada, ParamSource.Online);
             }
-            bool sameSets = false;
-            bool sameMaster = false;
+            bool setsDiffer = false;
+            bool mastersDiffer = false;
             bool notEnum = true;
             bool computeHeight = true;
             for (short sada = 0; sada < maxSada; sada++)
             {
-                // sameSets and sameMaster become true when any set differs from set 0, whether in
+                // setsDiffer and mastersDiffer become true when any set differs from set 0, whether in
                 // the shown text or in its master.
                 if (strVal[0] != strVal[sada])
-                    sameSets = true;
+                    setsDiffer = true;
                 if (master[0] != master[sada])
-                    sameMaster = true;
+                    mastersDiffer = true;
             }
             // When all sets agree, only one row is built, and writing it goes to every set through
             // the write-all path.
-            if (noEdit || !sameSets && !sameMaster && !showSets)
+            if (noEdit || !setsDiffer && !mastersDiffer && !showSets)
                 maxSada = 1;
             for (short sada = 0; sada < maxSada; sada++)
             {
@@ -399,7 +399,7 @@ namespace ALVOTOR.User
                     tb.Tag = devParams[sada];
                     // With per-set rows, Enter writes only that row's set; with a single shared
                     // row, Enter writes the same value to every set.
-                    if (IsOneSet || sameSets || sameMaster || showSets)
+                    if (IsOneSet || setsDiffer || mastersDiffer || showSets)
                         tb.KeyDown += delegate (object sender, KeyEventArgs e)
                      {
                          if (e.Key == Key.Return)
@@ -433,7 +433,7 @@ namespace ALVOTOR.User
                 }
                 // When the masters differ, an empty label is still added, which keeps the row
                 // columns aligned.
-                if (path != "" | sameMaster)
+                if (path != "" | mastersDiffer)
                 {
                     Label lb = new Label();
                     lb.Content = path;
@@ -466,7 +466,7 @@ namespace ALVOTOR.User
                     };
                     Grid_Param.Children.Add(bt);
                 }
-                if (IsOneSet || sameSets || sameMaster || showSets)
+                if (IsOneSet || setsDiffer || mastersDiffer || showSets)
                 {
                     var bt = new Button();
                     // The number is only added when there are several sets, and it is 1-based.
@@ -517,7 +517,7 @@ namespace ALVOTOR.User
                 }
                 // "SetAll" appears once, on the first row, and only when every set shares the same
                 // master.
-                if (!IsOneSet && !sameMaster && sada == 0)
+                if (!IsOneSet && !mastersDiffer && sada == 0)
                 {
                     var bt = new Button();
                     bt.Content = ToolFuncs.GetText("SetAll");
@@ -532,7 +532,7 @@ namespace ALVOTOR.User
                 }
                 // "DivideSets" appears only while a single shared row is shown. It rebuilds the
                 // editor with one row per set.
-                if (!IsOneSet && !showSets && !sameMaster && !sameSets && sada == 0)
+                if (!IsOneSet && !showSets && !mastersDiffer && !setsDiffer && sada == 0)
                 {
                     var bt = new Button();
                     bt.Content = ToolFuncs.GetText("DivideSets");
@@ -548,7 +548,7 @@ namespace ALVOTOR.User
             }
             // All rows except the last are sized to their content, so the last row takes the
             // remaining height.
-            if (computeHeight && ((sameMaster && notEnum) || (!sameMaster && maxSada > 1)))
+            if (computeHeight && ((mastersDiffer && notEnum) || (!mastersDiffer && maxSada > 1)))
             {
                 for (short sada = 0; sada < maxSada - 1; sada++)
                     Grid_Param.RowDefinitions[sada].Height = new GridLength(0, GridUnitType.Auto);
@@ -556,7 +556,7 @@ namespace ALVOTOR.User
             short rowSpan = 1;
             // Normally one description box spans every row. Separate boxes, one per set, are made
             // only when the masters differ and a row holds an enum or a bit enum.
-            if (!sameMaster || (notEnum && computeHeight))
+            if (!mastersDiffer || (notEnum && computeHeight))
             {
                 rowSpan = maxSada;
                 maxSada = 1;
@@ -823,7 +823,7 @@ namespace ALVOTOR.User
             OldText = searchText;
             // Empty text still records OldText, so the next non-empty search starts from the top.
             if (searchText == "")
-                return; ;
+                return;
             string search = ToolFuncs.ReplaceNational(searchText.Trim()).ToLower();
             // Text that parses as a short also matches a node by its Id, in addition to the name
             // match.
