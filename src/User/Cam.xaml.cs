@@ -155,7 +155,7 @@ namespace ALVOTOR.User
         private async void Button_Paste_Click(object sender, RoutedEventArgs e)
         {
             List<string> msg = new List<string>();
-            bool ret = false;
+            bool writeFailed = false;
             // The grid is prefilled with the current Online values, so angles or cams the
             // clipboard leaves out are written back unchanged. Only pasted cells replace them.
             double[,] value = new double[MAX_ANGLE, MAX_CAMS];
@@ -215,19 +215,18 @@ namespace ALVOTOR.User
                 if (res != MessageBoxResult.Yes)
                     return;
             }
-            Value_ val = new Value_();
             for (Int16 c = 0; c < MAX_CAMS; c++)
             {
                 ParamValues par = new ParamValues(idCam, c, MAX_ANGLE);
                 for (Int16 a = 0; a < MAX_ANGLE; a++)
                     par.Values[a].Flt = (float)value[a, c];
-                // All four cams are always written, even if one write fails. ret only records that
+                // All four cams are always written, even if one write fails. writeFailed only records that
                 // at least one failure happened. The values go straight to the parameters, not
                 // through the upload cache that only PAR_MOVE applies.
                 if (!await def.Source.WriteParams(par, null, false))
-                    ret = true;
+                    writeFailed = true;
             }
-            if (ret)
+            if (writeFailed)
                 System.Windows.MessageBox.Show(ToolFuncs.GetText("WriteError"), ToolFuncs.GetText("ImportCam"), MessageBoxButton.OK, MessageBoxImage.Hand);
             // This line runs whether or not any write failed.
             device.Changing = true;
@@ -348,9 +347,8 @@ namespace ALVOTOR.User
         private void ColorPicker_ColorChanged(object sender, RoutedPropertyChangedEventArgs<System.Windows.Media.Color> e)
         {
             ColorPicker p = (ColorPicker)sender;
-            Type t = typeof(OxyColor);
             LineSeries s = (LineSeries)p.DataContext;
-            s.Color = (OxyColor)new OxyColorConverter().ConvertBack((object)e.NewValue, t, null, null);
+            s.Color = (OxyColor)new OxyColorConverter().ConvertBack(e.NewValue, typeof(OxyColor), null, null);
             MyModel.InvalidatePlot(false);
         }
     }
