@@ -116,10 +116,10 @@ namespace ALVOTOR.User
 
             for (int i = 0; i < def.dlog.Count; i++)
             {
-                Color temp = (Color)picker.Picker.Items[i];
-                OxyColor temp2 = OxyColor.FromRgb(temp.R, temp.G, temp.B);
-                MyModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Key = "Y" + i.ToString(), PositionTier = i, AxislineThickness = 2, AxislineStyle = LineStyle.Solid, TextColor = temp2, AxislineColor = temp2, TicklineColor = temp2 });
-                LineSeries ser = new LineSeries { Title = "Dlog" + (i + 1).ToString(), TrackerFormatString = "{0:0.#####}", YAxisKey = MyModel.Axes[2 + i].Key, Color = temp2, Tag = i };
+                Color color = (Color)picker.Picker.Items[i];
+                OxyColor oxyColor = OxyColor.FromRgb(color.R, color.G, color.B);
+                MyModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Key = "Y" + i.ToString(), PositionTier = i, AxislineThickness = 2, AxislineStyle = LineStyle.Solid, TextColor = oxyColor, AxislineColor = oxyColor, TicklineColor = oxyColor });
+                LineSeries ser = new LineSeries { Title = "Dlog" + (i + 1).ToString(), TrackerFormatString = "{0:0.#####}", YAxisKey = MyModel.Axes[2 + i].Key, Color = oxyColor, Tag = i };
                 MyModel.Series.Add(ser);
 
                 AxisControl axsControl = new AxisControl();
@@ -410,16 +410,16 @@ namespace ALVOTOR.User
         /// </summary>
         public static void AxesVisibility(Dlog dataContext)
         {
-            var temp = false;
+            var used = false;
             foreach (var axis in dataContext.MyModel.Axes)
             {
-                temp = false;
+                used = false;
                 for (int i = 0; i < dataContext.def.dlog.Count; i++)
                 {
                     var ser = dataContext.MyModel.Series[i] as LineSeries;
                     if ((axis.Key == ser.YAxisKey) && ser.IsVisible)
                     {
-                        temp = true;
+                        used = true;
                         break;
                     }
 
@@ -429,7 +429,7 @@ namespace ALVOTOR.User
                 {
 
                 }
-                else if (temp)
+                else if (used)
                     axis.IsAxisVisible = true;
                 else
                     axis.IsAxisVisible = false;
@@ -1060,7 +1060,7 @@ namespace ALVOTOR.User
 
             // The page being viewed is kept so it can be restored once every page has been
             // rendered and saved.
-            short temp = activePage;
+            short shownPage = activePage;
             
             DlogSaving.Visibility = Visibility.Visible;
             // Reading pauses while the pages are shown one by one, and a read already under way
@@ -1134,7 +1134,7 @@ namespace ALVOTOR.User
                 }
             }
 
-            activePage = temp;
+            activePage = shownPage;
             ShowState();
             ShowDlog();
 
@@ -1229,16 +1229,15 @@ namespace ALVOTOR.User
         private void ColorPicker_ColorChanged(object sender, RoutedPropertyChangedEventArgs<Color> e)
         {
             ColorPicker picker = sender as ColorPicker;
-            Type temp = typeof(OxyPlot.OxyColor);
             var ser = picker.DataContext as LineSeries;
 
             // The new color is also applied to the series' Y axis, so the axis keeps matching its
             // line.
             ser.Color = (OxyColor)(new OxyColorConverter().ConvertBack(e.NewValue, typeof(OxyColor), null, null));
-            var temp3 = ser.YAxis;
-            temp3.TextColor = ser.Color;
-            temp3.AxislineColor = ser.Color;
-            temp3.TicklineColor = ser.Color;
+            var yAxis = ser.YAxis;
+            yAxis.TextColor = ser.Color;
+            yAxis.AxislineColor = ser.Color;
+            yAxis.TicklineColor = ser.Color;
 
             MyModel.InvalidatePlot(false);
         }
