@@ -889,11 +889,11 @@ namespace ALVOTOR.User
                 using (StreamWriter sw = new StreamWriter(saveFileDialog.FileName, false, new UTF8Encoding(true)))
                 {
                     sw.WriteLine("- DLOGS - PAGE {0} -", activePage + 1);
-                    string sTemp = "Date;Time;Number;";
+                    string header = "Date;Time;Number;";
                     for (int i = 0; i < def.dlog.Count; i++)
-                        sTemp += "Dlog" + (i + 1).ToString() + ";";
+                        header += "Dlog" + (i + 1).ToString() + ";";
 
-                    sw.WriteLine(sTemp);
+                    sw.WriteLine(header);
 
                     WriteCSVData(activePage, sw);
 
@@ -929,11 +929,11 @@ namespace ALVOTOR.User
                 using (StreamWriter sw = new StreamWriter(saveFileDialog.FileName, false, new UTF8Encoding(true)))
                 {
                     sw.WriteLine("- DLOGS -");
-                    string sTemp = "Date;Time;Number;";
+                    string header = "Date;Time;Number;";
                     for (int i = 0; i < def.dlog.Count; i++)
-                        sTemp += "Dlog" + (i + 1).ToString() + ";";
+                        header += "Dlog" + (i + 1).ToString() + ";";
 
-                    sw.WriteLine(sTemp);
+                    sw.WriteLine(header);
 
                     for (int j = 0; j < pages.Count; j++)
                     {
@@ -956,28 +956,28 @@ namespace ALVOTOR.User
         {
             for (int i = 0; i < def.dlog.Length; i++)
             {
-                string temp = "";
+                string line = "";
 
-                temp += pages[page].date.ToString("d", ParamsColection.GetCulture(ParamFormat.Save)) + ";";
-                temp += pages[page].date.ToString("t", ParamsColection.GetCulture(ParamFormat.Save)) + ";";
-                temp += i.ToString() + ";";
+                line += pages[page].date.ToString("d", ParamsColection.GetCulture(ParamFormat.Save)) + ";";
+                line += pages[page].date.ToString("t", ParamsColection.GetCulture(ParamFormat.Save)) + ";";
+                line += i.ToString() + ";";
 
                 for (int j = 0; j < def.dlog.Count; j++)
                 {
                     if ((def.dlog.type == DLOG_TYPE.FLOAT32) || ((def.dlog.type == DLOG_TYPE.VALUE) && (pages[page].type[j] == DLOG_VAR.FLOAT)))
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save), "{0};", pages[page].data[j].value[i].Flt);
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save), "{0};", pages[page].data[j].value[i].Flt);
                     else if ((def.dlog.type == DLOG_TYPE.INT32) || ((def.dlog.type == DLOG_TYPE.VALUE) && (pages[page].type[j] == DLOG_VAR.I32)))
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Int);
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Int);
                     else if ((def.dlog.type == DLOG_TYPE.VALUE) && (pages[page].type[j] == DLOG_VAR.U32))
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Uint);
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Uint);
                     else if ((def.dlog.type == DLOG_TYPE.VALUE) && (pages[page].type[j] == DLOG_VAR.I16))
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", (short)(pages[page].data[j].value[i].Uint & 0xFFFF));
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", (short)(pages[page].data[j].value[i].Uint & 0xFFFF));
                     else if ((def.dlog.type == DLOG_TYPE.VALUE) && (pages[page].type[j] == DLOG_VAR.U16))
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", (ushort)(pages[page].data[j].value[i].Uint & 0xFFFF));
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", (ushort)(pages[page].data[j].value[i].Uint & 0xFFFF));
                     else
-                        temp += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Int);
+                        line += string.Format(ParamsColection.GetCulture(ParamFormat.Save),"{0};", pages[page].data[j].value[i].Int);
                 }
-                sw.WriteLine(temp);
+                sw.WriteLine(line);
 
 
             }
