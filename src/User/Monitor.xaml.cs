@@ -385,7 +385,7 @@ namespace ALVOTOR.User
             it.Id = Id;
             it.Name = it.dev.Params.GetName(it.Id);
             // The value starts formatted with index 0 until the first tick reads the real state.
-            it.ParamValue = it.dev.Params.GetStrValueFull(it.Id, (short)0, ParamSource.Online, ParamFormat.Current, false);
+            it.ParamValue = it.dev.Params.GetStrValueFull(it.Id, 0, ParamSource.Online, ParamFormat.Current, false);
             it.BckgColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#00000000");
 
             items.Add(it);
@@ -415,10 +415,10 @@ namespace ALVOTOR.User
         {
             foreach (var it in delItems)
             {
-                bool remove = false;
+                bool used = false;
                 // A device stays registered while any remaining item still uses it.
-                foreach (var item in items) if (item.dev == it.dev) remove = true;
-                if (!remove && devices.Contains(it.dev)) devices.RemoveDevice(it.dev);
+                foreach (var item in items) if (item.dev == it.dev) used = true;
+                if (!used && devices.Contains(it.dev)) devices.RemoveDevice(it.dev);
             }
             // An empty monitor is not treated as having unsaved changes.
             if (delItems.Count != 0) Changing = items.Count > 0;
@@ -559,7 +559,7 @@ namespace ALVOTOR.User
 
             // Opening devices can switch the active window item, so the current one is saved here
             // and restored afterward.
-            var c = MainWindow.AppWindow.GetActual();
+            var current = MainWindow.AppWindow.GetActual();
             if (reconnectTable.CheckBox_OpenDevices.IsChecked == true)
             {
                 foreach (var dev in devices)
@@ -567,7 +567,7 @@ namespace ALVOTOR.User
                     MainWindow.AppWindow.OpenDevice(dev);
                 }
             }
-            MainWindow.AppWindow.SetActual(c);
+            MainWindow.AppWindow.SetActual(current);
 
             // After loading, unsaved changes come only from edits made in the reconnect table.
             Changing = reconnectTable.changed;

@@ -226,7 +226,7 @@ namespace ALVOTOR.User
             trendFile.numOfFiles = 1;
             TabControl_Trend.SelectedIndex = 1;
 
-            var c = MainWindow.AppWindow.GetActual();
+            var current = MainWindow.AppWindow.GetActual();
             if (reconnectTable.CheckBox_OpenDevices.IsChecked == true)
             {
                 foreach (var dev in devices)
@@ -234,7 +234,7 @@ namespace ALVOTOR.User
                     MainWindow.AppWindow.OpenDevice(dev);
                 }
             }
-            MainWindow.AppWindow.SetActual(c);
+            MainWindow.AppWindow.SetActual(current);
             SetVisibility();
             if (runLoaded) Button_Start_Click(null, null);
         }
