@@ -75,8 +75,8 @@ namespace ALVOTOR.User
                     FtdiPort.GetAvailables(AvailablePorts, false);
                 } catch
                 {
-                    SearchFTDIExceptionPrompt cc = new SearchFTDIExceptionPrompt();
-                    cc.ShowDialog();
+                    SearchFTDIExceptionPrompt prompt = new SearchFTDIExceptionPrompt();
+                    prompt.ShowDialog();
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
                 // If nothing is selected, the first port is picked.

@@ -18,7 +18,7 @@ using static System.Windows.Media.Brushes;
 
 namespace ALVOTOR.User
 {
-    public partial class Search : Item, System.Windows.Markup.IComponentConnector
+    public partial class Search : Item
     {
         /// <summary>
         /// Bound to comboBox_Port and refilled in place by the timer, so the combo box keeps its
@@ -69,8 +69,8 @@ namespace ALVOTOR.User
                 }
                 catch
                 {
-                    SearchFTDIExceptionPrompt tmp = new SearchFTDIExceptionPrompt();
-                    tmp.ShowDialog();
+                    SearchFTDIExceptionPrompt prompt = new SearchFTDIExceptionPrompt();
+                    prompt.ShowDialog();
                     Process.GetCurrentProcess().Kill();
                 }
 
@@ -124,18 +124,18 @@ namespace ALVOTOR.User
 
             ips = ips.Where(x => !string.IsNullOrEmpty(x)).ToArray<string>();
 
-            string tmp = comboBox_IP.Text;
+            string history = comboBox_IP.Text;
             // Only the first five older entries are checked, so with the new one at most six are
             // kept; older entries that no longer parse are dropped, not replaced.
             for (int i = 0; (i < ips.Length) && (i < 5); i++)
             {
                 if (ToolFuncs.CheckIPTCP(ips[i], false, out tmpIP, out tmpPort) ||
                     ToolFuncs.CheckIPPLC(ips[i], false, out tmpIP, out tmpSlot))
-                    tmp = tmp + "|" + ips[i];
+                    history = history + "|" + ips[i];
             }
             // The value is set on Settings.Default but not saved here, so it persists only if Save
             // is called elsewhere.
-            ALVOTOR.Properties.Settings.Default.IPHistory = tmp;
+            ALVOTOR.Properties.Settings.Default.IPHistory = history;
         }
 
         /// <summary>
@@ -281,9 +281,9 @@ namespace ALVOTOR.User
 
         private void button_OpenSelected_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            foreach (Object obj in DataGrid_Devices.SelectedItems)
+            foreach (Object item in DataGrid_Devices.SelectedItems)
             {
-                FoundDevice device = obj as FoundDevice;
+                FoundDevice device = item as FoundDevice;
                 if (device != null) MainWindow.AppWindow.OpenDevice(device.device);
             }
         }
@@ -291,9 +291,9 @@ namespace ALVOTOR.User
         private void button_OpenSynchro_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             List<DeviceDef> devices = new List<DeviceDef>();
-            foreach (Object obj in DataGrid_Devices.SelectedItems)
+            foreach (Object item in DataGrid_Devices.SelectedItems)
             {
-                FoundDevice device = obj as FoundDevice;
+                FoundDevice device = item as FoundDevice;
                 if (device != null) devices.Add(device.device);
             }
             // A synchronised view is only created when at least one selected row holds a device.
