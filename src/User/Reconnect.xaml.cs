@@ -234,9 +234,9 @@ namespace ALVOTOR.User
                 ComPort com = AvailablePorts.Count > 0 ? AvailablePorts[0] : null;
                 if (a.connectType == CONNECT_TYPE.COM)
                 {
-                    string com1 = ToolFuncs.GetCOM(a.connect);
+                    string comName = ToolFuncs.GetCOM(a.connect);
                     foreach (var c in AvailablePorts)
-                        if (c.Name.ToUpper() == com1)
+                        if (c.Name.ToUpper() == comName)
                             com = c;
                 }
 
@@ -303,13 +303,13 @@ namespace ALVOTOR.User
             }
             catch { };
 
-            SearchDevicePLC sd1 = new SearchDevicePLC(null);
+            SearchDevicePLC sdPlc = new SearchDevicePLC(null);
             foreach (ReconnectTable rc in listTable)
             {
                 if (rc.reconnectType == CONNECT_TYPE.PLC)
                 {
                     ToolFuncs.CheckIPPLC(rc.reconnectIP, true, out string IP_, out ushort DB_);
-                    sd1.SearchedDevices.Add(new SearchedDevicePLC()
+                    sdPlc.SearchedDevices.Add(new SearchedDevicePLC()
                     {
                         IP = IP_,
                         DB = DB_,
@@ -320,17 +320,17 @@ namespace ALVOTOR.User
             }
             try
             {
-                sd1.ShowDialog();
+                sdPlc.ShowDialog();
             }
             catch { };
 
-            SearchDeviceTCP sd2 = new SearchDeviceTCP(null);
+            SearchDeviceTCP sdTcp = new SearchDeviceTCP(null);
             foreach (ReconnectTable rc in listTable)
             {
                 if (rc.reconnectType == CONNECT_TYPE.TCP)
                 {
                     ToolFuncs.CheckIPTCP(rc.reconnectIP, true, out string IP_, out ushort port_);
-                    sd2.SearchedDevices.Add(new SearchedDeviceTCP()
+                    sdTcp.SearchedDevices.Add(new SearchedDeviceTCP()
                     {
                         IP = IP_,
                         port = port_,
@@ -341,15 +341,15 @@ namespace ALVOTOR.User
             }
             try
             {
-                sd2.ShowDialog();
+                sdTcp.ShowDialog();
             }
             catch { };
 
             foreach (FoundDevice fd in sd.FoundDevices)
                 foundDevices.Add(fd);
-            foreach (FoundDevice fd in sd1.FoundDevices)
+            foreach (FoundDevice fd in sdPlc.FoundDevices)
                 foundDevices.Add(fd);
-            foreach (FoundDevice fd in sd2.FoundDevices)
+            foreach (FoundDevice fd in sdTcp.FoundDevices)
                 foundDevices.Add(fd);
 
             bool changed = false;
@@ -471,7 +471,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.PLC || rc.AllAddress)//не искать по SN, может измениться АДРЕС
                     continue;
-                foreach (FoundDevice fd in sd1.FoundDevices)
+                foreach (FoundDevice fd in sdPlc.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && rc.reconnectIP == fd.connectionName
@@ -489,7 +489,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.PLC)
                     continue;
-                foreach (FoundDevice fd in sd1.FoundDevices)
+                foreach (FoundDevice fd in sdPlc.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && ToolFuncs.GetIPPLC(rc.reconnectIP) == ToolFuncs.GetIPPLC(fd.connectionName)
@@ -509,7 +509,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.PLC || rc.AllAddress)//не искать по SN, может измениться АДРЕС
                     continue;
-                foreach (FoundDevice fd in sd1.FoundDevices)
+                foreach (FoundDevice fd in sdPlc.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && rc.Address == fd.device.Address
@@ -528,7 +528,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.PLC)
                     continue;
-                foreach (FoundDevice fd in sd1.FoundDevices)
+                foreach (FoundDevice fd in sdPlc.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         )
@@ -549,7 +549,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.TCP || rc.AllAddress)//не искать по SN, может измениться АДРЕС
                     continue;
-                foreach (FoundDevice fd in sd2.FoundDevices)
+                foreach (FoundDevice fd in sdTcp.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && rc.reconnectIP == fd.connectionName
@@ -567,7 +567,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.TCP)
                     continue;
-                foreach (FoundDevice fd in sd2.FoundDevices)
+                foreach (FoundDevice fd in sdTcp.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && ToolFuncs.GetIPPLC(rc.reconnectIP) == ToolFuncs.GetIPPLC(fd.connectionName)
@@ -587,7 +587,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.TCP || rc.AllAddress)//не искать по SN, может измениться АДРЕС
                     continue;
-                foreach (FoundDevice fd in sd2.FoundDevices)
+                foreach (FoundDevice fd in sdTcp.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         && rc.Address == fd.device.Address
@@ -606,7 +606,7 @@ namespace ALVOTOR.User
             {
                 if (rc.ok || rc.reconnectType != CONNECT_TYPE.TCP)
                     continue;
-                foreach (FoundDevice fd in sd2.FoundDevices)
+                foreach (FoundDevice fd in sdTcp.FoundDevices)
                 {
                     if ((!fd.ok) && rc.device == fd.device.Name
                         )

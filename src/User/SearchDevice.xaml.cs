@@ -193,7 +193,7 @@ namespace ALVOTOR.User
                         label_Address.Content = ToolFuncs.GetText("Device") + " " + adr;
                         progressBar_Address.Value = adr;
 
-                        DeviceDef x = null;
+                        DeviceDef def = null;
                         bool ok = false;
                         bool founded = false;
 
@@ -207,7 +207,7 @@ namespace ALVOTOR.User
                                 if ((((openDev.Value.Source as ModbusParam).mb as ModbusRTU).port == port)
                                     && (openDev.Value.Address == adr))
                                 {
-                                    x = openDev.Value;
+                                    def = openDev.Value;
                                     ok = true;
                                     break;
                                 }
@@ -224,7 +224,7 @@ namespace ALVOTOR.User
                                 if ((((foundDev.device.Source as ModbusParam).mb as ModbusRTU).port == port)
                                     && (foundDev.device.Address == adr))
                                 {
-                                    x = foundDev.device;
+                                    def = foundDev.device;
                                     founded = true;
                                     break;
                                 }
@@ -233,32 +233,32 @@ namespace ALVOTOR.User
 
                         if (!ok && !founded)
                         {
-                            x = new DeviceDef(adr);
+                            def = new DeviceDef(adr);
                             ModbusRTU rtu = new ModbusRTU(port);
                             IParamWork mbParam;
                             if (adrOne)
-                                mbParam = new ModbusParamFile2(rtu, adrPublic, x);
+                                mbParam = new ModbusParamFile2(rtu, adrPublic, def);
                             else
-                                mbParam = new ModbusParamFile(rtu, adr, x);
+                                mbParam = new ModbusParamFile(rtu, adr, def);
                             
                             if (await mbParam.GetParam(parDevice))
                             {
                                 // The type code comes back as a float and is truncated to UInt16
                                 // before lookup. A code with no matching definition counts as not
                                 // found.
-                                if (x.FindDevice((UInt16)parDevice.Value.Flt))
+                                if (def.FindDevice((UInt16)parDevice.Value.Flt))
                                 {
-                                    ParamValue parVersion = new ParamValue(x.VersionId, 0);
+                                    ParamValue parVersion = new ParamValue(def.VersionId, 0);
                                     if (await mbParam.GetParam(parVersion))
                                     {
                                         // A decimal version is scaled to thousandths and rounded.
                                         // For example 1.2345 becomes 1235. A hex version is taken
                                         // as the raw integer.
-                                        x.Version = (x.VersionHex) ? parVersion.Value.Int : (int)(parVersion.Value.Flt * 1000 + 0.5);
+                                        def.Version = (def.VersionHex) ? parVersion.Value.Int : (int)(parVersion.Value.Flt * 1000 + 0.5);
                                         ok = true;
-                                        if (x.VersionParam2 != 0 && x.Version >= x.VersionParam2)
+                                        if (def.VersionParam2 != 0 && def.Version >= def.VersionParam2)
                                         {
-                                            mbParam = new ModbusParamFile2(rtu, (mbParam as ModbusParam).Address, x);
+                                            mbParam = new ModbusParamFile2(rtu, (mbParam as ModbusParam).Address, def);
                                         }
                                     }
                                 }
@@ -267,7 +267,7 @@ namespace ALVOTOR.User
 
                         if (ok && !founded)
                         {
-                            FoundDevices.Add(new FoundDevice(){port = dev.port, device = x});
+                            FoundDevices.Add(new FoundDevice(){port = dev.port, device = def});
                             // Once something answers, the port is marked as open. The remaining
                             // baud rates then run only if they equal the port's current rate.
                             port.Create();
@@ -292,7 +292,7 @@ namespace ALVOTOR.User
                             break;
                         }
 
-                        x = null;
+                        def = null;
                         if (adr == toAddress) break;
                     }
 

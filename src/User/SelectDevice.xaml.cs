@@ -36,12 +36,12 @@ namespace ALVOTOR.User
         public void Filter(DeviceDef dev, Int16 id)
         {
             devicesShow.Clear();
-            foreach (KeyValuePair<string, DeviceDef> b in devicesAll)
+            foreach (KeyValuePair<string, DeviceDef> pair in devicesAll)
             {
-                if (b.Value.type == dev.type
-                     && b.Value.Params.IsParam(id)
-                     && (b.Value != dev))
-                    devicesShow.Add(b.Value);
+                if (pair.Value.type == dev.type
+                     && pair.Value.Params.IsParam(id)
+                     && (pair.Value != dev))
+                    devicesShow.Add(pair.Value);
             }
         }
 
@@ -63,8 +63,8 @@ namespace ALVOTOR.User
         /// </summary>
         private void DataGrid_Devices_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            var ss = ToolFuncs.TryFindParent<DataGridRow>(e.OriginalSource as DependencyObject);
-            if (ss != null)
+            var row = ToolFuncs.TryFindParent<DataGridRow>(e.OriginalSource as DependencyObject);
+            if (row != null)
                 if( DataGrid_Devices.SelectedItems.Count > 0)
                     Button_OK_Click(sender, null);
         }
