@@ -201,8 +201,8 @@ namespace ALVOTOR.User
                 if (this.def.Version != d.Version)
                 {
                     string str = ToolFuncs.GetText("DiffVersion") + ' ' + def.GetVersion + "\r\n" + ToolFuncs.GetText("DiffVersion2");
-                    MessageBoxResult rr = MessageBox.Show(str, ToolFuncs.GetText("Open"), MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (rr == MessageBoxResult.Yes)
+                    MessageBoxResult answer = MessageBox.Show(str, ToolFuncs.GetText("Open"), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (answer == MessageBoxResult.Yes)
                         break;
                     else
                         return;
@@ -304,8 +304,7 @@ namespace ALVOTOR.User
                 levelTree = 1;
             else
                 levelTree = 2;
-            SHOW_TREE_FILTER showTreeFilter = SHOW_TREE_FILTER.ALL;
-            root = TreeParamNode.CreateTree(def, levelTree, SHOW_TREE.NORMAL, showTreeFilter);            
+            root = TreeParamNode.CreateTree(def, levelTree, SHOW_TREE.NORMAL, SHOW_TREE_FILTER.ALL);            
             treeView_Params.ItemsSource = root.Items;
             if (root.Items.Count > 0)
             {
@@ -438,11 +437,11 @@ namespace ALVOTOR.User
             selectedId = node.Id;
 
             //Отобразить заданное, запросить нужные параметры
-            string def0 = def.Params.GetStrValueFull(selectedId, 0, ParamSource.Default);
-            foreach (ListParamItem item0 in listParamItem)
+            string defaultValue = def.Params.GetStrValueFull(selectedId, 0, ParamSource.Default);
+            foreach (ListParamItem paramItem in listParamItem)
             {
-                item0.Default = def0;
-                for (short i = 0; i < def.maxSada; i++) item0[OffsetId + i] = "";
+                paramItem.Default = defaultValue;
+                for (short i = 0; i < def.maxSada; i++) paramItem[OffsetId + i] = "";
             }
             parList.Clear();
             if (def.Params.IsShow(selectedId))
@@ -484,9 +483,9 @@ namespace ALVOTOR.User
                 prog = new ProgressIndikator(true);
                 // The task is started before ShowDialog, because ShowDialog blocks until SetAll
                 // closes the progress window. A SetAll that has already finished has closed it.
-                Task tt = SetAll(par, all);
-                if (!tt.IsCompleted) prog.ShowDialog();
-                await tt;
+                Task task = SetAll(par, all);
+                if (!task.IsCompleted) prog.ShowDialog();
+                await task;
                 Communication = 0;
             }
         }
