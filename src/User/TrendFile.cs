@@ -27,7 +27,7 @@ namespace ALVOTOR.User
 
         public void SurrFiles(String _folder)
         {
-            int fileDateID, i;
+            int recordingNr, i;
             if (!Directory.Exists(_folder))
                 return;
             String[] paths = System.IO.Path.GetFileNameWithoutExtension(file).Split('_');
@@ -37,7 +37,7 @@ namespace ALVOTOR.User
             // A file name such as "trend_3_2024..." splits into "trend", "3", ...; element 1 is
             // the recording number that groups all files of one recording. A failed parse leaves
             // 0, so files without a number group together.
-            int.TryParse(paths[1], NumberStyles.Integer, ParamsColection.GetCulture(ParamFormat.Save), out fileDateID);
+            int.TryParse(paths[1], NumberStyles.Integer, ParamsColection.GetCulture(ParamFormat.Save), out recordingNr);
 
             String[] files = Directory.GetFiles(_folder);
             List<String> surrFiles = new List<string>();
@@ -48,9 +48,9 @@ namespace ALVOTOR.User
                 paths = System.IO.Path.GetFileNameWithoutExtension(f).Split('_');
                 if (paths.Length > 1)
                 {
-                    int tmpD;
-                    int.TryParse(paths[1], NumberStyles.Integer, ParamsColection.GetCulture(ParamFormat.Save), out tmpD);
-                    if(tmpD == fileDateID)
+                    int nr;
+                    int.TryParse(paths[1], NumberStyles.Integer, ParamsColection.GetCulture(ParamFormat.Save), out nr);
+                    if(nr == recordingNr)
                         surrFiles.Add(f);
                 }
             }
@@ -231,7 +231,7 @@ namespace ALVOTOR.User
             if (FileIdentificator == -1)
             {
                 String[] files = Directory.GetFiles(_folder);
-                int tmpIndex = 0;
+                int highest = 0;
                 foreach (String f in files)
                 {
                     String[] paths = System.IO.Path.GetFileNameWithoutExtension(f).Split('_');
@@ -243,11 +243,11 @@ namespace ALVOTOR.User
                     {
                         continue;
                     }
-                    int tmpParsed;
-                    if (int.TryParse(paths[1], out tmpParsed) && tmpParsed > tmpIndex)
-                        tmpIndex = tmpParsed;
+                    int nr;
+                    if (int.TryParse(paths[1], out nr) && nr > highest)
+                        highest = nr;
                 }
-                FileIdentificator = tmpIndex + 1;
+                FileIdentificator = highest + 1;
             }
             FileNameWithoutExtension = _fileName + "_" + FileIdentificator.ToString();
             // The time stamp keeps names of one recording distinct, e.g.
@@ -296,9 +296,9 @@ namespace ALVOTOR.User
                     {
                         continue;
                     }
-                    int tmpD;
-                    int.TryParse(paths[1], out tmpD);
-                    if (tmpD == FileIdentificator)
+                    int nr;
+                    int.TryParse(paths[1], out nr);
+                    if (nr == FileIdentificator)
                     {
                         String moved = System.IO.Path.Combine(_folderOut, System.IO.Path.GetFileName(f));
                         try
@@ -363,9 +363,9 @@ namespace ALVOTOR.User
                 {
                     continue;
                 }
-                int tmpD;
-                int.TryParse(paths[1], out tmpD);
-                if (tmpD == FileIdentificator)
+                int nr;
+                int.TryParse(paths[1], out nr);
+                if (nr == FileIdentificator)
                 {
                     try
                     {
@@ -388,8 +388,7 @@ namespace ALVOTOR.User
         public bool IsSameDay() {
             TimeB = TimeA;
             TimeA = DateTime.Now;
-            Boolean same = (TimeA.Date == TimeB.Date);
-            return same;  
+            return TimeA.Date == TimeB.Date;
         }
 
         public String GetFileStatus(bool _run, bool _history)
@@ -443,7 +442,7 @@ namespace ALVOTOR.User
             String[] files = Directory.GetFiles(folderPath);
             foreach (String f in files)
             {
-                int tmpD = -1;
+                int nr = -1;
                 String[] paths = System.IO.Path.GetFileNameWithoutExtension(f).Split('_');
                 if (System.IO.Path.GetExtension(f) != Extension)
                 {
@@ -453,8 +452,8 @@ namespace ALVOTOR.User
                 {
                     continue;
                 }
-                int.TryParse(paths[1], out tmpD);
-                if (tmpD == FileIdentificator)
+                int.TryParse(paths[1], out nr);
+                if (nr == FileIdentificator)
                 {
                     result += new System.IO.FileInfo(f).Length;
                 }
