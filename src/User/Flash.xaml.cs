@@ -25,24 +25,24 @@ namespace ALVOTOR.User
         public Flash()
         {
             this.InitializeComponent();
-            base.ErrorClose = false;
+            ErrorClose = false;
             // Port
             AvailablePorts = new ObservableCollection<ComPort>();
             dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 5);
-            base.Run = true;
+            Run = true;
             dispatcherTimer.Start();
             // Fills the list at once instead of waiting for the first five-second tick.
             dispatcherTimer_Tick(null, null);
-            base.Image = ToolFuncs.GetIcon("IcoFlasher");
+            Image = ToolFuncs.GetIcon("IcoFlasher");
             comboBox_Port.ItemsSource = AvailablePorts;
         }
 
         // Lang
         public override void SetLanguage()
         {
-            base.file = ToolFuncs.GetText("Flasher");
+            file = ToolFuncs.GetText("Flasher");
         }
 
         // Tick
@@ -51,7 +51,7 @@ namespace ALVOTOR.User
             // SetEnable(false) disables the combo box during an EEPROM write, Flash or Reset, so
             // the refresh is skipped while a port is open.
             if (!comboBox_Port.IsEnabled) return;
-            if (base.Active && base.Run)
+            if (Active && Run)
             {
                 // Stops the timer while enumerating, so a slow enumeration or the error dialog
                 // cannot start another tick on top of this one.
