@@ -68,8 +68,8 @@ namespace ALVOTOR.User
 
                 // The value from the device's second state parameter is passed as the index when
                 // formatting the value.
-                short Ir = (short)item.dev.Params.GetValue(item.dev.stateId[1], 0);
-                item.ParamValue = item.dev.Params.GetStrValueFull(item.Id, Ir, ParamSource.Online, ParamFormat.Current, false);
+                short sada = (short)item.dev.Params.GetValue(item.dev.stateId[(int)STATE_ID.SADA], 0);
+                item.ParamValue = item.dev.Params.GetStrValueFull(item.Id, sada, ParamSource.Online, ParamFormat.Current, false);
             }
             resize = true;
             SetVisibility();
@@ -199,10 +199,10 @@ namespace ALVOTOR.User
                 if (!devices.Contains(dev)) continue;
 
                 ParamList par = new ParamList(true);
-                par.AddParam(new ParamValue(dev.stateId[0], 0));
-                par.AddParam(new ParamValue(dev.stateId[1], 0));
-                short Ir = (short)dev.Params.GetValue(dev.stateId[1], 0);
-                foreach (var item in items) if (item.dev == dev) par.AddParam(new ParamValue(item.Id, Ir));
+                par.AddParam(new ParamValue(dev.stateId[(int)STATE_ID.SW], 0));
+                par.AddParam(new ParamValue(dev.stateId[(int)STATE_ID.SADA], 0));
+                short sada = (short)dev.Params.GetValue(dev.stateId[(int)STATE_ID.SADA], 0);
+                foreach (var item in items) if (item.dev == dev) par.AddParam(new ParamValue(item.Id, sada));
 
                 if (await dev.Source.GetParams(par)) dev.Params.SetValues(par);
                 // Drop devices whose last item was removed while the read was pending, before the
@@ -212,9 +212,9 @@ namespace ALVOTOR.User
                 foreach (var item in items)
                 {
                     if (item.dev != dev) continue;
-                    Ir = (short)item.dev.Params.GetValue(item.dev.stateId[1], 0);
+                    sada = (short)item.dev.Params.GetValue(item.dev.stateId[(int)STATE_ID.SADA], 0);
                     string OldParamValue = item.ParamValue;
-                    item.ParamValue = item.dev.Params.GetStrValueFull(item.Id, Ir, ParamSource.Online, ParamFormat.Current, false);
+                    item.ParamValue = item.dev.Params.GetStrValueFull(item.Id, sada, ParamSource.Online, ParamFormat.Current, false);
                     // A changed value is painted yellow for exactly one tick. The next tick clears
                     // it to transparent unless the value changes again.
                     item.BckgColor = OldParamValue != item.ParamValue ? (SolidColorBrush)new BrushConverter().ConvertFrom("#ffffff00") :

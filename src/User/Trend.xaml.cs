@@ -126,10 +126,10 @@ namespace ALVOTOR.User
             {
                 if (!Run) break;
                 ParamList par = new ParamList(true);
-                par.AddParam(new ParamValue(dev.stateId[0], 0));
-                par.AddParam(new ParamValue(dev.stateId[1], 0));
-                short Ir = (short)dev.Params.GetValue(dev.stateId[1], 0);
-                foreach (TrendItem item in trends) if (item.dev == dev) par.AddParam(new ParamValue(item.Id, Ir));
+                par.AddParam(new ParamValue(dev.stateId[(int)STATE_ID.SW], 0));
+                par.AddParam(new ParamValue(dev.stateId[(int)STATE_ID.SADA], 0));
+                short sada = (short)dev.Params.GetValue(dev.stateId[(int)STATE_ID.SADA], 0);
+                foreach (TrendItem item in trends) if (item.dev == dev) par.AddParam(new ParamValue(item.Id, sada));
 
                 bool ok = await dev.Source.GetParams(par);
                 if (ok) dev.Params.SetValues(par);
@@ -137,7 +137,7 @@ namespace ALVOTOR.User
                 // Stopped during the read: the writer is closed already.
                 if (!Run) break;
 
-                Ir = (short)dev.Params.GetValue(dev.stateId[1], 0);
+                sada = (short)dev.Params.GetValue(dev.stateId[(int)STATE_ID.SADA], 0);
                 for (int i = 0; i < trends.Count; i++)
                 {
                     TrendItem item = trends[i];
@@ -150,11 +150,11 @@ namespace ALVOTOR.User
                         writer.WriteValue(i + 1, now, "");
                         continue;
                     }
-                    double value = dev.Params.GetFltValue(item.Id, Ir);
+                    double value = dev.Params.GetFltValue(item.Id, sada);
                     double time = DateTimeAxis.ToDouble(now);
                     item.AddValueUnmasked(time, value);
                     item.AddValueCache(time, value);
-                    item.ParamValue = dev.Params.GetStrValueFull(item.Id, Ir, ParamSource.Online, ParamFormat.Current, false);
+                    item.ParamValue = dev.Params.GetStrValueFull(item.Id, sada, ParamSource.Online, ParamFormat.Current, false);
                     writer.WriteValue(i + 1, now, value);
                 }
             }
