@@ -373,8 +373,8 @@ namespace ALVOTOR.User
                         }
                         if ((def.Source as ModbusParam).mb is ModbusRTU)
                         {
-                            FtdiPort ftdi1 = ((def.Source as ModbusParam).mb as ModbusRTU).port as FtdiPort;
-                            ftdi1.SetBaudRate(ftdi1.GetBaudRate(), 1000, 2);
+                            FtdiPort ftdi = ((def.Source as ModbusParam).mb as ModbusRTU).port as FtdiPort;
+                            ftdi.SetBaudRate(ftdi.GetBaudRate(), 1000, 2);
                         }
                         TestResult(true);
 

@@ -154,9 +154,9 @@ namespace ALVOTOR.User
                         // read at address 250 is not checked.
                         port.SetBaudRate(baud, 70, 2);
 
-                        DeviceDef def0 = new DeviceDef(250);
+                        DeviceDef def = new DeviceDef(250);
                         ModbusRTU rtu = new ModbusRTU(port);
-                        ModbusParam mbParam = new ModbusParam(rtu, 250, def0);
+                        ModbusParam mbParam = new ModbusParam(rtu, 250, def);
                         await mbParam.GetParam(parDevice);
                     }
 

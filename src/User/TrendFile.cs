@@ -428,8 +428,8 @@ namespace ALVOTOR.User
             // place 1, 1536/1024 = 1.5, shown as "1.5 kB". The sign is taken off for the log and
             // put back on the result.
             int place = Convert.ToInt32(Math.Floor(Math.Log(bytes, 1024)));
-            double num = Math.Round(bytes / Math.Pow(1024, place), 1);
-            return (Math.Sign(byteCount) * num).ToString() + suf[place];
+            double value = Math.Round(bytes / Math.Pow(1024, place), 1);
+            return (Math.Sign(byteCount) * value).ToString() + suf[place];
         }
 
         /// <summary>
