@@ -23,7 +23,7 @@ namespace ALVOTOR.Params
 
         public short VersionId = 1;
         public bool VersionHex = true;
-        public StartDef_[] startDef;
+        public StartDef[] startDef;
         public static string[] shiftHistoryName = new string[] { "ZOV_ERROR", "ZOV_WARNING", "ZOV_EVENT" };
         public uint[] mask;
 
@@ -40,7 +40,7 @@ namespace ALVOTOR.Params
         public string[] SynchroId = new string[0];
         public List<HistoryItem> history = new List<HistoryItem>();
         public bool upload = true;
-        public Dlog_ dlog = new Dlog_(0, 0, DLOG_TYPE.FLOAT32);
+        public DlogDef dlog = new DlogDef(0, 0, DLOG_TYPE.FLOAT32);
 
         public DeviceDef(byte address)
         {
@@ -64,8 +64,8 @@ namespace ALVOTOR.Params
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "ZOV_DATE", "ZOV_TIME", "ZOV_FZEL", "ZOV_FMN", "ZOV_UDC", "ZOV_PRUD", "ZOV_UMOT", "ZOV_MI", "ZOV_BIN", "ZOV_TCHL", "ZOV_OBMVYK" };
                     SynchroId = new string[] { "ZOV_FMN", "ZOV_UDC", "ZOV_PRUD", "ZOV_BIN", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 11) };
-                    dlog = new Dlog_(1000, 5, DLOG_TYPE.FLOAT32);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 11) };
+                    dlog = new DlogDef(1000, 5, DLOG_TYPE.FLOAT32);
                     break;
 
                 case 1:
@@ -80,8 +80,8 @@ namespace ALVOTOR.Params
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "ZOV_DATE", "ZOV_TIME", "ZOV_PR", "ZOV_Q_GRID", "ZOV_UDC", "ZOV_US", "ZOV_FS", "ZOV_PRUD", "ZOV_PRUD_IGBT", "ZOV_MI", "ZOV_OBMVYK", "ZOV_BIN", "ZOV_TCHL" };
                     SynchroId = new string[] { "ZOV_PR", "ZOV_UDC", "ZOV_US", "ZOV_FS", "ZOV_Q_GRID" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 11) };
-                    dlog = new Dlog_(1000, 5, DLOG_TYPE.FLOAT32);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 11) };
+                    dlog = new DlogDef(1000, 5, DLOG_TYPE.FLOAT32);
                     break;
 
                 case 2:
@@ -95,8 +95,8 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_AKTUAL_SERIES", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "ZOV_DATE", "ZOV_TIME", "ZOV_FZEL", "ZOV_FMN", "ZOV_UDC", "ZOV_PRUD", "ZOV_MI", "ZOV_BIN", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 11) };
-                    dlog = new Dlog_(1000, 5, DLOG_TYPE.FLOAT32);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 11) };
+                    dlog = new DlogDef(1000, 5, DLOG_TYPE.FLOAT32);
                     break;
 
                 case 3:
@@ -107,8 +107,8 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_SADA", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_DATE", "PAR_TIME", "ZOV_VYROBA", "ZOV_UPV", "ZOV_3", "ZOV_UGRID", "ZOV_IAC", "ZOV_FGRID", "ZOV_UGRID2", "ZOV_VYROBA2", "ZOV_BOJLER", "ZOV_SW", "ZOV_BIO", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 4) };
-                    dlog = new Dlog_(200, 4, DLOG_TYPE.FLOAT32);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 4) };
+                    dlog = new DlogDef(200, 4, DLOG_TYPE.FLOAT32);
                     break;
 
                 case 4:
@@ -119,7 +119,7 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_SADA", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_DATE", "PAR_TIME", "ZOV_VYROBA", "ZOV_UPV", "ZOV_IPV", "ZOV_UBAT", "ZOV_IBAT", "ZOV_BIO", "ZOV_TCHL", "ZOV_TAMB", "ZOV_TAMB2" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 4) };
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 4) };
                     break;
 
                 case 5:
@@ -130,7 +130,7 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_SADA", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x00, 0x01, 0x02 };
                     InfoId = new string[] { "PAR_DATE", "PAR_TIME", "ZOV_LAVG", "ZOV_UZDR", "ZOV_L1", "ZOV_L2", "ZOV_L3", "ZOV_F1", "ZOV_F2", "ZOV_F3" };
-                    startDef = new StartDef_[] { };
+                    startDef = new StartDef[] { };
                     break;
 
                 case 6:
@@ -141,7 +141,7 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_SADA", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_DATE", "PAR_TIME", "ZOV_UIN", "ZOV_IIN", "ZOV_UOUT", "ZOV_IOUT", "ZOV_VYROBA", "PAR_FVZ", "PAR_PERIOD", "PAR_PERIOD_POMER", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 4) };
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 4) };
                     break;
 
                 case 7:
@@ -152,7 +152,7 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_AKTUAL_SERIES", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "PAR_DATE", "PAR_TIME", "ZOV_FMN", "ZOV_UDC", "ZOV_PRUD", "ZOV_BIN", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 3), new StartDef_("PAR_FZEL_SOURCE", 6), new StartDef_("PAR_REVERZ_SOURCE", 4) };
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 3), new StartDef("PAR_FZEL_SOURCE", 6), new StartDef("PAR_REVERZ_SOURCE", 4) };
                     break;
 
                 case 8:
@@ -163,9 +163,9 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "", "DISP_PARAM_MAIN_ROOT" };
                     mask = new uint[] { 8, 1, 2 };
                     InfoId = new string[] { "ZOV_POS1", "ZOV_POS2", "ZOV_FREQ", "ZOV_U24V" };
-                    startDef = new StartDef_[] { };
+                    startDef = new StartDef[] { };
                     SynchroId = new string[] { "ZOV_POS1", "ZOV_POS2", "ZOV_FREQ", "ZOV_MASTER_POS", "ZOV_MASTER_FREQ_M" };
-                    dlog = new Dlog_(1000, 4, DLOG_TYPE.FLOAT32);
+                    dlog = new DlogDef(1000, 4, DLOG_TYPE.FLOAT32);
                     break;
 
 
@@ -181,8 +181,8 @@ namespace ALVOTOR.Params
                     InfoId = new string[] { "PAR_DATE", "PAR_TIME", "ZOV_CELL_MIN", "ZOV_CELL_MAX", "ZOV_CELL_DELTA", "ZOV_TEMP_MIN", "ZOV_TEMP_MAX", "ZOV_UBAT", 
                     "ZOV_SOC", "ZOV_SOH", "ZOV_IDC", "ZOV_MAX_I_CHARGE_CONT", "ZOV_MAX_I_DISCHARGE_CONT" };
                     SynchroId = new string[] { "ZOV_SOC", "ZOV_UBAT", "ZOV_IDC", "ZOV_CELL_DELTA", "ZOV_TEMP_MAX" };
-                    startDef = new StartDef_[] { };
-                    dlog = new Dlog_(10, 4, DLOG_TYPE.FLOAT32);
+                    startDef = new StartDef[] { };
+                    dlog = new DlogDef(10, 4, DLOG_TYPE.FLOAT32);
                     break;
 
                 case 10:
@@ -192,7 +192,7 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "", "" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "ZOV_0", "ZOV_1", "ZOV_3", "ZOV_P", "PAR_17", "ZOV_T2" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 3), new StartDef_("PAR_FZEL_SOURCE", 6), new StartDef_("PAR_REVERZ_SOURCE", 4) };
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 3), new StartDef("PAR_FZEL_SOURCE", 6), new StartDef("PAR_REVERZ_SOURCE", 4) };
                     break;
 
                 case 11:
@@ -205,8 +205,8 @@ namespace ALVOTOR.Params
                     stateIdDef = new string[] { "ZOV_SW", "PAR_AKTUAL_SERIES", "PAR_ERROR_PAR" };
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "PAR_DATE", "PAR_TIME", "ZOV_FMN", "ZOV_UDC", "ZOV_PRUD", "ZOV_BIN", "ZOV_TCHL" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 11) };
-                    dlog = new Dlog_(1000, 6, DLOG_TYPE.VALUE);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 11) };
+                    dlog = new DlogDef(1000, 6, DLOG_TYPE.VALUE);
                     break;
 
                 case 12:
@@ -222,8 +222,8 @@ namespace ALVOTOR.Params
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "PAR_DATE", "PAR_TIME", "ZOV_PR", "ZOV_Q_GRID", "ZOV_UDC", "ZOV_US", "ZOV_FS", "ZOV_MI", "ZOV_OBMVYK", "ZOV_BIN", "ZOV_TCHL" };
                     SynchroId = new string[] { "ZOV_PR", "ZOV_UDC", "ZOV_US", "ZOV_FS", "ZOV_Q_GRID" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 4) };
-                    dlog = new Dlog_(1000, 6, DLOG_TYPE.VALUE);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 4) };
+                    dlog = new DlogDef(1000, 6, DLOG_TYPE.VALUE);
                     break;
 
                 case 13:
@@ -239,8 +239,8 @@ namespace ALVOTOR.Params
                     mask = new uint[] { 0x04, 0x01, 0x0100 };
                     InfoId = new string[] { "PAR_AKTUAL_SERIES", "PAR_DATE", "PAR_TIME", "ZOV_P", "ZOV_UDC_1", "ZOV_UDC_2", "ZOV_PRUD_DC1", "ZOV_PRUD_DC2", "ZOV_OBMVYK", "ZOV_BIN", "ZOV_TAMB" };
                     SynchroId = new string[] { "ZOV_PR", "ZOV_UDC", "ZOV_US", "ZOV_FS", "ZOV_Q_GRID" };
-                    startDef = new StartDef_[] { new StartDef_("PAR_START_SOURCE", 4) };
-                    dlog = new Dlog_(1000, 6, DLOG_TYPE.VALUE);
+                    startDef = new StartDef[] { new StartDef("PAR_START_SOURCE", 4) };
+                    dlog = new DlogDef(1000, 6, DLOG_TYPE.VALUE);
                     break;
 
                 default:

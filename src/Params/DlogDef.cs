@@ -1,12 +1,12 @@
 namespace ALVOTOR.Params
 {
-    public class Dlog_
+    public class DlogDef
     {
         public int Length, Count;
         public int itemSize;
         public DLOG_TYPE type;
 
-        public Dlog_(int Length, int Count, DLOG_TYPE type)
+        public DlogDef(int Length, int Count, DLOG_TYPE type)
         {
             this.Length = Length;
             this.Count = Count;

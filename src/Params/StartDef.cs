@@ -4,12 +4,12 @@ namespace ALVOTOR.Params
     /// A start-source parameter (by define name) and the value that "Set control" writes to
     /// every set.
     /// </summary>
-    public class StartDef_
+    public class StartDef
     {
         public string name;
         public int value;
 
-        public StartDef_(string name, int value)
+        public StartDef(string name, int value)
         {
             this.name = name;
             this.value = value;
