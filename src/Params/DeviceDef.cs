@@ -287,18 +287,18 @@ namespace ALVOTOR.Params
 
             short id;
 
-            id = stateId[0];
+            id = stateId[(int)STATE_ID.SW];
             if (!Source.isConnection)
                 return ToolFuncs.GetIcon("IcoDisconnect");
             if (id < 0)
                 return ToolFuncs.GetIcon("IcoConnect");
 
             uint value = Params.GetValue(id, 0, ParamSource.Online);
-            if ((value & mask[1]) != 0)
+            if ((value & mask[(int)MASK_INDEX.ERROR]) != 0)
                 return ToolFuncs.GetIcon("IcoError");
-            if ((value & mask[0]) != 0)
+            if ((value & mask[(int)MASK_INDEX.RUN]) != 0)
                 return ToolFuncs.GetIcon("IcoRun");
-            if ((value & mask[2]) != 0)
+            if ((value & mask[(int)MASK_INDEX.WARNING]) != 0)
                 return ToolFuncs.GetIcon("IcoWarning");
             return ToolFuncs.GetIcon("IcoStop");
         }

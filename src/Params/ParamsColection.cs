@@ -651,7 +651,7 @@ namespace ALVOTOR.Params
                             // Min in the XML is always parsed with the Save culture, not the
                             // display culture. It is then scaled like the value, so "1.5" with
                             // Digit 1 gives 15.
-                            if (!Double.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out minD))
+                            if (!Double.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out minD))
                                 return 0;
                             else
                                 return ((UInt32)(Int64)Math.Round(minD * Math.Pow(10, listId[Id].Digit), MidpointRounding.AwayFromZero));
@@ -662,7 +662,7 @@ namespace ALVOTOR.Params
                         if (listId[Id].Type == "SETVALUE" || listId[Id].Type == "SETVALUE_DMAX")
                         {
                             Double minD;
-                            if (!Double.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out minD)) return 0; else
+                            if (!Double.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out minD)) return 0; else
                             {
                                 ParamValue vid = new ParamValue(Id, Sada);
                                 // Rounds to Digit decimals before storing as a float. For example,
@@ -674,7 +674,7 @@ namespace ALVOTOR.Params
                         else if (listId[Id].Type == "SETVALUE_DMIN" || listId[Id].Type == "SETVALUE_DMM")
                         {
                             Int16 minI;
-                            if (!Int16.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out minI)) return 0; else
+                            if (!Int16.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out minI)) return 0; else
                             {
                                 ParamValue vid = new ParamValue(Id, Sada);
                                 minI = GetRangeId(minI, Sada, Source);
@@ -724,7 +724,7 @@ namespace ALVOTOR.Params
                         if (listId[Id].Type == "INTEGER")
                         {
                             Double maxD;
-                            if (!Double.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out maxD))
+                            if (!Double.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out maxD))
                                 return 0;
                             else
                                 return ((UInt32)(Int64)Math.Round(maxD * Math.Pow(10, listId[Id].Digit), MidpointRounding.AwayFromZero));
@@ -735,7 +735,7 @@ namespace ALVOTOR.Params
                         if (listId[Id].Type == "SETVALUE" || listId[Id].Type == "SETVALUE_DMIN")
                         {
                             Double maxD;
-                            if (!Double.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out maxD)) return 0; else
+                            if (!Double.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out maxD)) return 0; else
                             {
                                 ParamValue vid = new ParamValue(Id, Sada);
                                 vid.Value.Flt = (float)(Math.Floor(maxD * Math.Pow(10, listId[Id].Digit) + 0.5) / Math.Pow(10, listId[Id].Digit));
@@ -745,7 +745,7 @@ namespace ALVOTOR.Params
                         else if (listId[Id].Type == "SETVALUE_DMAX" || listId[Id].Type == "SETVALUE_DMM")
                         {
                             Int16 maxI;
-                            if (!Int16.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out maxI)) return 0; else
+                            if (!Int16.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out maxI)) return 0; else
                             {
                                 ParamValue vid = new ParamValue(Id, Sada);
                                 maxI = GetRangeId(maxI, Sada, Source);
@@ -862,9 +862,9 @@ namespace ALVOTOR.Params
         // Decoduje realne cislo pre vsetky formaty
         public static bool DecodeReal(String sReal, out Double real)
         {
-            if (!Double.TryParse(sReal, NumberStyles.Number, ci[1], out real))                 // Format Save
-                if (!Double.TryParse(sReal, NumberStyles.Number, ci[0], out real))             // Current
-                    if (!Double.TryParse(sReal, NumberStyles.Number, ci[2], out real))
+            if (!Double.TryParse(sReal, NumberStyles.Number, ci[(int)ParamFormat.Save], out real))                 // Format Save
+                if (!Double.TryParse(sReal, NumberStyles.Number, ci[(int)ParamFormat.Current], out real))             // Current
+                    if (!Double.TryParse(sReal, NumberStyles.Number, ci[(int)ParamFormat.Other], out real))
                         return (false);
 
             return (true);
@@ -948,7 +948,7 @@ namespace ALVOTOR.Params
             for (UInt16 i = 0; i < macs.Length; i++)
             {
                 byte oneByte;
-                if (!Byte.TryParse(macs[i], System.Globalization.NumberStyles.AllowHexSpecifier, ci[1], out oneByte))
+                if (!Byte.TryParse(macs[i], System.Globalization.NumberStyles.AllowHexSpecifier, ci[(int)ParamFormat.Save], out oneByte))
                     return false;
                 // Shift before OR so the first group ends in the top byte. "AA:BB:CC:DD" gives
                 // 0xAABBCCDD.
@@ -1285,7 +1285,7 @@ namespace ALVOTOR.Params
                     if (TypPar == "SETVALUE_DPAR")
                     {
                         Double minD;
-                        if (Double.TryParse(listId[BackID].Min, NumberStyles.Number, ci[1], out minD))
+                        if (Double.TryParse(listId[BackID].Min, NumberStyles.Number, ci[(int)ParamFormat.Save], out minD))
                             BackID = (Int16)minD;
                         else
                             BackID = -1;
@@ -1433,7 +1433,7 @@ namespace ALVOTOR.Params
                 if (storageType == "SETVALUE_DPAR")
                 {
                     Double resD;
-                    if (Double.TryParse(listId[Id].Min, NumberStyles.Number, ci[1], out resD))
+                    if (Double.TryParse(listId[Id].Min, NumberStyles.Number, ci[(int)ParamFormat.Save], out resD))
                         return ((Int16)resD);
                     else return (Id);
                 }
@@ -1456,7 +1456,7 @@ namespace ALVOTOR.Params
                 {
                     Int16 minI;
                     ParamValue vid = new ParamValue(Id, Sada);
-                    if (!Int16.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out minI))
+                    if (!Int16.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out minI))
                         return (0);
                     else
                         return GetRangeId(minI, Sada, Source);
@@ -1480,7 +1480,7 @@ namespace ALVOTOR.Params
                 {
                     Int16 maxI;
                     ParamValue vid = new ParamValue(Id, Sada);
-                    if (!Int16.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[1], out maxI))
+                    if (!Int16.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out maxI))
                         return (0);
                     else
                         return GetRangeId(maxI, Sada, Source);
