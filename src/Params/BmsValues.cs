@@ -37,7 +37,7 @@ namespace ALVOTOR.Params
                 return 0;
 
             // The higher word is at shift + 1: words 0x0000, 0x3F80 give 0x3F800000.
-            Value_ val = new Value_((uint)(((uint)Value[index, shift + 1] << 16) + Value[index, shift]));
+            Value_ val = new Value_(((uint)Value[index, shift + 1] << 16) + Value[index, shift]);
 
             return val.Flt;
         }

@@ -28,7 +28,7 @@ namespace ALVOTOR.Params
             if (index + 1 >= Value.Length)
                 return 0;
 
-            Value_ val = new Value_((uint)(((uint)Value[index + 1] << 16) + Value[index]));
+            Value_ val = new Value_(((uint)Value[index + 1] << 16) + Value[index]);
 
             return val.Flt;
         }

@@ -183,7 +183,6 @@ namespace ALVOTOR.Params
 			// The low nibble of each byte holds a state. Only the low byte decides whether the
 			// device is running.
 			byte b1 = (byte)(Status & 0xf);
-			byte b2 = (byte)((Status >> 8) & 0xf);
 			return b1 == 7;
 		}
 		public bool IsError()

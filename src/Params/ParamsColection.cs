@@ -821,7 +821,7 @@ namespace ALVOTOR.Params
                 {
                     // A One parameter is checked on set 0 only. Every set is compared with the
                     // default of set 0.
-                    Int16 count = (listId[Id].Attrib.One) ? (Int16)1 : (Int16)maxSada;
+                    Int16 count = (listId[Id].Attrib.One) ? (Int16)1 : maxSada;
                     Int16 master = GetMaster(Id, 0, ParamSource.Default);
                     for (Int16 i = 0; i < count; i++)
                         if (master != GetMaster(Id, i, ParamSource.Online))
@@ -1455,7 +1455,6 @@ namespace ALVOTOR.Params
                 if (storageType == "SETVALUE_DMM" || storageType == "SETVALUE_DMIN")
                 {
                     Int16 minI;
-                    ParamValue vid = new ParamValue(Id, Sada);
                     if (!Int16.TryParse(listId[Id].Min, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out minI))
                         return (0);
                     else
@@ -1479,7 +1478,6 @@ namespace ALVOTOR.Params
                 if (storageType == "SETVALUE_DMM" || storageType == "SETVALUE_DMAX")
                 {
                     Int16 maxI;
-                    ParamValue vid = new ParamValue(Id, Sada);
                     if (!Int16.TryParse(listId[Id].Max, NumberStyles.Number | NumberStyles.AllowExponent, ci[(int)ParamFormat.Save], out maxI))
                         return (0);
                     else
