@@ -105,7 +105,7 @@ namespace ALVOTOR.Params
 			using (StreamReader srD = new StreamReader(file))
 			{
 				bool param = true;
-				bool histori2 = false;
+				bool historyFormat1 = false;
 				string str;
 				uint line = 0;
 				while ((str = srD.ReadLine()) != null)
@@ -135,13 +135,13 @@ namespace ALVOTOR.Params
 					if (items[0].Contains("- HISTORY RECORD -") || items[0].Contains("- ZÁZNAMY HISTÓRIE -")) //1й формат историй
 					{//заголовок таблицы истории порядковых номеров
 						param = false;
-						histori2 = true;
+						historyFormat1 = true;
 						continue;
 					}
 					if (items[0].Contains("- HISTORY RECORDS -"))
 					{//заголовок таблицы истории числом значений
 						param = false;
-						histori2 = false;
+						historyFormat1 = false;
 						continue;
 					}
 					// Column header rows are skipped in both tables.
@@ -186,12 +186,12 @@ namespace ALVOTOR.Params
 							continue;
 						}
 						uint number = 0;
-						if (histori2 && !uint.TryParse(items[2], out number))
+						if (historyFormat1 && !uint.TryParse(items[2], out number))
 						{//нет порядкового номера
 							msg.Add(line, string.Format("{0} {1}", ToolFuncs.GetText("UnknowNumber"), items[2]));
 							continue;
 						}
-						if (!histori2 && !uint.TryParse(items[0], out number))
+						if (!historyFormat1 && !uint.TryParse(items[0], out number))
 						{//нет порядкового номера
 							msg.Add(line, string.Format("{0} {1}", ToolFuncs.GetText("UnknowNumber"), items[0]));
 							continue;
@@ -200,7 +200,7 @@ namespace ALVOTOR.Params
 						// First-format numbers are shifted up by one, so number 0 becomes key 1.
 						// This keeps the keys aligned with the second format. A duplicate is
 						// reported using the number as written in the file.
-						if (histori2)
+						if (historyFormat1)
 							n++;//костыль для 1го формата
 						if (!historyText.ContainsKey(n))
 							historyText.Add(n, new historyTextCsv());
@@ -210,7 +210,7 @@ namespace ALVOTOR.Params
 							continue;
 						}
 						historyText[n].line = line;
-						if (histori2)
+						if (historyFormat1)
 						{
 							historyText[n].date = items[0];
 							historyText[n].time = items[1];
@@ -247,7 +247,7 @@ namespace ALVOTOR.Params
 			// of these checks fails, an error is shown (when messages are on) and defFile is set to null.
 			string exp = "";
 			defFile = new DeviceDef(0);
-			string sss;
+			string badSets;
 			ParamValue val = new ParamValue(19, 0);
 			if (!paramText.ContainsKey(19))
 				exp = ToolFuncs.GetText("NoDeviceType");
@@ -303,7 +303,7 @@ namespace ALVOTOR.Params
 							msg.Add(paramText[val.Id].line, string.Format("{0} {1}", ToolFuncs.GetText("UnknowId"), val.Id));
 							continue;
 						}
-						sss = "";
+						badSets = "";
 						// Each parameter set takes its own column if one exists. Otherwise it
 						// falls back to the first column, or to an empty string when there are no
 						// columns. One-set parameters stop after set 0.
@@ -311,29 +311,29 @@ namespace ALVOTOR.Params
 						{
 							if (defFile.Params.IsOneSet(val.Id) && val.Sada > 0)
 								break;
-							string ddd;
+							string text;
 							if (paramText[val.Id].value.Length == 0)
-								ddd = "";
+								text = "";
 							else if (paramText[val.Id].value.Length > val.Sada)
-								ddd = paramText[val.Id].value[val.Sada];
+								text = paramText[val.Id].value[val.Sada];
 							else
-								ddd = paramText[val.Id].value[0];
+								text = paramText[val.Id].value[0];
 							// The text is tried in the save format, then the current format, then
-							// any other format. A set that fails all three is listed in sss and is
+							// any other format. A set that fails all three is listed in badSets and is
 							// not written.
-							if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, ddd, ref val.Value.Uint, ParamSource.Online, ParamFormat.Save))
-								if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, ddd, ref val.Value.Uint, ParamSource.Online, ParamFormat.Current))
-									if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, ddd, ref val.Value.Uint, ParamSource.Online, ParamFormat.Other))
+							if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, text, ref val.Value.Uint, ParamSource.Online, ParamFormat.Save))
+								if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, text, ref val.Value.Uint, ParamSource.Online, ParamFormat.Current))
+									if (!defFile.Params.DecodeStrValue(val.Id, val.Sada, text, ref val.Value.Uint, ParamSource.Online, ParamFormat.Other))
 									{
-										sss += "Sada" + (val.Sada + 1).ToString() + " ";
-										sss += ddd;
-										sss += "; ";
+										badSets += "Sada" + (val.Sada + 1).ToString() + " ";
+										badSets += text;
+										badSets += "; ";
 										continue;
 									}
 							defFile.Params.SetValue(val, ParamSource.Online);
 						}
-						if (sss != "")
-							msg.Add(paramText[val.Id].line, string.Format("{0} {1}", ToolFuncs.GetText("InvalidValue"), sss));
+						if (badSets != "")
+							msg.Add(paramText[val.Id].line, string.Format("{0} {1}", ToolFuncs.GetText("InvalidValue"), badSets));
 					}
 				}
 			}
@@ -347,7 +347,7 @@ namespace ALVOTOR.Params
 			Dictionary<short, ushort> masks = new Dictionary<short, ushort>();
 			if (historyText.Count == 0)
 				return;
-			string sss;
+			string errors;
 			//поиск shift
 			for (int a = 0; a < DeviceDef.shiftHistoryName.Length; a++)
 				for (int b = 1; b < 30; b++)
@@ -366,17 +366,17 @@ namespace ALVOTOR.Params
 			{
 				HistoryItem item = new HistoryItem();
 				item.number = his.Key;
-				sss = "";
+				errors = "";
 				// Date and time each try the three formats in turn. A failure adds to the line's
 				// message but does not stop the remaining checks.
 				if (!ParamsColection.DecodeDate(his.Value.date, ref item.date, ParamFormat.Save))
 					if (!ParamsColection.DecodeDate(his.Value.date, ref item.date, ParamFormat.Current))
 						if (!ParamsColection.DecodeDate(his.Value.date, ref item.date, ParamFormat.Other))
-							sss += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidDate"), his.Value.date);
+							errors += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidDate"), his.Value.date);
 				if (!ParamsColection.DecodeTime(his.Value.time, ref item.time, ParamFormat.Save))
 					if (!ParamsColection.DecodeTime(his.Value.time, ref item.time, ParamFormat.Current))
 						if (!ParamsColection.DecodeTime(his.Value.time, ref item.time, ParamFormat.Other))
-							sss += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidTime"), his.Value.time);
+							errors += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidTime"), his.Value.time);
 				bool ok = false;
 				// The code text is compared in national-replaced upper case against each mask's
 				// enum. The first match gives the event code as the mask base plus the enum value.
@@ -392,12 +392,12 @@ namespace ALVOTOR.Params
 					}
 				}
 				if (!ok)
-					sss += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidItem"), his.Value.code);
+					errors += string.Format("{0} {1}; ", ToolFuncs.GetText("InvalidItem"), his.Value.code);
 				// A row with any error is reported and left out of history. Data values are kept
 				// as strings, as useString marks.
-				if (sss != "")
+				if (errors != "")
 				{
-					msg.Add(his.Value.line, sss);
+					msg.Add(his.Value.line, errors);
 					continue;
 				}
 				for (int a = 0; a < HistoryItem.MAX_DATA; a++)
@@ -602,8 +602,8 @@ namespace ALVOTOR.Params
 							// national-replaced, upper-case choicetext for every language, which
 							// is the same form that history codes are matched against. When there
 							// is no choicetext, the entry is an empty string.
-							Dictionary<string, string> uuuuuu = new Dictionary<string, string>();
-							OptionsNormalizeUpper.Add(uuuuuu);
+							Dictionary<string, string> normalized = new Dictionary<string, string>();
+							OptionsNormalizeUpper.Add(normalized);
 							foreach (System.Xml.XmlNode n3 in node2)
 							{
 								att = n3.Attributes.GetNamedItem("lng");
@@ -616,12 +616,12 @@ namespace ALVOTOR.Params
 									continue;
 								ParamOption op = new ParamOption();
 								opt.Add(lang, op);
-								uuuuuu.Add(lang, "");
+								normalized.Add(lang, "");
 								att = n3.Attributes.GetNamedItem("choicetext");
 								if (att != null)
 								{
 									op.Text = att.InnerText;
-									uuuuuu[lang] = ToolFuncs.ReplaceNational(att.InnerText.Trim()).ToUpper();
+									normalized[lang] = ToolFuncs.ReplaceNational(att.InnerText.Trim()).ToUpper();
 								}
 								att = n3.Attributes.GetNamedItem("choicedesc");
 								if (att != null)
@@ -834,7 +834,7 @@ namespace ALVOTOR.Params
 						// example, address 0x2010 is set 1, offset 0x10. Sets beyond 3 are
 						// ignored.
 						int sada = ((data[1] << 8) + data[2]) / 0x2000;
-						int sss = ((data[1] << 8) + data[2]) % 0x2000;
+						int offset = ((data[1] << 8) + data[2]) % 0x2000;
 						if (sada >= param.Length)
 							continue; // неопределенный сада - пропускаем
 
@@ -845,10 +845,10 @@ namespace ALVOTOR.Params
 							// Each parameter holds 4 bytes, which is two words. An even word fills
 							// the high half and an odd word fills the low half, and the other half
 							// is kept.
-							short j = (short)(sss / 2 + (i - 4) / 4);
+							short j = (short)(offset / 2 + (i - 4) / 4);
 							if (!param[sada].ContainsKey(j))
 								param[sada].Add(j, 0);
-							if (((sss + (i - 4) / 2) % 2) == 0)
+							if (((offset + (i - 4) / 2) % 2) == 0)
 								param[sada][j] = (uint)(data[i] << 24) + (uint)(data[i + 1] << 16) + (param[sada][j] & 0xffff);
 							else
 								param[sada][j] = (uint)(data[i] << 8) + data[i + 1] + (param[sada][j] & 0xffff0000);
