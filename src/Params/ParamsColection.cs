@@ -1581,19 +1581,19 @@ namespace ALVOTOR.Params
             ParamDef tmp;
 
             SortedDictionary<short, ParamDef> stackTree = new SortedDictionary<short, ParamDef>(listId);
-            Stack<ParamDef> stackChild2 = new Stack<ParamDef>();
-            stackChild2.Push(stackTree[0]);
+            Stack<ParamDef> stack = new Stack<ParamDef>();
+            stack.Push(stackTree[0]);
             stackTree.Remove(0);
 
-            while (stackChild2.Count > 0)
+            while (stack.Count > 0)
             {
-                tmp = stackChild2.Pop();
+                tmp = stack.Pop();
 
                 if (tmp.Next != -1)
                 {
                     if (stackTree.ContainsKey(tmp.Next))
                     {
-                        stackChild2.Push(stackTree[tmp.Next]);
+                        stack.Push(stackTree[tmp.Next]);
                         stackTree.Remove(tmp.Next);
                     }
                     else
@@ -1603,7 +1603,7 @@ namespace ALVOTOR.Params
                 {
                     if (stackTree.ContainsKey(tmp.Child))
                     {
-                        stackChild2.Push(stackTree[tmp.Child]);
+                        stack.Push(stackTree[tmp.Child]);
                         stackTree.Remove(tmp.Child);
                     }
                     else
@@ -1623,7 +1623,7 @@ namespace ALVOTOR.Params
                 tmp = item.Value;
             }
 
-            stackChild2.Clear();
+            stack.Clear();
             // Assigns Root. Siblings share their parent's Root, a child's Root is its parent's ID,
             // and top-level nodes get -1.
             tmp = listId[0];
@@ -1633,7 +1633,7 @@ namespace ALVOTOR.Params
                 if (tmp.Next != -1)
                 {
                     listId[tmp.Next].Root = tmp.Root;
-                    stackChild2.Push(listId[tmp.Next]);
+                    stack.Push(listId[tmp.Next]);
                 }
                 if (tmp.Child != -1)
                 {
@@ -1641,8 +1641,8 @@ namespace ALVOTOR.Params
                     tmp = listId[tmp.Child];
                 }
                 else
-                    if (stackChild2.Count > 0)
-                        tmp = stackChild2.Pop();
+                    if (stack.Count > 0)
+                        tmp = stack.Pop();
                     else
                         tmp = null;
             }

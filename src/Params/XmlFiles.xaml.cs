@@ -145,8 +145,8 @@ namespace ALVOTOR.Params
 
             using (var wc = new WebClient())
             {
-                var json = wc.DownloadString(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("https://xmlfiles.example/") + "xml/check.csv.php");
-                lines = json.Split('\n');
+                var csv = wc.DownloadString(ALVOTOR.AutoUpdate.AutoUpdateClass.Server("https://xmlfiles.example/") + "xml/check.csv.php");
+                lines = csv.Split('\n');
             }
 
             foreach (var line in lines)
