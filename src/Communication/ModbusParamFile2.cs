@@ -25,8 +25,8 @@ namespace ALVOTOR.Communication
             // Each request waits for the one queued before it on the same IModbus, so requests
             // from different callers never interleave on the shared link. The chain is swapped
             // without a lock, so the callers must not race here.
-            Task<bool> old = (mb as IModbus).WorkTask;
-            (mb as IModbus).WorkTask = Task.Run(() => 
+            Task<bool> old = mb.WorkTask;
+            mb.WorkTask = Task.Run(() => 
 			{ 
                 if (old != null)
                     old.Wait();
@@ -44,13 +44,13 @@ namespace ALVOTOR.Communication
                 return true; 
 			});
 
-			return (mb as IModbus).WorkTask;
+			return mb.WorkTask;
 		}
 
 		public override Task<bool> GetStatus(StatusDev status)
 		{
-            Task<bool> old = (mb as IModbus).WorkTask;
-            (mb as IModbus).WorkTask = Task.Run(() => 
+            Task<bool> old = mb.WorkTask;
+            mb.WorkTask = Task.Run(() => 
 			{ 
                 if (old != null)
                     old.Wait();
@@ -69,13 +69,13 @@ namespace ALVOTOR.Communication
                 return true; 
 			});
 
-			return (mb as IModbus).WorkTask;
+			return mb.WorkTask;
 		}
 
 		public override Task<bool> SetControlWord(ushort control, ushort referencia)
 		{
-			Task<bool> old = (mb as IModbus).WorkTask;
-            (mb as IModbus).WorkTask = Task.Run(() => 
+			Task<bool> old = mb.WorkTask;
+            mb.WorkTask = Task.Run(() => 
 			{ 
 				if (old != null)
 					old.Wait();
@@ -93,7 +93,7 @@ namespace ALVOTOR.Communication
                 return true; 
 			});
 			
-			return (mb as IModbus).WorkTask;
+			return mb.WorkTask;
 		}
     }
 }
