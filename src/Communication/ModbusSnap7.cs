@@ -449,7 +449,7 @@ namespace ALVOTOR.Communication
                     {
                         
                         //2 
-                        writeHeader[0] = (byte)(++Ident);
+                        writeHeader[0] = ++Ident;
                         // The request is written first and the header last: the controller starts
                         // on the Ident change, so reversing the order could start it on stale
                         // request bytes.
@@ -721,7 +721,7 @@ namespace ALVOTOR.Communication
                 Ident = buffer[3];
 
                 buffer = new byte[WRITE_SIZE];
-                buffer[0] = (byte)++Ident;
+                buffer[0] = ++Ident;
                 buffer[2] = 0;
                 buffer[3] = 0;
 
@@ -772,7 +772,7 @@ namespace ALVOTOR.Communication
                     // Sends the disconnect command (0x10 in the command byte) with a new Ident so
                     // the controller frees the slot before the socket closes.
                     byte[] buf = new byte[WRITE_SIZE];
-                    buf[0] = (byte)++Ident;
+                    buf[0] = ++Ident;
                     buf[2] = 0x10;
                     buf[3] = 0;
                     WriteArea(S7Consts.S7AreaDB, DB, CONNECTION_SIZE * record + WRITE_OFFSET, buf.Length, S7Consts.S7WLByte, buf);

@@ -482,7 +482,7 @@ namespace ALVOTOR.Communication
 						}
 
 						// overime si delku odpovedi
-						var rlen = ((ushort)((ushort)readBuffer[4] << 8 | readBuffer[5]));
+						var rlen = (ushort)(readBuffer[4] << 8 | readBuffer[5]);
 						// The reply must fill the expected buffer exactly, and its header length
 						// must equal the buffer size minus the 6 bytes before the length field.
 						// An exception reply (function | 0x80, 9 bytes) is shorter and is taken below.
