@@ -255,7 +255,7 @@ namespace ALVOTOR.Communication
                         par.Values[n * maxPocetCtecichRegistru + i].Uint = Swap(result);
                     }
                     if (prog != null)
-                        prog.progress.Report((n * 62 + pocetRegistruBloku) / (double)par.Values.Length);
+                        prog.progress.Report((n * maxPocetCtecichRegistru + pocetRegistruBloku) / (double)par.Values.Length);
                 }
                 return true;
             });

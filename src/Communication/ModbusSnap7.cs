@@ -43,7 +43,7 @@ namespace ALVOTOR.Communication
         private byte[] writeBuffer;
 
         // адрес для отправки заголовка
-        private byte[] writeHeader = new byte[2];
+        private byte[] writeHeader = new byte[WRITE_HEADER_SIZE];
 
         // идентификатор транзакции
         private byte Ident = 0;
@@ -722,7 +722,7 @@ namespace ALVOTOR.Communication
 
                 buffer = new byte[WRITE_SIZE];
                 buffer[0] = ++Ident;
-                buffer[2] = 0;
+                buffer[2] = (byte)COMMAND_CONNECT;
                 buffer[3] = 0;
 
                 // Writes a connect request (command 0) with a new Ident to take the slot.
@@ -773,7 +773,7 @@ namespace ALVOTOR.Communication
                     // the controller frees the slot before the socket closes.
                     byte[] buf = new byte[WRITE_SIZE];
                     buf[0] = ++Ident;
-                    buf[2] = 0x10;
+                    buf[2] = (byte)COMMAND_DISCONNECT;
                     buf[3] = 0;
                     WriteArea(S7Consts.S7AreaDB, DB, CONNECTION_SIZE * record + WRITE_OFFSET, buf.Length, S7Consts.S7WLByte, buf);
                 }
