@@ -145,12 +145,12 @@ namespace ALVOTOR.Communication
 		}
 
 		/// <summary>
-		/// Details of every port this program holds; b (the diagnostics page closing) only clears.
+		/// Details of every port this program holds; closing (the diagnostics page closes) only clears.
 		/// </summary>
-		public static void GetOpened(ObservableCollection<ComPortDetail> list, bool b)
+		public static void GetOpened(ObservableCollection<ComPortDetail> list, bool closing)
 		{
 			list.Clear();
-			if (b) return;
+			if (closing) return;
 			List<FtdiPort> ports;
 			lock (Opened) ports = new List<FtdiPort>(Opened);
 			foreach (FtdiPort p in ports)

@@ -335,7 +335,7 @@ namespace ALVOTOR.Communication
                 // As with history, the number of BMS records per read is derived from
                 // MaxReadInputs and the record length.
                 int regCount = mb.MaxReadInputs / (bms.Len * 2);
-                int HisIndex = bms.Index;
+                int bmsIndex = bms.Index;
                 int pocet = 0;
                 int start = 0;
                 while (start < bms.Count)
@@ -345,11 +345,11 @@ namespace ALVOTOR.Communication
                         pocet = bms.Count - start;//posledni cteni
                     // BMS records start at input 0xC000 and are read linearly from bms.Index, with
                     // no ring wrap.
-                    ModbusResult res = mb.ReadInputs((UInt16)(0xC000 + HisIndex * bms.Len), (UInt16)(pocet * bms.Len), out buffer, Address);
+                    ModbusResult res = mb.ReadInputs((UInt16)(0xC000 + bmsIndex * bms.Len), (UInt16)(pocet * bms.Len), out buffer, Address);
                     if (!ModbusEvaluationResult(res)) return false;
 
                     bms.AddData(start, buffer);
-                    HisIndex += pocet;
+                    bmsIndex += pocet;
                     start += pocet;
 
                     if (prog != null)
