@@ -66,8 +66,8 @@ namespace ALVOTOR.Tools
                 }
                 // The sum of all bytes including the checksum must be zero modulo 256.
                 int crc = 0;
-                foreach (byte var in data)
-                    crc += var;
+                foreach (byte b in data)
+                    crc += b;
                 if ((crc & 0xFF) != 0)
                 {
                     msg += $"{ToolFuncs.GetText("Line")} {row}: {ToolFuncs.GetText("InvalidCRC")}; ";
@@ -94,7 +94,7 @@ namespace ALVOTOR.Tools
                     // are joined later by the merge pass.
                     foreach (MemoryDataWord mdw1 in HexData)
                     {
-                        if ((uint)mdw1.adr + mdw1.data.Count == adr)
+                        if (mdw1.adr + mdw1.data.Count == adr)
                         {
                             mdw = mdw1;
                             break;
@@ -137,7 +137,7 @@ namespace ALVOTOR.Tools
                 int j = i + 1;
                 while (j < HexData.Count)
                 {
-                    if ((uint)HexData[i].adr + HexData[i].data.Count != (uint)HexData[j].adr) break;
+                    if (HexData[i].adr + HexData[i].data.Count != HexData[j].adr) break;
                     HexData[i].data.AddRange(HexData[j].data);
                     HexData.RemoveAt(j);
                 }
