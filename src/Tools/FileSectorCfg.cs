@@ -98,14 +98,14 @@ namespace ALVOTOR.Tools
                     if (section == SECTION_TYPE.DATAWIDE)
                     {
                         if (!uint.TryParse(line, NumberStyles.Number,
-                            ParamsColection.GetCulture(ParamFormat.Save), out uint i))
+                            ParamsColection.GetCulture(ParamFormat.Save), out uint width))
                         {
                             msg += $"{ToolFuncs.GetText("Line")} {row}: {ToolFuncs.GetText("UnknowNumber")}; ";
                             continue;
                         }
                         // Only the value 8 selects byte mode. Any other valid number selects
                         // 16-bit words, and the last [DATAWIDE] value wins.
-                        if (i == 8) bit8 = true;
+                        if (width == 8) bit8 = true;
                         else bit8 = false;
                         
                     }
