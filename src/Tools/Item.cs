@@ -173,11 +173,10 @@ namespace ALVOTOR.Tools
 
         public virtual Task onClose()
         {
-            var ret = Task.Run(() =>
+            return Task.Run(() =>
             {
 
             });
-            return ret;
         }
         /// <summary>
         /// Cancel, or Yes followed by a failed save, returns false and keeps the tab. No discards
