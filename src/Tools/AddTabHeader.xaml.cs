@@ -30,9 +30,9 @@ namespace ALVOTOR.Tools
         /// </summary>
         private void button_add_Click(object sender, RoutedEventArgs e)
         {
-            var cb = button_add.ContextMenu;
-            cb.PlacementTarget = button_add;
-            cb.IsOpen = true;
+            var menu = button_add.ContextMenu;
+            menu.PlacementTarget = button_add;
+            menu.IsOpen = true;
             e.Handled = true;
         }
 
