@@ -32,7 +32,7 @@ namespace ALVOTOR.Tools
             FrameworkElementFactory swatch = new FrameworkElementFactory(typeof(Border));
             swatch.SetValue(WidthProperty, 24.0);
             swatch.SetValue(HeightProperty, 12.0);
-            swatch.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding { Converter = new BrushConverter() });
+            swatch.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding { Converter = new ColorBrushConverter() });
             Picker.ItemTemplate = new DataTemplate { VisualTree = swatch };
             Picker.SelectionChanged += (s, e) =>
             {
@@ -44,7 +44,7 @@ namespace ALVOTOR.Tools
             Content = Picker;
         }
 
-        private class BrushConverter : System.Windows.Data.IValueConverter
+        private class ColorBrushConverter : System.Windows.Data.IValueConverter
         {
             public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
