@@ -20,7 +20,7 @@ namespace ALVOTOR.AutoUpdate
         /// Translates FileName, and unlike ProductTypes there is no fallback, so an exception from
         /// the lookup reaches the caller.
         /// </summary>
-        public string Formatted_FilterName => ToolFuncs.TryGetText(FileName);
+        public string Formatted_FileName => ToolFuncs.TryGetText(FileName);
         public string Condition { get; set; }
         public string Formatted_Condition
         {

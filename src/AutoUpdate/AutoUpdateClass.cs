@@ -258,8 +258,8 @@ namespace ALVOTOR.AutoUpdate
                     {
                         long AutoUpdateLocalFileSize = 0;
                         long AutoUpdateRemoteFileSize = 0;
-                        string CurVerStr = System.Text.RegularExpressions.Regex.Replace(args.ChangelogURL, "[^0-9]", "");
-                        long.TryParse(CurVerStr, out AutoUpdateRemoteFileSize);
+                        string RemoteFileSizeStr = System.Text.RegularExpressions.Regex.Replace(args.ChangelogURL, "[^0-9]", "");
+                        long.TryParse(RemoteFileSizeStr, out AutoUpdateRemoteFileSize);
                         UpdateXMLObj Object = new UpdateXMLObj() { FileName = "CYRETEC Drive Studio 4", ProductLine = "ALVOTOR", Condition = "ver." + args.CurrentVersion, LocalFileSize = AutoUpdateLocalFileSize, RemoteFileSize = AutoUpdateRemoteFileSize, DownloadURL = args.DownloadURL, SelectedProperty = false, ShowProperty = true };
                         this.ColUpdateInfo.Add(Object);
                     }
