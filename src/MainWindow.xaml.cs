@@ -38,8 +38,8 @@ namespace ALVOTOR
             //kontrola, či je možné overiť update
             if (Properties.Settings.Default.AllowUpdates == 1)
             {
-              AutoUpdate.AutoUpdateClass AutoUpdateClass = new AutoUpdate.AutoUpdateClass();
-              AutoUpdateClass.AutoUpdateHandle(true, false);
+              AutoUpdate.AutoUpdateClass update = new AutoUpdate.AutoUpdateClass();
+              update.AutoUpdateHandle(true, false);
             }
             AddItem(new ALVOTOR.User.Search());
         }
