@@ -375,8 +375,8 @@ namespace ALVOTOR.AutoUpdate
                 return "0" + suf[0];
             long bytes = Math.Abs(byteCount);
             int place = Convert.ToInt32(Math.Floor(Math.Log(bytes, 1024)));
-            double num = Math.Round(bytes / Math.Pow(1024, place), 1);
-            return (Math.Sign(byteCount) * num).ToString() + suf[place];
+            double value = Math.Round(bytes / Math.Pow(1024, place), 1);
+            return (Math.Sign(byteCount) * value).ToString() + suf[place];
         }
 
         internal static string BitsToString(long byteCount)
@@ -386,8 +386,8 @@ namespace ALVOTOR.AutoUpdate
                 return "0" + suf[0];
             long bytes = Math.Abs(byteCount * 8);
             int place = Convert.ToInt32(Math.Floor(Math.Log(bytes, 1024)));
-            double num = Math.Round(bytes / Math.Pow(1024, place), 1);
-            return (Math.Sign(byteCount) * num).ToString() + suf[place];
+            double value = Math.Round(bytes / Math.Pow(1024, place), 1);
+            return (Math.Sign(byteCount) * value).ToString() + suf[place];
         }
     }
 
